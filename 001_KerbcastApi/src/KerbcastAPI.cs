@@ -45,9 +45,9 @@ namespace Kerbcast.Api
         /// </summary>
         private static bool Shipped(ApiFeature feature)
         {
-            // Relies on the range CameraViews..TargetWatch being contiguous in ApiFeature; a
+            // Relies on the range CameraControl..WorldModel being contiguous in ApiFeature; a
             // shipped feature placed outside it would read as unsupported.
-            return feature >= ApiFeature.CameraViews && feature <= ApiFeature.TargetWatch;
+            return feature >= ApiFeature.CameraControl && feature <= ApiFeature.WorldModel;
         }
 
         /// <summary>Registers the service. The last registered instance wins.</summary>

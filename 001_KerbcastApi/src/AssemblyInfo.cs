@@ -1,0 +1,2 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Kerbcast")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Kerbcast.Tests")]

@@ -1,0 +1,1 @@
+internal class _Placeholder {}

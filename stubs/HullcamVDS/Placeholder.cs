@@ -1,0 +1,1 @@
+namespace HullcamVDS { internal class _Placeholder {} }

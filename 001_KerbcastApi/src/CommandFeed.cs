@@ -29,5 +29,14 @@ namespace Kerbcast.Api
 
         /// <summary>Whether this feed was created by the call that returned it.</summary>
         public bool Created { get; set; }
+
+        /// <summary>Whether the feed is a network camera over several vantages.</summary>
+        public bool Network { get; set; }
+
+        /// <summary>Whether the feed is a network saved with the game.</summary>
+        public bool Saved { get; set; }
+
+        /// <summary>Whether the feed, with no aim set, follows the active vessel.</summary>
+        public bool FollowsActiveVessel { get; set; }
     }
 }

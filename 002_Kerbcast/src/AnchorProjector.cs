@@ -643,7 +643,7 @@ namespace Kerbcast
                 // is no anchor.
                 if (PastInstant.Solve(
                         ref solving, eye - ToD(onFrame.position), now, speed.Value, pathSpeed,
-                        double.NegativeInfinity, now, out untilUt) != InstantState.Found)
+                        double.NegativeInfinity, now, out untilUt) != PastStatus.Found)
                 {
                     return false;
                 }

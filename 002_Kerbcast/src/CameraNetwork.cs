@@ -253,7 +253,7 @@ namespace Kerbcast
             // The site is read through a lambda, so the fix source sees it as soon as Resolve
             // fills it in, without being rebuilt.
             e.Known = new FeedFixSource(_w.Truth, new ProviderFixSource(store, _w.Authority.Sites,
-                () => e.Site, _w.Selection, _w.FlightId, required: false), store);
+                () => e.Site, _w.Selection, _w.FlightId), store);
             return e;
         }
 
@@ -710,9 +710,9 @@ namespace Kerbcast
                     return SiteKind.Surface;
                 case CommandVantageKind.LaunchSite:
                     return SiteKind.LaunchSite;
-                // Any other vantage kind reports as a trigger.
+                // Any other vantage kind reports as a station.
                 default:
-                    return SiteKind.Trigger;
+                    return SiteKind.Station;
             }
         }
 

@@ -84,6 +84,61 @@ namespace Kerbcast
         IEnumerable<ICamera> Enumerate(Vessel vessel, IReadOnlyCollection<uint> existingFlightIds);
     }
 
+    /// <summary>
+    /// A served camera as the core holds it. Each frame the core calls Update, then grants
+    /// capture through ReadbackScheduler.GrantAsReached: CaptureReady is the readiness, Capture
+    /// the run (once for every camera, granted or not) and LandReadbacks what runs between the
+    /// passes. A camera that is no longer IsAlive has lost its source and is disposed with
+    /// CameraTeardown.LostCameraDisposal.
+    /// </summary>
+    internal interface ICamera
+    {
+        uint FlightId { get; }
+        bool IsAlive { get; }
+        /// <summary>Whether a viewer wants frames (its control file says so).</summary>
+        bool Subscribed { get; }
+        int RenderWidth { get; }
+        int RenderHeight { get; }
+        bool ReadbackInFlight { get; }
+        /// <summary>Reads the viewer's controls, steers pan, zoom and tracking, lands finished readbacks.</summary>
+        void Update(float now);
+        /// <summary>The shed scale (QualityClamp.ViewerScales of the ShedController's level) the render size follows.</summary>
+        void SetShedScale(float scale);
+        bool CaptureReady(float now, double ut, bool gameRunning, float primaryFps, float backgroundCeilingFps);
+        /// <summary>Renders and reads back a frame when granted; counts why not otherwise. timings may be null.</summary>
+        void Capture(bool granted, float now, double ut, PhaseTimings timings);
+        void LandReadbacks();
+        void Dispose(CameraDisposal disposal);
+    }
+
+    /// <summary>
+    /// What a camera is mounted on: a part's camera module, a kerbal, or a command camera's site
+    /// anchor. The camera hangs from the transform CameraTransformName names, or else from
+    /// PartTransform at CameraPosition, looking along CameraForward.
+    /// </summary>
+    internal interface ICameraMountSource
+    {
+        Transform PartTransform { get; }
+        Transform FindModelTransform(string name);
+        string CameraTransformName { get; }
+        Vector3 CameraPosition { get; }
+        Vector3 CameraForward { get; }
+        Vector3 CameraUp { get; }
+        float DefaultFieldOfView { get; }
+        float NearClip { get; }
+        int FilterMode { get; }
+        IZoomCapability Zoom { get; }
+        IPanCapability Pan { get; }
+        Vessel Vessel { get; }
+        string PartName { get; }
+        string PartTitle { get; }
+        string CameraName { get; }
+        string VesselDisplayName { get; }
+        bool IsAlive { get; }
+        bool OwnsPart(Part part);
+        Part OwningPart { get; }
+    }
+
     public interface IPanCapability
     {
         float YawMin { get; }

@@ -99,7 +99,7 @@ namespace Kerbcast
                 .Append("/s; not captured: not due ")
                 .Append(Rate(_missed[(int)CaptureMiss.NotDue], span))
                 .Append("/s, same UT ")
-                .Append(Rate(_missed[(int)CaptureMiss.TimeUnchanged], span))
+                .Append(Rate(_missed[(int)CaptureMiss.SameUt], span))
                 .Append("/s, no permit ")
                 .Append(Rate(_missed[(int)CaptureMiss.NoPermit], span))
                 .Append("/s, readback pending ")

@@ -10,6 +10,8 @@ namespace Kerbcast
     internal sealed class CommandFeedOrders
     {
         public string Blank;
+        // The optics knobs set for this feed; Unset leaves the lens's own.
+        public OpticsKnobs Optics = OpticsKnobs.Unset;
     }
 
     internal sealed class CommandAuthority
@@ -98,6 +100,17 @@ namespace Kerbcast
 
         public CommandFeedOrders Orders(uint flightId)
             => _feeds.TryGetValue(flightId, out var o) ? o : null;
+
+        public void SetOptics(uint flightId, OpticsKnobs knobs) => OrdersFor(flightId).Optics = knobs;
+
+        // Unset for a flight with no knobs set.
+        public OpticsKnobs OpticsFor(uint flightId) => Orders(flightId)?.Optics ?? OpticsKnobs.Unset;
+
+        // Every feed back to its lens's own optics; the other orders stay.
+        public void ClearOptics()
+        {
+            foreach (var o in _feeds.Values) o.Optics = OpticsKnobs.Unset;
+        }
 
         /// <summary>
         /// Unlike Orders, which returns null for an unknown flight, this creates and keeps an empty

@@ -9,15 +9,18 @@ namespace Kerbcast
         private readonly GameObject _anchor;
         private readonly float _defaultFov;
         private readonly string _name;
+        // The zoom carried over into this build; NaN starts at the default.
+        private readonly float _startFov;
 
-        public CommandCameraSite Site { get; }
+        public CommandCameraSite Site { get; set; }
 
         public CommandCameraMount(CommandCameraSite site, uint flightId, float defaultFov,
-            string name = null)
+            string name = null, float startFov = float.NaN)
         {
             Site = site;
             _name = name;
             _defaultFov = defaultFov;
+            _startFov = startFov;
             // The anchor belongs to this mount and is only removed by DestroyAnchor.
             _anchor = new GameObject($"Kerbcast_{flightId}_CommandAnchor");
         }
@@ -31,7 +34,7 @@ namespace Kerbcast
         public Vector3 CameraPosition => Vector3.zero;
         public Vector3 CameraForward => Vector3.forward;
         public Vector3 CameraUp => Vector3.up;
-        public float DefaultFieldOfView => _defaultFov;
+        public float DefaultFieldOfView => float.IsNaN(_startFov) ? _defaultFov : _startFov;
         public float NearClip => 1f;
         public int FilterMode => (int)UnityEngine.FilterMode.Point;
         public IZoomCapability Zoom => null;

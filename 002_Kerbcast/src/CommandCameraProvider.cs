@@ -267,7 +267,7 @@ namespace Kerbcast
 
         /// <summary>Replaces the aim on a created camera that has not built yet: the resting set
         /// the device picks up when it builds. False when the id is not created and pending.</summary>
-        public bool SetPendingAim(uint flightId, CommandAim aim, Orbit orbit)
+        public bool SetPendingAim(uint flightId, CommandAim aim, Orbit orbit = null)
         {
             var f = _feeds.FirstOrDefault(x => x.Created && x.FlightId == flightId && !x.Built);
             if (f == null) return false;
@@ -482,7 +482,7 @@ namespace Kerbcast
         }
 
         /// <summary>Escapes a string for a JSON string literal.</summary>
-        private static string Esc(string s)
+        internal static string Esc(string s)
         {
             // A null or empty input both yield an empty string, so a missing value is written as
             // "".
@@ -736,8 +736,7 @@ namespace Kerbcast
             try
             {
                 mount = new CommandCameraMount(_site, wireId, (float)S.CommandCameraFovMax,
-                    _p.LensFovMin(_site), name, IsNetwork ? _network.Name : null,
-                    (float)CommandCameraMath.CarriedFov(PendingShownFov));
+                    name, (float)CommandCameraMath.CarriedFov(PendingShownFov));
 
                 var cam = new KerbcastCamera(mount, wireId, _p._ringDir, _p._ringSlots, S.Width, _p.FrameRows,
                     S.Width, _p.FrameRows, CameraLayers.All, false, AtmoFxLayers.None, "command",
@@ -751,7 +750,7 @@ namespace Kerbcast
 
                     var store = _p._authority.WorldModel;
                     var samples = new FeedFixSource(_known,
-                        new ProviderFixSource(store, _p._authority.Sites, () => mount.Site, _selection, wireId, true),
+                        new ProviderFixSource(store, _p._authority.Sites, () => mount.Site, _selection, wireId),
                         store);
                     var rig = new CommandCameraRig(cam, mount, _selection, samples, drawn, _p._authority,
                         S.CommandCameraFrameFraction, _p.LensFovMin(_site), S.CommandCameraFovMax,

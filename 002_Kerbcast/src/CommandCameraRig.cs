@@ -477,7 +477,7 @@ namespace Kerbcast
                 Debug.Log(string.Format("{0} cam={1} vantage merged: persistentId={2} -> {3} ('{4}')", Tag, _flightId, oldPid, newPid, _mount.Site.VantageName));
         }
 
-        public void SetAim(CommandAim aim, Orbit orbit)
+        public void SetAim(CommandAim aim, Orbit orbit = null)
         {
             _aim = aim;
             _aimOrbit = orbit;

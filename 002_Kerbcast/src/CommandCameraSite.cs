@@ -82,7 +82,7 @@ namespace Kerbcast
             {
                 // The checks run in priority order, so a vantage id outranks the surface and
                 // launch-site flags.
-                if (HasVantage) return SiteKind.Vantage;
+                if (HasVantage) return SiteKind.Vessel;
                 if (IsSurfacePoint) return SiteKind.Surface;
                 if (IsLaunchSite) return SiteKind.LaunchSite;
                 return SiteKind.Station;

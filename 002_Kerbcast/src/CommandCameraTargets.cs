@@ -153,9 +153,9 @@ namespace Kerbcast
             bool vesselAim, bool allowUncertain, double marginM, double fovMaxDeg)
         {
             IFixSource fixes = FixSources.ForKey(siteKey);
-            // An unknown id is answered before the vessel-aim check, so NoSubject wins even
+            // An unknown id is answered before the vessel-aim check, so UnknownCraft wins even
             // without vessel aim.
-            if (!fixes.Knows(persistentId)) return AimResult.NoSubject;
+            if (!fixes.Knows(persistentId)) return AimResult.UnknownCraft;
             // Without vessel aim the fix is not inspected here.
             if (!vesselAim || fixes.ListsUnplacedByCareerRules) return AimResult.Ok;
 
@@ -166,7 +166,7 @@ namespace Kerbcast
             {
                 // Only the refusal code "stale" maps to Stale; every other refusal is Refused.
                 case CraftFixState.Refused: return craft.RefusalCode == "stale" ? AimResult.Stale : AimResult.Refused;
-                case CraftFixState.Listed: return AimResult.Unpositioned;
+                case CraftFixState.Listed: return AimResult.NotPositioned;
             }
 
             // The uncertainty pre-refusal needs the station.
@@ -175,7 +175,7 @@ namespace Kerbcast
             // is skipped and the subject is Ok.
             if (!allowUncertain && site != null && TryStation(site, ut, out station)
                 && TooUncertain(craft, RangeFrom(station, craft), marginM, fovMaxDeg))
-                return AimResult.UncertainVisibility;
+                return AimResult.TooUncertain;
             return AimResult.Ok;
         }
 

@@ -76,7 +76,7 @@ namespace Kerbcast
             CelestialBody standsOn = motion.Body;
             DVec3 centre = ToD(standsOn.getTruePositionAtUT(ut));
             // The Orbit chain, the relative-vector carry, and the raymarch all run on doubles.
-            DVec3 stationKm = motion.Kind == CommandMotionKind.GeneralOrbit
+            DVec3 stationKm = motion.Kind == BodyMotionKind.Orbit
                 ? centre + ToD(motion.Orbit.getRelativePositionAtUT(ut).xzy)
                 : CommandCameraMath.CarriedByBody(motion.RelNow, centre, CommandCameraOcclusion.Spin(standsOn), dt);
             DVec3 targetKm = ToD(body.getTruePositionAtUT(ut)) + world.Zup.ToWorld(position);
@@ -148,7 +148,7 @@ namespace Kerbcast
         {
             // A flight vantage without a name resolves against the active vessel's
             // launchedFrom, so that origin is part of the key.
-            bool localVessel = v.Kind == Kerbcast.Api.SiteKind.Flight && string.IsNullOrEmpty(v.Name);
+            bool localVessel = v.Kind == Kerbcast.Api.SiteKind.Vessel && string.IsNullOrEmpty(v.Name);
             // The origin joins the key, so a different active-vessel origin resolves a fresh
             // entry.
             string origin = localVessel ? FlightGlobals.ActiveVessel?.launchedFrom : null;

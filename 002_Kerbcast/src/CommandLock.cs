@@ -4,7 +4,7 @@ using Kerbcast.Api;
 namespace Kerbcast
 {
     // Whoever may command the camera. Takeable repeatedly by one owner; a
-    // different owner gets AlreadyHeld.
+    // different owner gets HeldByOther.
     internal sealed class CommandLock
     {
         public const float TimeoutSeconds = 5f;
@@ -70,11 +70,11 @@ namespace Kerbcast
             ReservedAssemblies.CheckText(owner, nameof(owner));
             ReservedAssemblies.CheckText(silentText, nameof(silentText));
             // A refused owner does not refresh the holder's heartbeat.
-            if (Held && !Holds(owner)) return LockResult.AlreadyHeld;
+            if (Held && !Holds(owner)) return LockResult.HeldByOther;
 
             bool wasHeld = Held;
             // Read before Options is overwritten below.
-            bool hadWorldModel = (Options & LockOptions.WorldModel) != 0;
+            bool hadWorldModel = (Options & LockOptions.WorldModelRequired) != 0;
             Owner = owner;
             Options = options;
             SilentText = silentText;
@@ -84,11 +84,11 @@ namespace Kerbcast
                 // A fresh take ends any earlier tenure before Require below runs.
                 _store.EndTenure();
                 _log?.Invoke("[Kerbcast][CMDCAM] command lock taken: " + owner
-                    + ((options & LockOptions.WorldModel) != 0 ? " (world model required)" : ""));
+                    + ((options & LockOptions.WorldModelRequired) != 0 ? " (world model required)" : ""));
             }
             // Re-takes keep the existing tenure.
-            if ((options & LockOptions.WorldModel) != 0 && (!wasHeld || !hadWorldModel)) _store.Require();
-            return wasHeld ? LockResult.Extended : LockResult.Acquired;
+            if ((options & LockOptions.WorldModelRequired) != 0 && (!wasHeld || !hadWorldModel)) _store.Require();
+            return wasHeld ? LockResult.Renewed : LockResult.Taken;
         }
 
         public bool Release(string owner)

@@ -60,6 +60,9 @@ namespace Kerbcast
         /// </summary>
         private readonly HashSet<uint> _sceneDraws = new HashSet<uint>();
 
+        private Vessel _own;
+        private int _ownFrame = -1;
+
         private int _frame = -1;
         /// <summary>
         /// Starts stale so that the first query decides even within frame -1's check.
@@ -98,6 +101,20 @@ namespace Kerbcast
             }
             Decide();
             return _hiddenIds.Contains(v.persistentId);
+        }
+
+        /// <summary>
+        /// The craft the lens stands in is hidden from its own picture in the frame it is named.
+        /// </summary>
+        public void HideOwn(Vessel v)
+        {
+            _own = v;
+            _ownFrame = UnityEngine.Time.frameCount;
+        }
+
+        public bool HidesOwn(Vessel v)
+        {
+            return v != null && v == _own && _ownFrame == UnityEngine.Time.frameCount;
         }
 
         public HashSet<uint> HiddenIds()
@@ -164,13 +181,25 @@ namespace Kerbcast
         /// </summary>
         public void Hide()
         {
-            if (_hidden.Count == 0 && _loose.Count == 0)
+            bool own = HidesOwn(_own);
+            if (_hidden.Count == 0 && _loose.Count == 0 && !own)
             {
                 return;
             }
             long start = Stopwatch.GetTimestamp();
             // The count before this pass, so that only what this call turned off is reported.
             int toggled = _off.Count;
+            // The own craft's renderers go off like a hidden craft's and come back with Restore.
+            List<Renderer> ownParts = own ? OwnCraft.Renderers(_own) : null;
+            for (int r = 0; ownParts != null && r < ownParts.Count; r++)
+            {
+                if (ownParts[r] == null || ownParts[r].forceRenderingOff)
+                {
+                    continue;
+                }
+                ownParts[r].forceRenderingOff = true;
+                _off.Add(ownParts[r]);
+            }
 
             // Detached wreckage and debris: the same renderer/light toggle as the
             // hider's own craft, extended to what no vessel owns any more.

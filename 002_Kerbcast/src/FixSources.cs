@@ -20,7 +20,7 @@ namespace Kerbcast
             // There is no store when the core has no instance or no world model. The mode is read
             // once here, so the returned source keeps following this choice even if the mode later
             // changes.
-            if (store == null || store.Capture(UnityEngine.Time.frameCount, Planetarium.GetUniversalTime()).Mode == CommandWorldModelMode.Live)
+            if (store == null || store.Capture(UnityEngine.Time.frameCount, Planetarium.GetUniversalTime()).Mode == WorldModelMode.Truth)
                 return TruthFixSource.Scope;
             // Each site key gets its own provider view of the model.
             return ProviderFixSource.ForKey(store, siteKey);
@@ -50,7 +50,7 @@ namespace Kerbcast
                 // follow the mode at their own moment, not one choice fixed for the whole
                 // sequence.
                 var authority = _store.Capture(UnityEngine.Time.frameCount, Planetarium.GetUniversalTime());
-                var live = authority.Mode == CommandWorldModelMode.Live;
+                var live = authority.Mode == WorldModelMode.Truth;
                 return live ? _truth : _model;
             }
         }

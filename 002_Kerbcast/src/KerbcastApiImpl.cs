@@ -193,7 +193,7 @@ namespace Kerbcast
 
         public LockResult TakeLock(string owner, LockOptions options, string silentText = null)
         {
-            Enter("TakeLock", ApiFeature.TakeLock);
+            Enter("TakeLock", ApiFeature.CommandLock);
             if (string.IsNullOrEmpty(owner)) throw new ArgumentException("an owner is required", nameof(owner));
             // Enter runs first, so a wrong thread or an unsupported feature is reported before a
             // missing owner.
@@ -202,7 +202,7 @@ namespace Kerbcast
 
         public void ReleaseLock(string owner)
         {
-            Enter("ReleaseLock", ApiFeature.TakeLock);
+            Enter("ReleaseLock", ApiFeature.CommandLock);
             // The owner is passed on unchecked; an empty or null owner is not refused here.
             KerbcastControl.ReleaseLockCore(owner, false);
         }
@@ -216,7 +216,7 @@ namespace Kerbcast
             // in its own frame. Together they make the answer the consumer's assembly rather than
             // Kerbcast's or a caller inlined into it.
             string caller = Assembly.GetCallingAssembly().GetName().Name;
-            Enter("Reserve", ApiFeature.TakeLock);
+            Enter("Reserve", ApiFeature.CommandLock);
             LockReservation reservation = LockReservationStore.Reservation;
             // The argument and existing-reservation checks run before the caller comparison, so a
             // malformed request fails on its arguments first.
@@ -232,35 +232,35 @@ namespace Kerbcast
 
         public void ClearReservation(string owner)
         {
-            Enter("ClearReservation", ApiFeature.TakeLock);
+            Enter("ClearReservation", ApiFeature.CommandLock);
             LockReservationStore.Reservation.Clear(owner);
         }
 
         public bool SetLightSpeed(string owner, double? metresPerSecond)
         {
-            Enter("SetLightSpeed", ApiFeature.SiteBindings);
+            Enter("SetLightSpeed", ApiFeature.LightSpeed);
             return KerbcastControl.SetLightSpeedCore(owner, metresPerSecond);
         }
 
         public AimResult SetAim(uint flightId, Aim aim, string owner)
         {
-            Enter("SetAim", ApiFeature.Commands);
+            Enter("SetAim", ApiFeature.CommandAim);
             KerbcastCore core = KerbcastCore.Instance;
-            if (core == null) return AimResult.NoProvider;
+            if (core == null) return AimResult.NotRunning;
             CommandAuthority authority = core.CommandAuthority;
             // The lock is checked before the feed is looked up. While a lock is registered, a
-            // non-holder hears NotHeld even for a flight id that names nothing. With no lock
+            // non-holder hears NotLockHolder even for a flight id that names nothing. With no lock
             // registered, any owner, including null, gets through.
-            if (authority.Registered && !authority.Lock.Holds(owner)) return AimResult.NotHeld;
+            if (authority.Registered && !authority.Lock.Holds(owner)) return AimResult.NotLockHolder;
             // The feed's existence is settled before the aim is decoded, because 'this is not a
             // command feed' and 'this would fail anyway' are different answers to say to a
-            // caller; a consumer guessing aim kinds onto a part camera should hear NotCommand.
+            // caller; a consumer guessing aim kinds onto a part camera should hear NotCommandFeed.
             if (!KerbcastControl.IsCommandFeed(flightId))
             {
                 // Only a holder or an unregistered authority reaches here, so a refused call from
                 // the holder still renews its lock.
                 if (authority.Registered) authority.Heartbeat(UnityEngine.Time.realtimeSinceStartup);
-                return AimResult.NotCommand;
+                return AimResult.NotCommandFeed;
             }
             CommandAim command = null;
             if (aim != null)
@@ -292,10 +292,10 @@ namespace Kerbcast
         public NetworkResult CreateNetworkCamera(IReadOnlyList<NetworkVantage> vantages, string name,
                                                  Aim aim, NetworkOptions options, string owner, out uint flightId)
         {
-            Enter("CreateNetworkCamera", ApiFeature.NetworkCamera);
+            Enter("CreateNetworkCamera", ApiFeature.NetworkCameras);
             // The out value is set before any early return, so every refusal reports flight id 0.
             flightId = 0;
-            if (KerbcastCore.Instance == null) return NetworkResult.NoWorld;
+            if (KerbcastCore.Instance == null) return NetworkResult.NotRunning;
             List<NetworkVantageSpec> specs = ToSpecs(vantages, out NetworkResult bad);
             if (bad != NetworkResult.Ok) return Refuse(bad, owner);
             // An aim that could not be decoded is refused whole: a network full of sites
@@ -309,8 +309,8 @@ namespace Kerbcast
         public NetworkResult SetNetworkVantages(uint flightId, IReadOnlyList<NetworkVantage> vantages,
                                                 NetworkOptions options, string owner)
         {
-            Enter("SetNetworkVantages", ApiFeature.NetworkCamera);
-            if (KerbcastCore.Instance == null) return NetworkResult.NoWorld;
+            Enter("SetNetworkVantages", ApiFeature.NetworkCameras);
+            if (KerbcastCore.Instance == null) return NetworkResult.NotRunning;
             List<NetworkVantageSpec> specs = ToSpecs(vantages, out NetworkResult bad);
             if (bad != NetworkResult.Ok) return Refuse(bad, owner);
             // Null options pass no tuning at all here, whereas CreateNetworkCamera substitutes
@@ -320,7 +320,7 @@ namespace Kerbcast
 
         public NetworkResult DestroyNetworkCamera(uint flightId, string owner)
         {
-            Enter("DestroyNetworkCamera", ApiFeature.NetworkCamera);
+            Enter("DestroyNetworkCamera", ApiFeature.NetworkCameras);
             return KerbcastControl.DestroyNetworkCore(flightId, owner);
         }
 
@@ -330,7 +330,7 @@ namespace Kerbcast
             List<NetworkVantageStatus> views = new List<NetworkVantageStatus>();
             // The thread check comes before the feature check, so a worker-thread call fails on
             // the thread first.
-            if (!KerbcastApi.Supports(ApiFeature.NetworkCamera)) throw MainThread.NotYet("NetworkStatus");
+            if (!KerbcastApi.Supports(ApiFeature.NetworkCameras)) throw MainThread.NotYet("NetworkStatus");
             KerbcastCamera cam = Find(flightId);
             // A feed that is not a network answers an empty list, which is also what a network
             // with no vantages yet would say.
@@ -395,7 +395,7 @@ namespace Kerbcast
                 case LensKind.TrackingStation: return LensSource.TrackingStation;
                 case LensKind.LaunchSite: return LensSource.LaunchSite;
                 case LensKind.SpaceLens: return LensSource.SpaceLens;
-                default: return LensSource.None;
+                default: return LensSource.Unknown;
             }
         }
 
@@ -422,7 +422,7 @@ namespace Kerbcast
 
         // A network has no vantage identity, so its claim is its one commandable feed's, and
         // the lock on that feed is what is checked: while a lock is registered, a caller who
-        // does not hold it hears NotHeld whatever the refusal was. A holder's refusal also
+        // does not hold it hears NotLockHolder whatever the refusal was. A holder's refusal also
         // renews the lock.
         private static NetworkResult Refuse(NetworkResult why, string owner)
         {
@@ -430,7 +430,7 @@ namespace Kerbcast
             // With no authority or no registered lock, the original refusal passes through
             // unchanged.
             if (authority == null || !authority.Registered) return why;
-            if (!authority.Lock.Holds(owner)) return NetworkResult.NotHeld;
+            if (!authority.Lock.Holds(owner)) return NetworkResult.NotLockHolder;
             authority.Heartbeat(UnityEngine.Time.realtimeSinceStartup);
             return why;
         }
@@ -499,7 +499,7 @@ namespace Kerbcast
             command = null;
             string bodyName = null;
             // A body is resolved only for the kinds that carry one; Vessel and Direction aims
-            // ignore BodyIndex. An unknown index fails as BadBody before the kind is looked at.
+            // ignore BodyIndex. An unknown index fails as UnknownBody before the kind is looked at.
             if (a.Kind == AimKind.Orbit || a.Kind == AimKind.Surface || a.Kind == AimKind.PositionAt)
             {
                 CelestialBody body = null;
@@ -507,7 +507,7 @@ namespace Kerbcast
                 if (bodies != null)
                     for (int i = 0; i < bodies.Count && body == null; i++)
                         if (bodies[i] != null && bodies[i].flightGlobalsIndex == a.BodyIndex) body = bodies[i];
-                if (body == null) return AimResult.BadBody;
+                if (body == null) return AimResult.UnknownBody;
                 bodyName = body.bodyName;
             }
             switch (a.Kind)
@@ -533,9 +533,9 @@ namespace Kerbcast
                     command = CommandAim.Direction(a.Azimuth, a.Elevation, a.FramingMarginM);
                     break;
                 default:
-                    // An AimKind value outside the handled cases is reported as Unreachable rather
+                    // An AimKind value outside the handled cases is reported as Refused rather
                     // than thrown.
-                    return AimResult.Unreachable;
+                    return AimResult.Refused;
             }
             return AimResult.Ok;
         }
@@ -701,7 +701,7 @@ namespace Kerbcast
             Api.CameraView view = new Api.CameraView
             {
                 FlightId = c.FlightId,
-                Kind = command ? CameraKind.Command : CameraKind.Part,
+                Kind = command ? CameraKind.Command : CameraId.IsKerbalId(c.FlightId) ? CameraKind.Kerbal : CameraKind.Part,
                 Name = c.CameraName,
                 VesselPersistentId = (uint)(vessel != null ? vessel.persistentId : 0),
                 VesselId = vessel != null ? vessel.id : Guid.Empty,

@@ -74,28 +74,28 @@ namespace Kerbcast
                 authority.Heartbeat(Time.realtimeSinceStartup);
                 return true;
             }
-            var r = TakeLockCore(owner, LockOptions.Default, null);
-            // Deferred, and any outcome other than these two, report false.
-            return r == LockResult.Granted || r == LockResult.Created;
+            var r = TakeLockCore(owner, LockOptions.None, null);
+            // HeldByOther, and any outcome other than these two, report false.
+            return r == LockResult.Taken || r == LockResult.Renewed;
         }
 
         /// <summary>
         /// The arbitration transaction behind <c>ICommandLock.Take</c>: reset
         /// the feeds when the lock is granted, and record the silent text.
-        /// <c>Deferred</c> leaves the feeds alone.
+        /// <c>HeldByOther</c> leaves the feeds alone.
         /// </summary>
         internal static LockResult TakeLockCore(string owner, LockOptions options, string silentText)
         {
             var core = KerbcastCore.Instance;
             // A scene that is ending refuses before the lock is consulted.
-            if (core == null || core.SceneEnding) return LockResult.Refused;
+            if (core == null || core.SceneEnding) return LockResult.NotRunning;
             var outcome = core.CommandAuthority.Lock.Take(owner, options, silentText, Time.realtimeSinceStartup);
-            // Deferred returns before the silent text is noted and before the feeds are touched.
-            if (outcome == LockResult.Deferred) return outcome;
+            // HeldByOther returns before the silent text is noted and before the feeds are touched.
+            if (outcome == LockResult.HeldByOther) return outcome;
             // Every other outcome Take returns records the silent text.
             LockReservationStore.Reservation.NoteSilentText(owner, silentText);
-            // Only Granted resets the feeds; Created leaves them as they are.
-            if (outcome == LockResult.Granted) ResetFeeds(core);
+            // Only Taken resets the feeds; Renewed leaves them as they are.
+            if (outcome == LockResult.Taken) ResetFeeds(core);
             return outcome;
         }
 
@@ -199,7 +199,7 @@ namespace Kerbcast
         }
 
         public static bool SetCommandAim(uint flightId, CommandAim aim, string owner = null)
-            => SetAimCore(flightId, aim, owner) == AimResult.Set;
+            => SetAimCore(flightId, aim, owner) == AimResult.Ok;
 
         /// <summary>
         /// The resolve-then-apply aim set, for both feed kinds: a live
@@ -210,19 +210,19 @@ namespace Kerbcast
         internal static AimResult SetAimCore(uint flightId, CommandAim aim, string owner)
         {
             var core = KerbcastCore.Instance;
-            if (core == null) return AimResult.NoLock;
+            if (core == null) return AimResult.NotLockHolder;
             var authority = core.CommandAuthority;
             // The owner is compared only while a lock is registered. A matching call also
             // heartbeats the hold, so steering keeps it alive.
             if (authority != null && authority.Registered)
             {
-                if (!string.Equals(owner, authority.Owner, StringComparison.Ordinal)) return AimResult.WrongOwner;
+                if (!string.Equals(owner, authority.Owner, StringComparison.Ordinal)) return AimResult.NotLockHolder;
                 authority.Heartbeat(Time.realtimeSinceStartup);
             }
             var cam = Find(flightId);
             var rig = cam?.Rig as CommandCameraRig;
             var provider = core.CommandProvider;
-            if (rig == null && (provider == null || !provider.IsPending(flightId))) return AimResult.NotCommand;
+            if (rig == null && (provider == null || !provider.IsPending(flightId))) return AimResult.NotCommandFeed;
             Orbit resolved = null;
             // A null aim skips resolution and clears the aim on the rig or on the pending record.
             if (aim != null)
@@ -236,11 +236,11 @@ namespace Kerbcast
                 var resolve = siteKeys != null
                     ? TryResolveNetworkAim(flightId, siteKeys, rig, aim, out resolved)
                     : TryResolveAim(flightId, siteKey, rig, aim, out resolved);
-                if (resolve != AimResult.Set) return resolve;
+                if (resolve != AimResult.Ok) return resolve;
             }
             if (rig != null) rig.SetAim(aim, resolved);
             else provider.SetPendingAim(flightId, aim, resolved);
-            return AimResult.Set;
+            return AimResult.Ok;
         }
 
         public static bool SetCommandOptics(uint flightId, double resolutionArcsec = double.NaN,
@@ -253,7 +253,7 @@ namespace Kerbcast
                 SeeingAirmassPower = seeingAirmassPower,
                 BrightnessHold = brightnessHold,
                 DaySkyStrength = daySkyStrength
-            }, owner) == OpticsResult.Set;
+            }, owner) == OpticsResult.Ok;
 
         /// <summary>
         /// Set or clear the per-flight optics knobs for either feed kind; with
@@ -262,22 +262,22 @@ namespace Kerbcast
         internal static OpticsResult SetOpticsCore(uint flightId, OpticsKnobs knobs, string owner)
         {
             var core = KerbcastCore.Instance;
-            if (core == null) return OpticsResult.NoCore;
+            if (core == null) return OpticsResult.NotRunning;
             var authority = core.CommandAuthority;
             if (authority != null && authority.Registered)
             {
-                if (!string.Equals(owner, authority.Owner, StringComparison.Ordinal)) return OpticsResult.WrongOwner;
+                if (!string.Equals(owner, authority.Owner, StringComparison.Ordinal)) return OpticsResult.NotLockHolder;
                 authority.Heartbeat(Time.realtimeSinceStartup);
             }
-            // The checks run in this order, so a caller learns NotCommand or Invalid before
-            // NoCore. With no authority the owner gate has nothing to compare against and passes.
-            if (!IsCommandFeed(flightId)) return OpticsResult.NotCommand;
-            if (!knobs.Valid) return OpticsResult.Invalid;
-            if (authority == null) return OpticsResult.NoCore;
+            // The checks run in this order, so a caller learns NotCommandFeed or BadNumber before
+            // NotRunning. With no authority the owner gate has nothing to compare against and passes.
+            if (!IsCommandFeed(flightId)) return OpticsResult.NotCommandFeed;
+            if (!knobs.Valid) return OpticsResult.BadNumber;
+            if (authority == null) return OpticsResult.NotRunning;
             authority.SetOptics(flightId, knobs);
             Debug.Log(string.Format("[Kerbcast][CMDCAM] cam={0} optics {1}", flightId,
                 knobs.IsUnset ? "back to defaults" : "set: " + knobs) + (string.IsNullOrEmpty(owner) ? "" : " by " + owner));
-            return OpticsResult.Set;
+            return OpticsResult.Ok;
         }
 
         public static bool SetAnchors(uint flightId, IList<AnchorSpec> anchors, string owner, out string error)
@@ -391,7 +391,7 @@ namespace Kerbcast
             if (provider == null) { error = "Kerbcast is not running in this scene"; return 0; }
             Orbit resolved = null;
             // Resolve at the requested site as-is: an unusable aim refuses the create.
-            if (aim != null && TryResolveAim(0, CommandCameraSite.KeyFor(vantage), null, aim, out resolved) != AimResult.Set)
+            if (aim != null && TryResolveAim(0, CommandCameraSite.KeyFor(vantage), null, aim, out resolved) != AimResult.Ok)
             {
                 error = "aim " + aim + " is unusable";
                 return 0;
@@ -419,27 +419,27 @@ namespace Kerbcast
             flightId = 0;
             var core = KerbcastCore.Instance;
             var provider = core?.CommandProvider;
-            if (core == null || provider == null) return NetworkResult.NoCore;
-            // NoLock means proceed: either no registered lock, or the caller holds it.
+            if (core == null || provider == null) return NetworkResult.NotRunning;
+            // Ok means proceed: either no registered lock, or the caller holds it.
             NetworkResult lock_ = NetworkLock(core, owner);
-            if (lock_ != NetworkResult.NoLock) return lock_;
+            if (lock_ != NetworkResult.Ok) return lock_;
             NetworkResult listCheck = NetworkListResult(vantages, tuning);
-            // Created here means the list passed validation.
-            if (listCheck != NetworkResult.Created) return listCheck;
+            // Ok here means the list passed validation.
+            if (listCheck != NetworkResult.Ok) return listCheck;
             Orbit resolved = null;
             if (aim != null)
             {
                 var keys = new List<string>(vantages.Count);
                 for (int i = 0; i < vantages.Count; i++) keys.Add(vantages[i].Key);
-                // Any resolve refusal becomes BadItem, and the specific reason is not passed on.
-                if (TryResolveNetworkAim(0, keys, null, aim, out resolved) != AimResult.Set) return NetworkResult.BadItem;
+                // Any resolve refusal becomes BadAim, and the specific reason is not passed on.
+                if (TryResolveNetworkAim(0, keys, null, aim, out resolved) != AimResult.Ok) return NetworkResult.BadAim;
             }
             // A null owner is passed on as an empty string.
             flightId = provider.CreateNetwork(vantages, name, tuning, aim, resolved, core.CameraFlightIds(), out string error, owner ?? "");
-            if (flightId != 0) return NetworkResult.Created;
+            if (flightId != 0) return NetworkResult.Ok;
             Debug.LogWarning("[Kerbcast][CMDCAM] network camera refused: " + error);
-            // A provider refusal is logged and reported as BadList.
-            return NetworkResult.BadList;
+            // A provider refusal is logged and reported as BadVantage.
+            return NetworkResult.BadVantage;
         }
 
         /// <summary>
@@ -451,37 +451,37 @@ namespace Kerbcast
         {
             var core = KerbcastCore.Instance;
             var provider = core?.CommandProvider;
-            if (core == null || provider == null) return NetworkResult.NoCore;
+            if (core == null || provider == null) return NetworkResult.NotRunning;
             NetworkResult lock_ = NetworkLock(core, owner);
-            if (lock_ != NetworkResult.NoLock) return lock_;
-            // Saved networks, another owner's networks and non-network ids are all NotManaged.
+            if (lock_ != NetworkResult.Ok) return lock_;
+            // Saved networks, another owner's networks and non-network ids are all NotLockHolder.
             if (!provider.IsNetwork(flightId) || core.IsSavedNetwork(flightId) || provider.OwnedByOther(flightId, owner))
-                return NetworkResult.NotManaged;
+                return NetworkResult.NotLockHolder;
             // A null tuning is validated against NetworkTuning.Default, but null is what reaches
             // the provider.
             NetworkResult listResult = NetworkListResult(vantages, tuning ?? NetworkTuning.Default);
-            if (listResult != NetworkResult.Created) return listResult;
+            if (listResult != NetworkResult.Ok) return listResult;
             // The provider's error text is not logged on this path.
-            if (!provider.SetNetworkVantages(flightId, vantages, tuning, out string error)) return NetworkResult.BadList;
-            return NetworkResult.Created;
+            if (!provider.SetNetworkVantages(flightId, vantages, tuning, out string error)) return NetworkResult.BadVantage;
+            return NetworkResult.Ok;
         }
 
         /// <summary>
         /// The owner gate and the provider's destroy for a managed
-        /// (owner-created or pending) feed; <c>NotManaged</c> for everything
+        /// (owner-created or pending) feed; <c>NotLockHolder</c> for everything
         /// else (save-owned, fixed per-part, unknown id).
         /// </summary>
         internal static NetworkResult DestroyNetworkCore(uint flightId, string owner)
         {
             var core = KerbcastCore.Instance;
             var provider = core?.CommandProvider;
-            if (core == null || provider == null) return NetworkResult.NoCore;
+            if (core == null || provider == null) return NetworkResult.NotRunning;
             NetworkResult lock_ = NetworkLock(core, owner);
-            if (lock_ != NetworkResult.NoLock) return lock_;
+            if (lock_ != NetworkResult.Ok) return lock_;
             if (!provider.IsNetwork(flightId) || core.IsSavedNetwork(flightId) || provider.OwnedByOther(flightId, owner))
-                return NetworkResult.NotManaged;
-            // Created is the success value for a destroy.
-            return core.DestroyCommandCamera(flightId) ? NetworkResult.Created : NetworkResult.NotManaged;
+                return NetworkResult.NotLockHolder;
+            // Ok is the success value for a destroy.
+            return core.DestroyCommandCamera(flightId) ? NetworkResult.Ok : NetworkResult.NotLockHolder;
         }
 
         /// <summary>
@@ -595,22 +595,22 @@ namespace Kerbcast
             else KerbcastCore.Instance?.CommandProvider?.SetPendingAim(n.FlightId, only);
         }
 
-        /// <summary>The owner gate of the network calls: NoLock means no objection (no registered lock, or the caller holds it).</summary>
+        /// <summary>The owner gate of the network calls: Ok means no objection (no registered lock, or the caller holds it).</summary>
         static NetworkResult NetworkLock(KerbcastCore core, string owner)
         {
             CommandAuthority authority = core.CommandAuthority;
-            if (authority == null || !authority.Registered) return NetworkResult.NoLock;
-            if (!string.Equals(owner, authority.Owner, StringComparison.Ordinal)) return NetworkResult.WrongOwner;
+            if (authority == null || !authority.Registered) return NetworkResult.Ok;
+            if (!string.Equals(owner, authority.Owner, StringComparison.Ordinal)) return NetworkResult.NotLockHolder;
             authority.Heartbeat(Time.realtimeSinceStartup);
-            return NetworkResult.NoLock;
+            return NetworkResult.Ok;
         }
 
         static NetworkResult NetworkListResult(IList<NetworkVantageSpec> vantages, NetworkTuning tuning)
         {
-            if (vantages == null || vantages.Count == 0) return NetworkResult.EmptyList;
-            if (!tuning.Valid) return NetworkResult.BadTuning;
-            if (CommandCameraProvider.NetworkInvalid(vantages, tuning) != null) return NetworkResult.BadList;
-            return NetworkResult.Created;
+            if (vantages == null || vantages.Count == 0) return NetworkResult.NoVantages;
+            if (!tuning.Valid) return NetworkResult.BadNumber;
+            if (CommandCameraProvider.NetworkInvalid(vantages, tuning) != null) return NetworkResult.BadVantage;
+            return NetworkResult.Ok;
         }
 
         public static bool DestroyCommandCamera(uint flightId)
@@ -670,61 +670,61 @@ namespace Kerbcast
         static AimResult TryResolveNetworkAim(uint flightId, IList<string> siteKeys, CommandCameraRig rig, CommandAim aim, out Orbit orbit)
         {
             orbit = null;
-            // Starts as NoTarget, meaning nothing reported yet. The rig's own site is tried first,
-            // then each key in order. Only the first refusal other than NoTarget is kept, so a
+            // Starts as Unknown, meaning nothing reported yet. The rig's own site is tried first,
+            // then each key in order. Only the first refusal other than Unknown is kept, so a
             // later site cannot hide why an earlier one failed. With no rig and no keys, or when
-            // every site answers NoTarget, the result is BadTarget.
-            AimResult last = AimResult.NoTarget;
+            // every site answers Unknown, the result is Refused.
+            AimResult last = AimResult.Unknown;
             if (rig != null)
             {
                 last = TryResolveAim(flightId, rig.Site.NodeName, rig, aim, out orbit);
-                if (last == AimResult.Set) return last;
+                if (last == AimResult.Ok) return last;
             }
             for (int i = 0; i < siteKeys.Count; i++)
             {
                 // orbit is overwritten by each attempt, so after a success it holds that site's
                 // resolution.
                 AimResult r = TryResolveAim(flightId, siteKeys[i], null, aim, out orbit);
-                if (r == AimResult.Set) return r;
-                if (last == AimResult.NoTarget) last = r;
+                if (r == AimResult.Ok) return r;
+                if (last == AimResult.Unknown) last = r;
             }
-            return last != AimResult.NoTarget ? last : AimResult.BadTarget;
+            return last != AimResult.Unknown ? last : AimResult.Refused;
         }
 
         static AimResult TryResolveAim(uint flightId, string siteKey, CommandCameraRig rig, CommandAim aim, out Orbit orbit)
         {
             orbit = null;
             // The margin must be finite and not negative; 0 is allowed.
-            if (!Finite(aim.FramingMarginM) || aim.FramingMarginM < 0) return AimResult.BadValue;
+            if (!Finite(aim.FramingMarginM) || aim.FramingMarginM < 0) return AimResult.BadNumber;
             // A craft subject must pass the subject check at the site before
             // any kind-specific validation; a craft aim without one refuses.
             uint subject = aim.SubjectPersistentId;
-            if (aim.Kind == CommandAimKind.Vessel && subject == 0) return AimResult.BadTarget;
+            if (aim.Kind == CommandAimKind.Vessel && subject == 0) return AimResult.UnknownCraft;
             // The subject check applies to every kind that carries a subject, such as an orbit or
             // positionAt aim with SubjectPersistentId set.
             if (subject != 0)
             {
                 AimResult a = CommandCameraTargets.AimSubject(siteKey, rig?.Site, subject,
                     aim.Kind == CommandAimKind.Vessel, aim.AllowUncertain, aim.FramingMarginM, rig?.FovMax ?? 0);
-                if (a != AimResult.Set) return a;
+                if (a != AimResult.Ok) return a;
             }
             switch (aim.Kind)
             {
                 // Vessel and Direction return before the body lookup, so they need no body name.
                 case CommandAimKind.Vessel:
-                    return AimResult.Set;
+                    return AimResult.Ok;
                 case CommandAimKind.Direction:
                     // Azimuth may be any finite value. Elevation must lie within -90 to 90
                     // inclusive.
                     if (!Finite(aim.Azimuth) || !Finite(aim.Elevation)
-                        || aim.Elevation < -90 || aim.Elevation > 90) return AimResult.BadValue;
-                    return AimResult.Set;
+                        || aim.Elevation < -90 || aim.Elevation > 90) return AimResult.BadNumber;
+                    return AimResult.Ok;
                 case CommandAimKind.PositionAt:
                     if (!Finite(aim.Ut) || !Finite(aim.BodyRelativePosition) || !Finite(aim.BodyRelativeVelocity))
-                        return AimResult.BadValue;
+                        return AimResult.BadNumber;
                     break;
                 case CommandAimKind.Surface:
-                    if (!Finite(aim.Latitude) || !Finite(aim.Longitude) || !Finite(aim.Altitude)) return AimResult.BadValue;
+                    if (!Finite(aim.Latitude) || !Finite(aim.Longitude) || !Finite(aim.Altitude)) return AimResult.BadNumber;
                     break;
             }
             // Every remaining kind names a body; an unknown one refuses here.
@@ -737,23 +737,23 @@ namespace Kerbcast
                 // This only validates the state vector; orbit stays null for PositionAt.
                 if (!KeplerPath.TryFromState(new DVec3(rp.x, rp.y, rp.z), new DVec3(rv.x, rv.y, rv.z),
                     aim.Ut, body.gravParameter, out _))
-                    return AimResult.BadValue;
-                return AimResult.Set;
+                    return AimResult.BadNumber;
+                return AimResult.Ok;
             }
-            // Surface returns Set here with orbit null; only the Orbit kind builds one.
-            if (aim.Kind != CommandAimKind.Orbit) return AimResult.Set;
+            // Surface returns Ok here with orbit null; only the Orbit kind builds one.
+            if (aim.Kind != CommandAimKind.Orbit) return AimResult.Ok;
             try
             {
-                // A constructor failure becomes BadValue with a warning. For creates, the logged
+                // A constructor failure becomes BadNumber with a warning. For creates, the logged
                 // cam id is 0.
                 orbit = new Orbit(aim.Inclination, aim.Eccentricity, aim.SemiMajorAxis,
                     aim.Lan, aim.ArgumentOfPeriapsis, aim.MeanAnomalyAtEpoch, aim.Epoch, body);
-                return AimResult.Set;
+                return AimResult.Ok;
             }
             catch (Exception e)
             {
                 Debug.LogWarning(string.Format("[Kerbcast][CMDCAM] cam={0} aim {1} rejected: {2}", flightId, aim, e.Message));
-                return AimResult.BadValue;
+                return AimResult.BadNumber;
             }
         }
 

@@ -143,8 +143,8 @@ namespace Kerbcast
 
         public void Apply(CommandCameraRequest r, KerbcastCore core)
         {
-            // Every op other than DeleteNetwork is treated as a create or edit.
-            SavedNetworkOutcome outcome = r.Op == CommandRequestOp.DeleteNetwork
+            // Every op other than Destroy is treated as a create or edit.
+            SavedNetworkOutcome outcome = r.Op == CommandRequestOp.Destroy
                 ? Delete(r, core) : Save(r, core);
             if (!outcome.Ok)
                 UnityEngine.Debug.LogWarning(string.Format(CultureInfo.InvariantCulture,

@@ -107,7 +107,7 @@ namespace Kerbcast
 			}
 			catch (System.Exception x)
 			{
-				Debug.LogWarning("[Kerbcast][PICTURE] cannot read the parts of the craft a lens stands in: " + x.GetType().Name + ": " + x.Message);
+				UnityEngine.Debug.LogWarning("[Kerbcast][PICTURE] cannot read the parts of the craft a lens stands in: " + x.GetType().Name + ": " + x.Message);
 			}
 		}
 

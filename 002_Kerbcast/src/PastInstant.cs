@@ -469,6 +469,32 @@ namespace Kerbcast
             return out_;
         }
 
+        // Whether a craft the history could not show is drawn on its orbit
+        // instead: only on rails, and not once its light has gone.
+        public static bool DrawnOnConic(PastStatus status, bool onRails)
+        {
+            return onRails && (status == PastStatus.Unseen || status == PastStatus.Unsolved);
+        }
+
+        // A point on a conic about `center`, solved in `frame` as Craft solves
+        // a track; the state is the conic's offset at the instant seen.
+        public static PastSight OnConic<TB, TC>(
+            ref TB tree, TC conic, int center, int frame, int lensBody, DVec3 lensOffset,
+            double t, double c, double speedBound, in BodySpin spin) where TB : IBodyTree where TC : IConic
+        {
+            var sight = new PastSight { Status = PastStatus.Unsolved, Ut = double.NaN, Frame = frame };
+            if (frame < 0 || !TryAbout(ref tree, lensBody, frame, t, out DVec3 lens)) return sight;
+            var path = new ConicPath<TB, TC> { Tree = tree, Conic = conic, Body = center, Frame = frame, Spin = spin, T = t };
+            double bound = speedBound + TurnSpeedBoundAbout(in spin, center, speedBound,
+                double.PositiveInfinity, double.NaN, lensOffset.Magnitude, c);
+            sight.Status = Solve(ref path, lens + lensOffset, t, c, bound, double.NegativeInfinity, t, out double tr);
+            if (sight.Found && !path.TryAt(tr, out sight.About)) sight.Status = PastStatus.Unsolved;
+            if (!sight.Found) return sight;
+            sight.Ut = tr;
+            sight.State = new HistoryState { Ut = tr, Body = center, Kind = HistoryKind.Conic, Position = path.Offset, Attitude = DQuat.Identity };
+            return sight;
+        }
+
         // The weight of a body's rotation at an altitude: one below the band,
         // zero above it, smoothly blended across it.
         public static double TurningWeight(in BodySpin spin, double altitude)
@@ -573,6 +599,28 @@ namespace Kerbcast
             // The product is normalized so repeated turns do not let the quaternion drift from
             // unit length.
             return sweep.Magnitude == 0 ? s.Attitude : (DQuat.FromRotationVector(sweep) * s.Attitude).Normalized;
+        }
+
+        // A conic read as a path in one frame, turned like RingPath; the last
+        // offset read is kept.
+        private struct ConicPath<TB, TC> : IPastPath where TB : IBodyTree where TC : IConic
+        {
+            public TB Tree;
+            public TC Conic;
+            public int Body;
+            public int Frame;
+            public BodySpin Spin;
+            public double T;
+            public DVec3 Offset;
+
+            public bool TryAt(double ut, out DVec3 position)
+            {
+                position = default;
+                if (!Conic.Offset(ut, out DVec3 offset) || !TryAbout(ref Tree, Body, Frame, ut, out DVec3 body)) return false;
+                Offset = offset;
+                position = body + Turned(in Spin, Body, offset, false, ut, T);
+                return true;
+            }
         }
 
         // A track of the history ring read as a path in one frame; the last

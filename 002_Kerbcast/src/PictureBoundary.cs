@@ -1,3 +1,5 @@
+using System;
+
 namespace Kerbcast
 {
     internal static class PictureBoundary
@@ -34,6 +36,32 @@ namespace Kerbcast
         public static DQuat Turn(DQuat liveRotation, DQuat drawnRotation)
         {
             return (drawnRotation * liveRotation.Conjugate).Normalized;
+        }
+
+        /// <summary>
+        /// Whether any of a body's terrain lies within a far plane: its nearest surface point is
+        /// no farther than <paramref name="farM"/>.
+        /// </summary>
+        public static bool TerrainInReach(double distanceM, double terrainRadiusM, double farM)
+        {
+            return distanceM - terrainRadiusM <= farM;
+        }
+
+        /// <summary>
+        /// A world direction in the axes of a body turned by <paramref name="bodyRotation"/>.
+        /// </summary>
+        public static DVec3 LightInBodyAxes(DQuat bodyRotation, DVec3 world)
+        {
+            return bodyRotation.Normalized.Conjugate.Rotate(world);
+        }
+
+        /// <summary>
+        /// How far back a body is turned: the light time from its near surface to the lens, as a
+        /// negative dt. For example, 3.006e8 m from a body of radius 6e5 m at c = 3e8 gives -1 s.
+        /// </summary>
+        public static double SpinBackS(double distanceM, double radiusM, double lightSpeed)
+        {
+            return -Math.Max(0.0, distanceM - radiusM) / lightSpeed;
         }
 
         public static DVec3 PartAt(DVec3 partLocal, DVec3 comLocal,

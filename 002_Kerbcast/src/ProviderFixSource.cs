@@ -261,7 +261,7 @@ internal sealed class ProviderFixSource : IFixSource {
             edge.UncertaintyM = ModelRules.UncertaintyAlong(in held.Record, ut);
             // Outside stationary surface records, keep the served point no lower than the
             // record's floor above the body's centre.
-            if (held.Record.Kinematics != KinematicsKind.StateFrameStationary && edge.Body != null) {
+            if (held.Record.Kinematics != KinematicsKind.Surface && edge.Body != null) {
                 var position = new DVec3(edge.Body.position.x, edge.Body.position.y, edge.Body.position.z);
                 // Only the body-relative offset is lifted; adding the body position back returns
                 // it to world space.
@@ -331,7 +331,7 @@ internal sealed class ProviderFixSource : IFixSource {
             if (body == null)
                 return false;
             var bodyNow = world.Of(body);
-            if (r.Kinematics == KinematicsKind.StateFrameStationary) {
+            if (r.Kinematics == KinematicsKind.Surface) {
                 if (!view.Snapshot.TryStateAt(in r, in bodyNow, ut, out var localAt, out var localSpeed)) return false;
                 var position = world.ToWorld(body, localAt);
                 if (!Finite(position)) return false;
@@ -559,7 +559,7 @@ internal sealed class ProviderFixSource : IFixSource {
                 var orbit = new Orbit(r.Inclination, r.Eccentricity, r.SemiMajorAxis,
                     r.Lan, r.ArgumentOfPeriapsis, r.MeanAnomalyAtEpoch, r.Epoch, body);
                 reference = orbit.getPositionAtUT(ut);
-            } else if (r.Kinematics == KinematicsKind.WorldInertialAccelerating && r.HasAcceleration) {
+            } else if (r.Kinematics == KinematicsKind.StateVector && r.HasAcceleration) {
                 // Advance the sample under its constant acceleration, then rebuild the orbit there.
                 kind = "stateVectorAccel";
                 double span = ut - r.StateUt;
@@ -573,7 +573,7 @@ internal sealed class ProviderFixSource : IFixSource {
                 orb.UpdateFromFixedVectors(new Vector3d(farP.X, farP.Y, farP.Z),
                     new Vector3d(farV.X, farV.Y, farV.Z), body, ut);
                 reference = orb.getPositionAtUT(ut);
-            } else if (r.Kinematics == KinematicsKind.WorldInertialAccelerating) {
+            } else if (r.Kinematics == KinematicsKind.StateVector) {
                 kind = "stateVector";
                 var orb = new Orbit();
                 orb.UpdateFromFixedVectors(new Vector3d(r.Position.X, r.Position.Y, r.Position.Z),

@@ -88,10 +88,10 @@ namespace Kerbcast
             bool located = LocateSubject(ut, out fix.World, out fix.Body, out fix.Live);
             fix.PersistentId = _track.PersistentId;
             fix.Name = _track.Name ?? "";
-            // Positioned when located; Unplaced when a craft is tracked but cannot be placed now;
+            // Positioned when located; Listed when a craft is tracked but cannot be placed now;
             // Unknown when nothing is tracked.
             fix.State = located ? CraftFixState.Positioned
-                : fix.PersistentId != 0u ? CraftFixState.Unplaced
+                : fix.PersistentId != 0u ? CraftFixState.Listed
                 : CraftFixState.Unknown;
             // A failed locate may have set a body; it is cleared so only Positioned fixes carry
             // one.

@@ -205,20 +205,20 @@ namespace Kerbcast
 
         private static void OnVesselWillDestroy(Vessel v)
         {
-            // Will-destroy and terminated both report Destroyed. A second report for the same id
+            // Will-destroy and terminated both report Destroy. A second report for the same id
             // is dropped by the ledger's report-once rule.
-            if (v != null) Raise(Ledger.Lost(IdentityChange.Destroyed, v.persistentId, v.id, Now()));
+            if (v != null) Raise(Ledger.Lost(IdentityChange.Destroy, v.persistentId, v.id, Now()));
         }
 
         private static void OnVesselRecovered(ProtoVessel pv, bool quick)
         {
             // `quick` has no effect on the event.
-            if (pv != null) Raise(Ledger.Lost(IdentityChange.Recovered, pv.persistentId, pv.vesselID, Now()));
+            if (pv != null) Raise(Ledger.Lost(IdentityChange.Recover, pv.persistentId, pv.vesselID, Now()));
         }
 
         private static void OnVesselTerminated(ProtoVessel pv)
         {
-            if (pv != null) Raise(Ledger.Lost(IdentityChange.Destroyed, pv.persistentId, pv.vesselID, Now()));
+            if (pv != null) Raise(Ledger.Lost(IdentityChange.Destroy, pv.persistentId, pv.vesselID, Now()));
         }
 
         /// <summary>
@@ -288,7 +288,7 @@ namespace Kerbcast
             // Learned before End so that End can resolve the survivor's vessel id as the other
             // side. The survivor is learned even when the absorbed id has already ended.
             Learn(survivor, survivorId);
-            return End(IdentityChange.Merged, absorbed, absorbedId, ut, other: survivor);
+            return End(IdentityChange.Merge, absorbed, absorbedId, ut, other: survivor);
         }
 
         public IdentityEvent Renumber(uint from, uint to, Guid vesselId, double ut, bool clash = false)
@@ -298,7 +298,7 @@ namespace Kerbcast
             if (clash) return null;
             // When the game gave no vessel id, the one held for the old id is used.
             if (vesselId == Guid.Empty) ids.TryGetValue(from, out vesselId);
-            var ended = End(IdentityChange.Renumbered, from, vesselId, ut, other: to);
+            var ended = End(IdentityChange.Renumber, from, vesselId, ut, other: to);
             if (ended == null) return null;   // already governed by an earlier edge
             // With an empty vessel id Learn does nothing, so `to` stays unknown. Otherwise any
             // ended mark on `to` is cleared.
@@ -317,7 +317,7 @@ namespace Kerbcast
             return new IdentityEvent(IdentityChange.Split, ut, created, ResolveId(created, createdId), from, ResolveId(from, fromId));
         }
 
-        /// <summary>Destroyed or Recovered; the change travels with the event so a handler
+        /// <summary>Destroy or Recover; the change travels with the event so a handler
         /// can tell them apart.</summary>
         public IdentityEvent Lost(IdentityChange change, uint persistentId, Guid vesselId, double ut)
         {

@@ -214,9 +214,9 @@ namespace Kerbcast
         public static bool BuildPath(in ModelRecord r, in KinematicsBody body, out KeplerPath path)
         {
             path = default(KeplerPath);
-            // Kepler records need the body's mu. State vectors with acceleration use their own
+            // Conic records need the body's mu. State vectors with acceleration use their own
             // validity window and no mu. Plain state vectors use mu and the body radius.
-            if (r.Kinematics == KinematicsKind.Kepler)
+            if (r.Kinematics == KinematicsKind.Conic)
                 return KeplerPath.TryFromElements(r.Inclination, r.Eccentricity, r.SemiMajorAxis,
                     r.Lan, r.ArgumentOfPeriapsis, r.MeanAnomalyAtEpoch, r.Epoch, body.Mu, out path);
             if (r.Kinematics == KinematicsKind.StateVector && r.HasAcceleration)

@@ -230,10 +230,10 @@ namespace Kerbcast
             // returns before Stamp, so a null snap is never stamped or swapped in.
             var r = AdmitFilled(p, builder, snap, out error);
             // Only admitted fills are recorded, so refused publishes do not enter the cost.
-            if (meter != null && r == PublishResult.Published) meter.Record(filled);
+            if (meter != null && r == PublishResult.Accepted) meter.Record(filled);
 
             // A refused publish hands its snapshot back to the pool.
-            if (r != PublishResult.Published && snap != null && _pool.Count < PoolCap) _pool.Push(snap);
+            if (r != PublishResult.Accepted && snap != null && _pool.Count < PoolCap) _pool.Push(snap);
             return r;
         }
 
@@ -244,15 +244,15 @@ namespace Kerbcast
             {
                 error = null;
 
-                // With no Running callback a closed store always reports StaleDealing.
+                // With no Running callback a closed store always reports SceneChanged.
                 if (_closed)
-                { var running = Running; if (running != null && !running()) { error = "Kerbcast is not running"; return PublishResult.ClosedStore; } error = "the scene changed since the publisher attached"; return PublishResult.StaleDealing; }
-                if (!p.Live || p.Token != _attachToken) { error = p.Owner + " does not hold the lock"; return PublishResult.NotOwner; }
+                { var running = Running; if (running != null && !running()) { error = "Kerbcast is not running"; return PublishResult.NotRunning; } error = "the scene changed since the publisher attached"; return PublishResult.SceneChanged; }
+                if (!p.Live || p.Token != _attachToken) { error = p.Owner + " does not hold the lock"; return PublishResult.NotLockHolder; }
                 // Sequence before epoch: when both are wrong the sequence is reported.
-                if (builder.Sequence <= p.Last) { error = "sequence " + builder.Sequence + " is not after " + p.Last; return PublishResult.StaleSequence; }
+                if (builder.Sequence <= p.Last) { error = "sequence " + builder.Sequence + " is not after " + p.Last; return PublishResult.OutOfOrder; }
                 // < only: a publish may repeat the last epoch.
-                if (_hasEpoch && builder.Epoch < _lastEpoch) { error = "epoch " + builder.Epoch + " is older than " + _lastEpoch; return PublishResult.StaleEpoch; }
-                if (builder.FirstError != null) { error = builder.FirstError; return PublishResult.InvalidData; }
+                if (_hasEpoch && builder.Epoch < _lastEpoch) { error = "epoch " + builder.Epoch + " is older than " + _lastEpoch; return PublishResult.OlderEpoch; }
+                if (builder.FirstError != null) { error = builder.FirstError; return PublishResult.Invalid; }
 
                 // The generation advances only on admitted publishes.
                 snap.Stamp(Interlocked.Increment(ref _generation));
@@ -273,7 +273,7 @@ namespace Kerbcast
                 // Runs under the gate, so a capture on another thread waits until the bindings are
                 // applied.
                 _bind?.Invoke(snap.Bindings);
-                return PublishResult.Published;
+                return PublishResult.Accepted;
             }
         }
 

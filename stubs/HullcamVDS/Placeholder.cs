@@ -1,1 +1,0 @@
-namespace HullcamVDS { internal class _Placeholder {} }

@@ -1,0 +1,187 @@
+// Stand-in for the engine's UnityEngine.dll, for building and running the mod here; not the engine.
+// Clocks, the log, platform values, and EngineLoop: the host's frame loop that drives them.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    /// <summary>Clocks set by EngineLoop.Frame (deterministic: they advance by each frame's dt).</summary>
+    public static class Time
+    {
+        public static float time { get; set; }
+        public static float deltaTime { get; set; }
+        public static float unscaledTime { get; set; }
+        public static float unscaledDeltaTime { get; set; }
+        public static float realtimeSinceStartup { get; set; }
+        public static float fixedTime { get; set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; set; }
+    }
+
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    /// <summary>Writes to stdout with a level prefix; LogSink sees every line.</summary>
+    public static class Debug
+    {
+        /// <summary>Called with each log line's level and text (host-facing).</summary>
+        public static Action<LogType, string> LogSink;
+
+        private static void Write(LogType type, string text)
+        {
+            string prefix = type == LogType.Log ? "[LOG] " : type == LogType.Warning ? "[WRN] " : type == LogType.Exception ? "[EXC] " : "[ERR] ";
+            Console.WriteLine(prefix + text);
+            LogSink?.Invoke(type, text);
+        }
+
+        public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
+        public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
+        public static void LogWarning(object message, Object context) => LogWarning(message);
+        public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
+        public static void LogException(Exception exception, Object context) => LogException(exception);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
+    }
+
+    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+
+    public static class Application
+    {
+        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+    }
+
+    /// <summary>
+    /// The host's side of the engine (not called by the mod): runs frames, unloads the scene,
+    /// and resets between tests. See /tmp/kb/STANDIN_API.md.
+    /// </summary>
+    public static class EngineLoop
+    {
+        internal static readonly List<Object> s_pendingDestroy = new List<Object>();
+        private static float s_fixedAccumulator;
+        private static readonly Dictionary<(Type, string), MethodInfo> s_methods = new Dictionary<(Type, string), MethodInfo>();
+
+        /// <summary>
+        /// One frame of dt seconds: clocks advance; new behaviours get Start; FixedUpdate runs for
+        /// each whole fixed step; Update; LateUpdate; end of frame (pending GPU readbacks complete,
+        /// Destroy takes effect).
+        /// </summary>
+        public static void Frame(float deltaTime)
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = deltaTime;
+            Time.unscaledTime += deltaTime;
+            Time.realtimeSinceStartup += deltaTime;
+            Time.deltaTime = deltaTime * Time.timeScale;
+            Time.time += Time.deltaTime;
+
+            foreach (MonoBehaviour b in Running())
+                if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; Send(b, "Start"); }
+
+            float frameDt = Time.deltaTime;
+            s_fixedAccumulator += frameDt;
+            while (Time.fixedDeltaTime > 0f && s_fixedAccumulator >= Time.fixedDeltaTime)
+            {
+                s_fixedAccumulator -= Time.fixedDeltaTime;
+                Time.fixedTime += Time.fixedDeltaTime;
+                Time.deltaTime = Time.fixedDeltaTime;
+                foreach (MonoBehaviour b in Running()) if (Live(b)) Send(b, "FixedUpdate");
+            }
+            Time.deltaTime = frameDt;
+
+            foreach (MonoBehaviour b in Running()) if (Live(b)) Send(b, "Update");
+            foreach (MonoBehaviour b in Running()) if (Live(b)) Send(b, "LateUpdate");
+
+            UnityEngine.Rendering.AsyncGPUReadback.Complete();
+            RunDestroys();
+        }
+
+        /// <summary>Destroys every GameObject not kept with DontDestroyOnLoad (OnDestroy runs).</summary>
+        public static void UnloadScene()
+        {
+            RunDestroys();
+            foreach (Object o in Object.s_live.ToArray())
+                if (o is GameObject g && !g.m_destroyed && g.transform.parent == null && !g.m_keep)
+                    g.DestroyNow();
+        }
+
+        /// <summary>Destroys every object, zeroes the clocks, and drops pending readbacks and engine state.</summary>
+        public static void Reset()
+        {
+            foreach (Object o in Object.s_live.ToArray())
+                if (o is GameObject g && g.transform.parent == null) g.DestroyNow();
+            foreach (Object o in Object.s_live.ToArray()) o.DestroyNow();
+            Object.s_live.Clear();
+            s_pendingDestroy.Clear();
+            s_fixedAccumulator = 0f;
+            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = Time.fixedTime = 0f;
+            Time.fixedDeltaTime = 0.02f;
+            Time.timeScale = 1f;
+            Time.frameCount = 0;
+            UnityEngine.Rendering.AsyncGPUReadback.Clear();
+            Camera.ResetAll();
+            Shader.ResetAll();
+            RenderTexture.ResetAll();
+        }
+
+        /// <summary>Runs the [RuntimeInitializeOnLoadMethod] static methods of an assembly, as the engine does on load.</summary>
+        public static void RunInitializers(Assembly assembly)
+        {
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = Array.FindAll(e.Types, t => t != null); }
+            foreach (Type t in types)
+                foreach (MethodInfo m in t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (m.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() != null && m.GetParameters().Length == 0)
+                        m.Invoke(null, null);
+        }
+
+        private static bool Live(MonoBehaviour b) => !b.m_destroyed && b.m_started && b.isActiveAndEnabled;
+
+        private static List<MonoBehaviour> Running()
+        {
+            var l = new List<MonoBehaviour>();
+            foreach (Object o in Object.s_live)
+                if (o is MonoBehaviour b && b.m_awoken) l.Add(b);
+            return l;
+        }
+
+        private static void RunDestroys()
+        {
+            while (s_pendingDestroy.Count > 0)
+            {
+                Object[] now = s_pendingDestroy.ToArray();
+                s_pendingDestroy.Clear();
+                foreach (Object o in now) o.DestroyNow();
+            }
+        }
+
+        /// <summary>Calls a message method (any visibility, no parameters) by name, as the engine does.</summary>
+        internal static void Send(Object target, string method)
+        {
+            Type type = target.GetType();
+            if (!s_methods.TryGetValue((type, method), out MethodInfo m))
+            {
+                for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    m = t.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                s_methods[(type, method)] = m;
+            }
+            if (m == null) return;
+            try { m.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+        }
+
+        /// <summary>Sends a message to every enabled MonoBehaviour on a GameObject (camera hooks).</summary>
+        internal static void SendToObject(GameObject go, string method)
+        {
+            foreach (Component c in go.m_components.ToArray())
+                if (c is MonoBehaviour b && b.isActiveAndEnabled) Send(b, method);
+        }
+    }
+}

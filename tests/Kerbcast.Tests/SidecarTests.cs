@@ -1,0 +1,138 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace Kerbcast.Tests
+{
+    public class SidecarTests : IDisposable
+    {
+        private readonly string _ring = Path.Combine(Path.GetTempPath(), "kb-sidecar-" + Guid.NewGuid().ToString("N"), "ring dir");
+        private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+
+        public SidecarTests() => Directory.CreateDirectory(_ring);
+
+        public void Dispose()
+        {
+            KerbcastSidecarHost.Stop();
+            _http.Dispose();
+            Directory.Delete(Path.GetDirectoryName(_ring), true);
+        }
+
+        [Fact]
+        public void HostStartsTheSidecarWhichServesTheCameraFiles()
+        {
+            File.WriteAllText(SidecarFiles.InfoPath(_ring, 7), "{\"name\":\"Pad cam\"}");
+            using (var ring = new FrameRing(SidecarFiles.RingPath(_ring, 7), 3, 4, 2, 1024))
+            {
+                byte[] pixels = new byte[4 * 2 * FrameRing.BytesPerPixel];
+                pixels[0] = 200;
+                byte[] meta = Encoding.UTF8.GetBytes("{\"anchors\":[]}");
+                ring.Write(pixels, 4, 2, 30f, 0.5, meta, meta.Length);
+                ring.Write(pixels, 4, 2, 31f, 0.5, meta, meta.Length);
+            }
+            var settings = new KerbcastSettings { Port = FreePort(), SidecarPath = StandIn() };
+            KerbcastSidecarHost host = KerbcastSidecarHost.Start(settings, _ring, 0);
+            string url = "http://127.0.0.1:" + settings.Port + "/cameras";
+
+            string list = Poll(() => _http.GetStringAsync(url).Result);
+            Assert.True(host.SidecarRunning);
+            Assert.Same(settings, KerbcastSidecarHost.Instance.LaunchSettings);
+            Assert.Contains("\"flightId\":7,\"manifest\":{\"name\":\"Pad cam\"}", list);
+            Assert.Contains("\"sequence\":2", _http.GetStringAsync(url + "/7/meta").Result);
+            byte[] ppm = _http.GetByteArrayAsync(url + "/7/frame.ppm").Result;
+            Assert.Equal("P6\n4 2\n255\n", Encoding.ASCII.GetString(ppm, 0, 11));
+            Assert.Equal(200, ppm[11]);
+
+            // A viewer subscribes the camera and posts anchors: the mod reads both.
+            _http.PostAsync(url + "/7/subscribe", new StringContent("")).Result.EnsureSuccessStatusCode();
+            Assert.True(SidecarFiles.TryReadControl(SidecarFiles.ControlPath(_ring, 7), out ControlSnapshot control));
+            Assert.True(control.Subscribed);
+            _http.PostAsync("http://127.0.0.1:" + settings.Port + "/anchors", new StringContent("{\"anchors\":\n[]}")).Result.EnsureSuccessStatusCode();
+            var inbox = SidecarFiles.TakeInbox(_ring);
+            Assert.Equal(SidecarFiles.AnchorsKind, Assert.Single(inbox).Kind);
+            Assert.Equal("{\"anchors\": []}", inbox[0].Json);
+            Assert.Empty(SidecarFiles.TakeInbox(_ring));
+
+            KerbcastSidecarHost.Stop();
+            Assert.False(host.SidecarRunning);
+            Assert.Null(KerbcastSidecarHost.Instance);
+        }
+
+        [Fact]
+        public void CrashedSidecarIsRestartedUntilTheHostGivesUp()
+        {
+            // The port is taken, so every start of the sidecar fails at once.
+            var taken = new TcpListener(IPAddress.Loopback, 0);
+            taken.Start();
+            try
+            {
+                var settings = new KerbcastSettings { Port = ((IPEndPoint)taken.LocalEndpoint).Port, SidecarPath = StandIn() };
+                KerbcastSidecarHost host = KerbcastSidecarHost.Start(settings, _ring, 0);
+                var clock = Stopwatch.StartNew();
+                double now = 0;
+                while (!host.LastCrash.GaveUp && clock.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    host.Tick(now += 100);
+                    Thread.Sleep(20);
+                }
+                Assert.True(host.LastCrash.GaveUp);
+                Assert.Equal(KerbcastSidecarHost.MaxAttempts + 1, host.LastCrash.Attempt);
+                host.Tick(now + 1000);
+                Assert.False(host.SidecarRunning);
+            }
+            finally { taken.Stop(); }
+        }
+
+        [Theory]
+        [InlineData(@"C:\Kerbal Space Program\ring", @"""C:\Kerbal Space Program\ring""")]
+        [InlineData(@"C:\ring\", @"""C:\ring\\""")]
+        [InlineData(@"a\""b", @"""a\\\""b""")]
+        [InlineData(@"say ""hi""\\", @"""say \""hi\""\\\\""")]
+        public void RingFolderIsQuotedForTheCommandLine(string dir, string quoted)
+        {
+            Assert.Equal("--shm-dir " + quoted + " --http-bind 127.0.0.1:8080 --max-width 1280 --max-height 720",
+                SidecarArgs.Build(dir, "127.0.0.1:8080", 1280, 720, 0, false, false));
+        }
+
+        private static T Poll<T>(Func<T> get)
+        {
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                try { return get(); }
+                catch (AggregateException) when (clock.Elapsed < TimeSpan.FromSeconds(20)) { Thread.Sleep(100); }
+            }
+        }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        // The stand-in sidecar as the build leaves it beside the tests (artifacts layout, or the
+        // projects' own bin folders).
+        private static string StandIn()
+        {
+            string exe = OperatingSystem.IsWindows() ? "kerbcast-sidecar.exe" : "kerbcast-sidecar";
+            string d = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+            string leaf = Path.GetFileName(d), parent = Path.GetFileName(Path.GetDirectoryName(d));
+            string[] candidates =
+            {
+                Path.Combine(d, "..", "..", "Sidecar", leaf, exe),
+                Path.Combine(d, "..", "..", "..", "..", "..", "stubs", "sidecar", "bin", parent, leaf, exe),
+            };
+            foreach (string c in candidates) if (File.Exists(c)) return Path.GetFullPath(c);
+            throw new FileNotFoundException("the stand-in sidecar is not built", candidates[0]);
+        }
+    }
+}

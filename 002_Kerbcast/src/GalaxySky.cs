@@ -77,7 +77,7 @@ namespace Kerbcast
             var tintColor = tint.GetValueOrDefault(s_tint);
 
             return GalaxyBlackout.CanClear(
-                galaxyCam.clearFlags == CameraClearFlags.Solid,
+                galaxyCam.clearFlags == CameraClearFlags.SolidColor,
                 bg.r, bg.g, bg.b,
                 s_alone,
                 tinted, tintColor.r, tintColor.g, tintColor.b);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using Renvovia.OpenGLAsyncReadback;
 using Unity.Collections;
@@ -179,9 +180,9 @@ namespace Kerbcast
         /// The scaled bodies the game's fader turned off for its own camera are drawn for a rig's
         /// lens, far from it, except the one the rig leaves to the fader. Returns the ones turned on.
         /// </summary>
-        private System.Collections.Generic.List<Renderer> ForceFadedBodies()
+        private List<Renderer> ForceFadedBodies()
         {
-            var forced = new System.Collections.Generic.List<Renderer>();
+            var forced = new List<Renderer>();
             var bodies = FlightGlobals.Bodies;
             if (bodies == null) return forced;
             foreach (CelestialBody b in bodies)

@@ -112,6 +112,7 @@ namespace Kerbcast
             // already gone.
             authority.Reset();
             ResetFeeds(core);
+            KerbcastCore.Lost(owner, LockLossReason.ReleasedByPlayer);
             return true;
         }
 

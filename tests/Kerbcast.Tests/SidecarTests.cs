@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Kerbcast.Tests
@@ -25,7 +26,7 @@ namespace Kerbcast.Tests
         }
 
         [Fact]
-        public void HostStartsTheSidecarWhichServesTheCameraFiles()
+        public async Task HostStartsTheSidecarWhichServesTheCameraFiles()
         {
             File.WriteAllText(SidecarFiles.InfoPath(_ring, 7), "{\"name\":\"Pad cam\"}");
             using (var ring = new FrameRing(SidecarFiles.RingPath(_ring, 7), 3, 4, 2, 1024))
@@ -40,20 +41,20 @@ namespace Kerbcast.Tests
             KerbcastSidecarHost host = KerbcastSidecarHost.Start(settings, _ring, 0);
             string url = "http://127.0.0.1:" + settings.Port + "/cameras";
 
-            string list = Poll(() => _http.GetStringAsync(url).Result);
+            string list = await Poll(() => _http.GetStringAsync(url));
             Assert.True(host.SidecarRunning);
             Assert.Same(settings, KerbcastSidecarHost.Instance.LaunchSettings);
             Assert.Contains("\"flightId\":7,\"manifest\":{\"name\":\"Pad cam\"}", list);
-            Assert.Contains("\"sequence\":2", _http.GetStringAsync(url + "/7/meta").Result);
-            byte[] ppm = _http.GetByteArrayAsync(url + "/7/frame.ppm").Result;
+            Assert.Contains("\"sequence\":2", await _http.GetStringAsync(url + "/7/meta"));
+            byte[] ppm = await _http.GetByteArrayAsync(url + "/7/frame.ppm");
             Assert.Equal("P6\n4 2\n255\n", Encoding.ASCII.GetString(ppm, 0, 11));
             Assert.Equal(200, ppm[11]);
 
             // A viewer subscribes the camera and posts anchors: the mod reads both.
-            _http.PostAsync(url + "/7/subscribe", new StringContent("")).Result.EnsureSuccessStatusCode();
+            (await _http.PostAsync(url + "/7/subscribe", new StringContent(""))).EnsureSuccessStatusCode();
             Assert.True(SidecarFiles.TryReadControl(SidecarFiles.ControlPath(_ring, 7), out ControlSnapshot control));
             Assert.True(control.Subscribed);
-            _http.PostAsync("http://127.0.0.1:" + settings.Port + "/anchors", new StringContent("{\"anchors\":\n[]}")).Result.EnsureSuccessStatusCode();
+            (await _http.PostAsync("http://127.0.0.1:" + settings.Port + "/anchors", new StringContent("{\"anchors\":\n[]}"))).EnsureSuccessStatusCode();
             var inbox = SidecarFiles.TakeInbox(_ring);
             Assert.Equal(SidecarFiles.AnchorsKind, Assert.Single(inbox).Kind);
             Assert.Equal("{\"anchors\": []}", inbox[0].Json);
@@ -100,13 +101,13 @@ namespace Kerbcast.Tests
                 SidecarArgs.Build(dir, "127.0.0.1:8080", 1280, 720, 0, false, false));
         }
 
-        private static T Poll<T>(Func<T> get)
+        private static async Task<T> Poll<T>(Func<Task<T>> get)
         {
             var clock = Stopwatch.StartNew();
             while (true)
             {
-                try { return get(); }
-                catch (AggregateException) when (clock.Elapsed < TimeSpan.FromSeconds(20)) { Thread.Sleep(100); }
+                try { return await get(); }
+                catch (HttpRequestException) when (clock.Elapsed < TimeSpan.FromSeconds(20)) { await Task.Delay(100); }
             }
         }
 

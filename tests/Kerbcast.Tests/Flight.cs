@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using KerbcastHost;
+using UnityEngine;
+
+namespace Kerbcast.Tests
+{
+    // The game as the host starts it, in a game folder of its own: the mod loaded as the loader
+    // loads it, the small game with the game's own cameras, the scene entered, frames run at the
+    // game's pace, and the scene left. No sidecar runs: the folder has none where the settings point.
+    internal sealed class Flight : IDisposable
+    {
+        public const double StartUt = 1000;
+        public static readonly string[] GameCameras = { "Camera 00", "Camera 01", "Camera ScaledSpace", "GalaxyCamera" };
+
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "kb-flight-" + Guid.NewGuid().ToString("N"));
+        public double Ut = StartUt;
+        private readonly string _oldRoot = KSPUtil.ApplicationRootPath;
+        private string _ringDir;
+
+        public Flight()
+        {
+            SmallGame.Reset();
+            Directory.CreateDirectory(Root);
+            KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
+        }
+
+        // The first time, the mod is loaded and the game built; the core of the scene is returned.
+        public KerbcastCore Enter(GameScenes scene = GameScenes.FLIGHT)
+        {
+            if (SmallGame.Craft == null)
+            {
+                AssemblyLoader.Add(typeof(KerbcastCore).Assembly);
+                HighLogic.LoadScene(GameScenes.LOADING);
+                SmallGame.Build(Ut);
+                foreach (string name in GameCameras)
+                    UnityEngine.Object.DontDestroyOnLoad(new GameObject(name).AddComponent<Camera>().gameObject);
+            }
+            HighLogic.LoadScene(scene);
+            _ringDir = KerbcastCore.Instance?.RingDir ?? _ringDir;
+            return KerbcastCore.Instance;
+        }
+
+        public void Run(double seconds)
+        {
+            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds * 50)); i++)
+            {
+                Ut += 0.02;
+                Planetarium.SetUniversalTime(Ut);
+                EngineLoop.Frame(0.02f);
+            }
+        }
+
+        // To a scene the mod does not run in.
+        public void Leave() => HighLogic.LoadScene(GameScenes.TRACKSTATION);
+
+        public void Dispose()
+        {
+            SmallGame.Reset();
+            KerbcastSidecarHost.Stop();
+            KSPUtil.ApplicationRootPath = _oldRoot;
+            KerbcastSettings.Load();
+            Directory.Delete(Root, true);
+            if (_ringDir != null && Directory.Exists(_ringDir)) Directory.Delete(_ringDir, true);
+        }
+    }
+}

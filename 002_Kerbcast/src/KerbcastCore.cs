@@ -20,8 +20,9 @@ namespace Kerbcast
         private const string Tag = "[Kerbcast]";
         /// <summary>Frames each camera's ring holds.</summary>
         internal const int RingSlots = 4;
-        /// <summary>The rate a camera captures at, and the most a camera whose viewer asked for less gets.</summary>
+        /// <summary>The rate a camera captures at unless its viewer asks for less.</summary>
         private const float PrimaryFps = 30f;
+        /// <summary>The most a camera whose viewer asked for less than the primary rate gets.</summary>
         private const float BackgroundCeilingFps = 15f;
         private const float SitesSeconds = 1f;
         private const float TelemetrySeconds = 10f;
@@ -192,8 +193,8 @@ namespace Kerbcast
             }
             // A silent holder's feeds blank (the rigs read TimedOut); the log says when it starts and ends.
             bool silent = CommandAuthority.TimedOut(now);
-            if (silent != _silent)
-                Debug.Log(Tag + "[CMDCAM] command lock holder " + (commandLock.Owner ?? "(none)")
+            if (silent != _silent && commandLock.Held)
+                Debug.Log(Tag + "[CMDCAM] command lock holder " + commandLock.Owner
                     + (silent ? " silent; its feeds blank" : " answering again"));
             _silent = silent;
         }
@@ -250,18 +251,19 @@ namespace Kerbcast
         // (create, destroy or aim), "id", "token", "networkId", "baseRevision", "name", "vantages",
         // "watch" (or, to aim, "aim": a vessel aim or null), "flightId" and "options". Text that
         // does not read is a request refused as such.
-        internal static CommandCameraRequest ReadRequest(string json)
+        private static CommandCameraRequest ReadRequest(string json)
         {
             var r = new CommandCameraRequest();
             try
             {
                 if (!(MiniJson.Parse(json) is Dictionary<string, object> o)) throw new FormatException("not an object");
+                // Read first, so a refusal reaches the viewer under its token.
+                r.Id = Str(o, "id") ?? "";
+                r.Token = Str(o, "token");
                 string op = Str(o, "op") ?? "create";
                 if (op == "destroy") r.Op = CommandRequestOp.Destroy;
                 else if (op == "aim") r.Op = CommandRequestOp.Aim;
                 else if (op != "create") throw new FormatException("unknown op '" + op + "'");
-                r.Id = Str(o, "id") ?? "";
-                r.Token = Str(o, "token");
                 r.NetworkId = Str(o, "networkId") ?? "";
                 r.BaseRevision = (long)Num(o, "baseRevision", -1);
                 r.Name = Str(o, "name");

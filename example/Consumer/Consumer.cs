@@ -15,9 +15,11 @@ namespace KerbcastConsumer
 
         private void Update()
         {
-            // A few frames in, the mod's cameras have been made.
-            if (++_frames != 10) return;
+            // A few frames in, the mod's cameras have been made; after that, the lock is renewed
+            // every second, as a holder that is still there does.
             IKerbcast k = KerbcastApi.Instance;
+            if (++_frames > 10 && _frames % 50 == 0) k?.Command.TakeLock(Owner, LockOptions.None);
+            if (_frames != 10) return;
             Log("Supports(CommandAim) = " + KerbcastApi.Supports(ApiFeature.CommandAim)
                 + ", Supports(NetworkCameras) = " + KerbcastApi.Supports(ApiFeature.NetworkCameras)
                 + ", Instance " + (k == null ? "null" : "set"));

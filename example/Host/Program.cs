@@ -1,5 +1,5 @@
 // The example host: plays the game's part over the stand-ins and no more. It loads every assembly
-// under game/GameData (laid out by the build), sets up the small game, enters the flight scene and
+// under game/GameData (laid out by the build), sets up the small game and the game's own cameras, enters the flight scene and
 // runs frames at 50 per second, in real time, for the seconds given (or until Ctrl+C), then saves
 // the game and leaves the scene. The log (the mod's, the consumer's, the sidecar's) goes to stdout.
 using System;
@@ -17,23 +17,25 @@ KSPUtil.ApplicationRootPath = Path.Combine(AppContext.BaseDirectory, "game") + P
 AssemblyLoader.LoadPlugins();
 HighLogic.LoadScene(GameScenes.LOADING);
 SmallGame.Build();
+foreach (string name in new[] { "Camera 00", "Camera 01", "Camera ScaledSpace", "GalaxyCamera" })
+    UnityEngine.Object.DontDestroyOnLoad(new GameObject(name).AddComponent<Camera>().gameObject);
 HighLogic.LoadScene(GameScenes.FLIGHT);
 
 ConfigNode settings = ConfigNode.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData/Kerbcast/PluginData/settings.cfg"))?.GetNode("Settings");
 Console.WriteLine("[Host] flight scene up; the sidecar serves viewers on http://"
     + (settings?.GetValue("bindAddress") ?? "127.0.0.1") + ":" + (settings?.GetValue("port") ?? "8080") + "/cameras");
 
-const float dt = 0.02f;
+const double dt = 0.02;
 double ut = Planetarium.GetUniversalTime();
 var clock = Stopwatch.StartNew();
 for (long frame = 1; !stop && frame * dt <= seconds; frame++)
 {
     Planetarium.SetUniversalTime(ut += dt);
-    EngineLoop.Frame(dt);
+    EngineLoop.Frame((float)dt);
     int wait = (int)(frame * dt * 1000 - clock.ElapsedMilliseconds);
     if (wait > 0) Thread.Sleep(wait);
 }
 
 GamePersistence.SaveGame("persistent", HighLogic.SaveFolder, GamePersistence.SaveMode.OVERWRITE);
-HighLogic.LoadScene(GameScenes.SPACECENTER);
-Console.WriteLine("[Host] saved at UT " + ut.ToString("F2") + " and left the flight scene");
+Console.WriteLine("[Host] saved at UT " + ut.ToString("F2") + "; leaving the flight scene");
+HighLogic.LoadScene(GameScenes.TRACKSTATION);

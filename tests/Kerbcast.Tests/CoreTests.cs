@@ -8,6 +8,8 @@ using Xunit;
 
 namespace Kerbcast.Tests
 {
+    // The core as the loader starts it in flight: the API, the command lock, the readback gate, the
+    // reservation, the world model and the main-screen throttle.
     public class CoreTests : IDisposable
     {
         private readonly Flight _flight = new Flight();

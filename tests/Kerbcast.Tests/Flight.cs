@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using KerbcastHost;
 using UnityEngine;
 
@@ -21,6 +22,9 @@ namespace Kerbcast.Tests
         public Flight()
         {
             SmallGame.Reset();
+            // The API takes the thread that first starts it for the game's main thread; each test
+            // runs on a thread of its own, as a game session would.
+            typeof(KerbcastApiImpl).GetField("shared", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Directory.CreateDirectory(Root);
             KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -31,20 +32,14 @@ namespace Kerbcast.Tests
 
         private string KerbcastSettingsPath => Path.Combine(_root, "GameData", "Kerbcast", "PluginData", "settings.cfg");
 
-        private static string Shipped => Path.Combine(Repo(), "002_Kerbcast", "GameData", "Kerbcast", "PluginData", "settings.cfg");
-
-        private static string Repo()
-        {
-            string d = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(d, "Kerbcast.slnx"))) d = Path.GetDirectoryName(d);
-            return d;
-        }
+        private static string Shipped([CallerFilePath] string here = null)
+            => Path.Combine(Path.GetDirectoryName(here), "..", "..", "002_Kerbcast", "GameData", "Kerbcast", "PluginData", "settings.cfg");
 
         [Fact]
         public void ShippedFileHoldsEveryDefaultAndEveryKeyIsRead()
         {
             // The shipped file reads as the defaults, field for field.
-            File.Copy(Shipped, KerbcastSettingsPath);
+            File.Copy(Shipped(), KerbcastSettingsPath);
             KerbcastSettings shipped = KerbcastSettings.Load(), d = new KerbcastSettings();
             FieldInfo[] fields = typeof(KerbcastSettings).GetFields(BindingFlags.Public | BindingFlags.Instance);
             foreach (FieldInfo f in fields)
@@ -54,7 +49,7 @@ namespace Kerbcast.Tests
 
             // Every key of the shipped file, set to another value, moves its field.
             var text = new List<string>();
-            foreach (string line in File.ReadAllLines(Shipped))
+            foreach (string line in File.ReadAllLines(Shipped()))
             {
                 int eq = line.IndexOf('=');
                 if (eq < 0 || line.TrimStart().StartsWith("//")) { text.Add(line); continue; }

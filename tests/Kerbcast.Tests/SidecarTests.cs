@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Kerbcast.Api;
 using Xunit;
 
 namespace Kerbcast.Tests
@@ -38,31 +39,37 @@ namespace Kerbcast.Tests
                 ring.Write(pixels, 4, 2, 31f, 0.5, meta, meta.Length);
             }
             var settings = new KerbcastSettings { Port = FreePort(), SidecarPath = StandIn() };
-            KerbcastSidecarHost host = KerbcastSidecarHost.Start(settings, _ring, 0);
+            KerbcastSidecarHost.Start(settings, _ring, 0);
             string url = "http://127.0.0.1:" + settings.Port + "/cameras";
 
             string list = await Poll(() => _http.GetStringAsync(url));
-            Assert.True(host.SidecarRunning);
-            Assert.Same(settings, KerbcastSidecarHost.Instance.LaunchSettings);
-            Assert.Contains("\"flightId\":7,\"manifest\":{\"name\":\"Pad cam\"}", list);
-            Assert.Contains("\"sequence\":2", await _http.GetStringAsync(url + "/7/meta"));
-            byte[] ppm = await _http.GetByteArrayAsync(url + "/7/frame.ppm");
-            Assert.Equal("P6\n4 2\n255\n", Encoding.ASCII.GetString(ppm, 0, 11));
-            Assert.Equal(200, ppm[11]);
+            KerbcastApiImpl.Start();
+            IKerbcast api = KerbcastApi.Instance;
+            try
+            {
+                Assert.True(api.SidecarAlive);
+                Assert.Equal(settings.Port, api.Port);
+                Assert.True(api.BindIsLoopback);
+                Assert.Contains("\"flightId\":7,\"manifest\":{\"name\":\"Pad cam\"}", list);
+                Assert.Contains("\"sequence\":2", await _http.GetStringAsync(url + "/7/meta"));
+                byte[] ppm = await _http.GetByteArrayAsync(url + "/7/frame.ppm");
+                Assert.Equal("P6\n4 2\n255\n", Encoding.ASCII.GetString(ppm, 0, 11));
+                Assert.Equal(200, ppm[11]);
 
-            // A viewer subscribes the camera and posts anchors: the mod reads both.
-            (await _http.PostAsync(url + "/7/subscribe", new StringContent(""))).EnsureSuccessStatusCode();
-            Assert.True(SidecarFiles.TryReadControl(SidecarFiles.ControlPath(_ring, 7), out ControlSnapshot control));
-            Assert.True(control.Subscribed);
-            (await _http.PostAsync("http://127.0.0.1:" + settings.Port + "/anchors", new StringContent("{\"anchors\":\n[]}"))).EnsureSuccessStatusCode();
-            var inbox = SidecarFiles.TakeInbox(_ring);
-            Assert.Equal(SidecarFiles.AnchorsKind, Assert.Single(inbox).Kind);
-            Assert.Equal("{\"anchors\": []}", inbox[0].Json);
-            Assert.Empty(SidecarFiles.TakeInbox(_ring));
+                // A viewer subscribes the camera and posts anchors: the mod reads both.
+                (await _http.PostAsync(url + "/7/subscribe", new StringContent(""))).EnsureSuccessStatusCode();
+                Assert.True(SidecarFiles.TryReadControl(SidecarFiles.ControlPath(_ring, 7), out ControlSnapshot control));
+                Assert.True(control.Subscribed);
+                (await _http.PostAsync("http://127.0.0.1:" + settings.Port + "/anchors", new StringContent("{\"anchors\":\n[]}"))).EnsureSuccessStatusCode();
+                var inbox = SidecarFiles.TakeInbox(_ring);
+                Assert.Equal(SidecarFiles.AnchorsKind, Assert.Single(inbox).Kind);
+                Assert.Equal("{\"anchors\": []}", inbox[0].Json);
+                Assert.Empty(SidecarFiles.TakeInbox(_ring));
 
-            KerbcastSidecarHost.Stop();
-            Assert.False(host.SidecarRunning);
-            Assert.Null(KerbcastSidecarHost.Instance);
+                KerbcastSidecarHost.Stop();
+                Assert.False(api.SidecarAlive);
+            }
+            finally { KerbcastApiImpl.Stop(); }
         }
 
         [Fact]

@@ -435,6 +435,9 @@ namespace Kerbcast
                 });
             }
             string json = GroundStationList.Json(stations, vessels);
+            // The lens levels the settings give ride along, for the viewers' lens graph.
+            string lens = LensLevelsStatus.Json(_settings);
+            if (lens != null) json = json.Substring(0, json.LastIndexOf('}')) + ",\"lensLevels\":" + lens + "}\n";
             if (json == _sitesJson) return;
             string path = Path.Combine(RingDir, GroundStationList.FileName);
             try

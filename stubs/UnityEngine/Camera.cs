@@ -1,6 +1,6 @@
 // Stand-in for the engine's UnityEngine.dll, for building and running the mod here; not the engine.
-// Camera: settings, a projection that follows them, real screen/viewport maths, and Render()
-// sending the render hooks to the camera's components. Rendering draws nothing.
+// Camera: settings, a projection that follows them, and Render() sending the render hooks to
+// the camera's components. Rendering draws nothing.
 using System;
 using System.Collections.Generic;
 

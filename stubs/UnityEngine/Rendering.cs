@@ -253,7 +253,7 @@ namespace UnityEngine
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9 }
     public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
 
-    /// <summary>A texture: its pixels are bytes in memory (no GPU here).</summary>
+    /// <summary>A texture (no GPU object here).</summary>
     public class Texture : Object
     {
         private static long s_nextNative = 0x1000;

@@ -37,7 +37,6 @@ namespace UnityEngine
 
         public static void Log(object message) => Write(LogType.Log, message?.ToString() ?? "Null");
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
         public static void LogException(Exception exception, Object context) => LogException(exception);

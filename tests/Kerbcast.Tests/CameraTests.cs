@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using Kerbcast.Api;
 using KerbcastHost;
-using UnityEngine;
 using Xunit;
 
 namespace Kerbcast.Tests
@@ -14,50 +13,26 @@ namespace Kerbcast.Tests
     public class CameraTests : IDisposable
     {
         private const uint CraftPid = 1001, UnknownId = 12345;
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "kb-cam-" + Guid.NewGuid().ToString("N"));
-        private readonly string _oldRoot = KSPUtil.ApplicationRootPath;
+        private readonly Flight _flight = new Flight();
 
-        public CameraTests()
-        {
-            SmallGame.Reset();
-            LightHistoryHost.History.SetLightSpeed(null);
-            Directory.CreateDirectory(_root);
-            KSPUtil.ApplicationRootPath = _root + Path.DirectorySeparatorChar;
-        }
+        public CameraTests() => LightHistoryHost.History.SetLightSpeed(null);
 
         public void Dispose()
         {
-            HighLogic.LoadScene(GameScenes.LOADING);
-            KerbcastSidecarHost.Stop();
-            SmallGame.Reset();
+            _flight.Dispose();
             LightHistoryHost.History.SetLightSpeed(null);
-            KSPUtil.ApplicationRootPath = _oldRoot;
-            KerbcastSettings.Load();
-            Directory.Delete(_root, true);
         }
 
         private static ICameras Cameras => KerbcastApi.Instance.Cameras;
 
-        private static void Frames(int n)
-        {
-            for (int i = 0; i < n; i++)
-            {
-                Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + 0.02);
-                EngineLoop.Frame(0.02f);
-            }
-        }
+        private void Frames(int n) => _flight.Run(n * 0.02);
 
         // Flight, with the camera part made the launch camera (which pans) and a light speed known.
         private CameraView Fly()
         {
-            AssemblyLoader.Add(typeof(KerbcastCore).Assembly);
-            HighLogic.LoadScene(GameScenes.LOADING);
-            SmallGame.Build(1000);
+            _flight.Enter();
             SmallGame.CameraPart.partInfo.name = "hc.launchcam";
-            foreach (string name in new[] { "Camera 00", "Camera ScaledSpace", "GalaxyCamera" })
-                UnityEngine.Object.DontDestroyOnLoad(new GameObject(name).AddComponent<Camera>().gameObject);
             LightHistoryHost.History.SetLightSpeed(100000);
-            HighLogic.LoadScene(GameScenes.FLIGHT);
             Frames(5);
             return Cameras.CamerasFor(CraftPid).Single(v => v.Kind == CameraKind.Part);
         }

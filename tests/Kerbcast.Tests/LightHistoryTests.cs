@@ -11,29 +11,22 @@ namespace Kerbcast.Tests
 {
     public class LightHistoryTests : IDisposable
     {
-        private const double StartUt = 1000, LightMps = 100000;
+        private const double StartUt = Flight.StartUt, LightMps = 100000;
         private const uint FarPid = 1002;
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "kb-light-" + Guid.NewGuid().ToString("N"));
-        private readonly string _oldRoot = KSPUtil.ApplicationRootPath;
+        private readonly Flight _flight = new Flight();
         private Vessel _far;
 
         public LightHistoryTests()
         {
-            SmallGame.Reset();
             LightHistoryHost.History.SetLightSpeed(null);
             LightHistoryHost.History.Clear();
-            Directory.CreateDirectory(_root);
-            KSPUtil.ApplicationRootPath = _root + Path.DirectorySeparatorChar;
         }
 
         public void Dispose()
         {
-            SmallGame.Reset();
+            _flight.Dispose();
             LightHistoryHost.History.SetLightSpeed(null);
             LightHistoryHost.History.Clear();
-            KSPUtil.ApplicationRootPath = _oldRoot;
-            KerbcastSettings.Load();
-            Directory.Delete(_root, true);
         }
 
         // The game as the loader starts it, with the dev marker and a light speed in the settings,
@@ -41,13 +34,11 @@ namespace Kerbcast.Tests
         // craft burns prograde for the first two.
         private double Fly(double seconds)
         {
-            string plugin = Path.Combine(_root, "GameData", "Kerbcast", "PluginData");
+            string plugin = Path.Combine(_flight.Root, "GameData", "Kerbcast", "PluginData");
             Directory.CreateDirectory(plugin);
             File.WriteAllText(Path.Combine(plugin, "dev"), "");
             File.WriteAllText(Path.Combine(plugin, "settings.cfg"), "Settings\n{\n\tdevLightSpeedMps = " + LightMps + "\n}\n");
-            AssemblyLoader.Add(typeof(LightHistoryHost).Assembly);
-            HighLogic.LoadScene(GameScenes.LOADING);
-            SmallGame.Build(StartUt);
+            _flight.Enter();
             _far = new GameObject("Far").AddComponent<Vessel>();
             UnityEngine.Object.DontDestroyOnLoad(_far.gameObject);
             _far.persistentId = FarPid;
@@ -55,20 +46,17 @@ namespace Kerbcast.Tests
             _far.mainBody = SmallGame.Home;
             _far.orbit = new Orbit(0, 0, 900000, 0, 0, 0, 0, SmallGame.Home);
             FlightGlobals.Vessels.Add(_far);
-            HighLogic.LoadScene(GameScenes.FLIGHT);
-            double ut = StartUt;
             for (int i = 1; i <= seconds * 50; i++)
             {
-                ut = StartUt + i * 0.02;
                 if (i <= 100)
                 {
+                    double ut = _flight.Ut + 0.02;
                     Vector3d r = _far.orbit.getRelativePositionAtUT(ut), v = _far.orbit.getOrbitalVelocityAtUT(ut);
                     _far.orbit.UpdateFromStateVectors(r, v + v.normalized * 0.2, SmallGame.Home, ut);
                 }
-                Planetarium.SetUniversalTime(ut);
-                EngineLoop.Frame(0.02f);
+                _flight.Run(0.02);
             }
-            return ut;
+            return _flight.Ut;
         }
 
         private static Dictionary<long, HistoryEntry[]> Entries()
@@ -88,7 +76,7 @@ namespace Kerbcast.Tests
             Assert.Contains(LightHistory.CraftKey(FarPid), flown.Keys);
 
             GamePersistence.SaveGame("persistent", SmallGame.SaveFolder, GamePersistence.SaveMode.OVERWRITE);
-            ConfigNode saved = ConfigNode.Load(Path.Combine(_root, "saves", SmallGame.SaveFolder, "persistent.sfs"))
+            ConfigNode saved = ConfigNode.Load(Path.Combine(_flight.Root, "saves", SmallGame.SaveFolder, "persistent.sfs"))
                 .GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == "LightHistoryScenario");
             Assert.NotEmpty(saved.GetValues("d"));
 

@@ -16,12 +16,14 @@ namespace Kerbcast.Tests
     {
         private readonly string _ring = Path.Combine(Path.GetTempPath(), "kb-sidecar-" + Guid.NewGuid().ToString("N"), "ring dir");
         private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+        // A session of its own: the API started here takes this test's thread for the main one.
+        private readonly Flight _flight = new Flight();
 
         public SidecarTests() => Directory.CreateDirectory(_ring);
 
         public void Dispose()
         {
-            KerbcastSidecarHost.Stop();
+            _flight.Dispose();
             _http.Dispose();
             Directory.Delete(Path.GetDirectoryName(_ring), true);
         }

@@ -26,8 +26,6 @@ namespace Kerbcast.Api
 
         /// <summary>Neither NaN nor an infinity.</summary>
         public static bool Finite(double v) => !double.IsNaN(v) && !double.IsInfinity(v);
-
-        public override string ToString() => string.Format("({0}, {1}, {2})", X, Y, Z);
     }
 
     /// <summary>A double-precision rotation quaternion (X, Y, Z, W).</summary>
@@ -37,14 +35,6 @@ namespace Kerbcast.Api
         public double Y;
         public double Z;
         public double W;
-
-        public Quatd(double x, double y, double z, double w)
-        {
-            X = x;
-            Y = y;
-            Z = z;
-            W = w;
-        }
 
         public bool IsFinite => Vec3d.Finite(X) && Vec3d.Finite(Y) && Vec3d.Finite(Z) && Vec3d.Finite(W);
     }

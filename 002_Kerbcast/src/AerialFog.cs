@@ -23,7 +23,7 @@ namespace Kerbcast
             // gives a density of e^-0.7 = 0.50.
             double depths = (fromCentre - radius) / atmosphereDepth;
             double dens = Math.Exp(-heightFalloff * depths);
-            if (double.IsNaN(depths) || double.IsInfinity(depths) || double.IsNaN(dens) || double.IsInfinity(dens))
+            if (!CommandCameraMath.Finite(depths) || !CommandCameraMath.Finite(dens))
             {
                 return false;
             }

@@ -95,11 +95,6 @@ namespace Kerbcast
     {
         uint FlightId { get; }
         bool IsAlive { get; }
-        /// <summary>Whether a viewer wants frames (its control file says so).</summary>
-        bool Subscribed { get; }
-        int RenderWidth { get; }
-        int RenderHeight { get; }
-        bool ReadbackInFlight { get; }
         /// <summary>Reads the viewer's controls, steers pan, zoom and tracking, lands finished readbacks.</summary>
         void Update(float now);
         /// <summary>The shed scale (QualityClamp.ViewerScales of the ShedController's level) the render size follows.</summary>

@@ -33,7 +33,7 @@ namespace Kerbcast
 
         private static Shader s_sprite;
         private static Shader s_colour;
-        private static double s_dotEnergy = double.NaN;
+        private static readonly double s_dotEnergy = CommandCameraMarker.DotEnergy();
 
         private readonly uint _flightId;
         private readonly Material _add;
@@ -185,8 +185,6 @@ namespace Kerbcast
             double size = Math.Max(dotPx, 2.0 * half);
             double gain = CraftGain(dotPx * 0.5, frame);
             LastCraftGain = gain;
-            if (double.IsNaN(s_dotEnergy))
-                s_dotEnergy = CommandCameraMarker.DotEnergy();
             // The additive sprite lays down colour times texel squared, so the dot's light is its
             // energy over its area, and the spot's is its mean over its own.
             double k = gain * frame.Twinkle * s_dotEnergy * dotPx * dotPx / (_spotMean * size * size);

@@ -6,23 +6,14 @@ namespace Kerbcast
     /// A craft's outline as the oncoming air meets it: an ellipse across the wind, with the
     /// standoffs of its leading and trailing ends from the anchor. FxPlacement reads it.
     /// </summary>
-    internal readonly struct FxSilhouette
+    internal struct FxSilhouette
     {
-        public readonly float RadiusMajor;       // metres
-        public readonly float RadiusMinor;       // metres
-        public readonly float ForwardStandoff;   // metres ahead of the anchor, along the wind
-        public readonly float AftStandoff;       // metres behind the anchor
+        public float RadiusMajor;       // metres
+        public float RadiusMinor;       // metres
+        public float ForwardStandoff;   // metres ahead of the anchor, along the wind
+        public float AftStandoff;       // metres behind the anchor
         /// <summary>World direction of the ellipse's minor axis.</summary>
-        public readonly Vector3 MinorAxisWorld;
-
-        public FxSilhouette(float radiusMajor, float radiusMinor, float forwardStandoff, float aftStandoff, Vector3 minorAxisWorld)
-        {
-            RadiusMajor = radiusMajor;
-            RadiusMinor = radiusMinor;
-            ForwardStandoff = forwardStandoff;
-            AftStandoff = aftStandoff;
-            MinorAxisWorld = minorAxisWorld;
-        }
+        public Vector3 MinorAxisWorld;
 
         /// <summary>
         /// The minor axis made square to the wind, as the up of a mesh that looks along it. An axis

@@ -61,7 +61,7 @@ namespace Kerbcast
             // xzy swaps the orbit's y and z back into the world's order before the turn.
             Vector3d p = b.orbit.getRelativePositionAtUT(ut).xzy;
             offset = _turn.Rotate(new DVec3(p.x, p.y, p.z));
-            return !double.IsNaN(offset.X) && !double.IsInfinity(offset.X);
+            return CommandCameraMath.Finite(offset.X);
         }
     }
 }

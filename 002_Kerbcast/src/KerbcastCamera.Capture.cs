@@ -39,8 +39,6 @@ namespace Kerbcast
         private bool _shortWarned, _lateWarned;
         private Texture2D _probe;
 
-        public bool ReadbackInFlight => _inFlight.Count > 0;
-
         /// <summary>
         /// Whether a frame may be captured now: a viewer wants one, the pacing says it is due,
         /// the game's time has moved on since the last one, and a readback slot is free. May be

@@ -43,7 +43,6 @@ namespace Kerbcast
         private GcTracker _gc;
         private KerbcastSettings _settings;
         private PartCameraProvider _partCameras;
-        private KerbalCameraProvider _kerbalCameras;
         private NetworkStore _networks;
         private int[] _deferred = new int[0];
         private bool _silent;
@@ -58,7 +57,7 @@ namespace Kerbcast
         /// <summary>The folder of the frame rings and the files the sidecar shares with the mod.</summary>
         public string RingDir { get; private set; }
         /// <summary>True from the scene's end being asked for until the core is gone.</summary>
-        public bool SceneEnding { get; private set; }
+        public bool SceneEnding => _teardown.SceneUnloading;
 
         private void Awake()
         {
@@ -87,7 +86,6 @@ namespace Kerbcast
             CommandProvider = new CommandCameraProvider(_settings, RingDir, RingSlots,
                 scene == GameScenes.SPACECENTER, CommandAuthority);
             _partCameras = new PartCameraProvider(_settings, RingDir, RingSlots);
-            _kerbalCameras = new KerbalCameraProvider(_settings, RingDir, RingSlots);
             GameEvents.onGameSceneLoadRequested.Add(OnSceneLoadRequested);
             GameEvents.onGameStatePostLoad.Add(OnGameStatePostLoad);
             GameEvents.onVesselPersistentIdChanged.Add(Anchors.Merged);
@@ -319,9 +317,7 @@ namespace Kerbcast
         // ---- the cameras
 
         /// <summary>The flight ids of the cameras served now.</summary>
-        public IReadOnlyCollection<uint> CameraFlightIds() => FlightIds();
-
-        private HashSet<uint> FlightIds()
+        public HashSet<uint> CameraFlightIds()
         {
             var ids = new HashSet<uint>();
             for (int i = 0; i < _cameras.Count; i++) ids.Add(_cameras[i].FlightId);
@@ -332,7 +328,7 @@ namespace Kerbcast
         // loaded craft.
         private void AddCameras()
         {
-            HashSet<uint> ids = FlightIds();
+            HashSet<uint> ids = CameraFlightIds();
             Add(CommandProvider.Enumerate(FlightGlobals.ActiveVessel, ids), ids);
             if (!HighLogic.LoadedSceneIsFlight) return;
             for (int i = 0; i < FlightGlobals.Vessels.Count; i++)
@@ -340,7 +336,6 @@ namespace Kerbcast
                 Vessel v = FlightGlobals.Vessels[i];
                 if (v == null || !v.loaded) continue;
                 Add(_partCameras.Enumerate(v, ids), ids);
-                Add(_kerbalCameras.Enumerate(v, ids), ids);
             }
         }
 
@@ -490,7 +485,6 @@ namespace Kerbcast
 
         private void OnSceneLoadRequested(GameScenes scene)
         {
-            SceneEnding = true;
             _teardown.OnSceneLoadRequested();
         }
 
@@ -500,7 +494,6 @@ namespace Kerbcast
         private void OnDestroy()
         {
             if (Instance != this) return;
-            SceneEnding = true;
             _teardown.OnSceneLoadRequested();
             GameEvents.onGameSceneLoadRequested.Remove(OnSceneLoadRequested);
             GameEvents.onGameStatePostLoad.Remove(OnGameStatePostLoad);

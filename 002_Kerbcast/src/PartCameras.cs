@@ -7,8 +7,9 @@ using UnityEngine;
 namespace Kerbcast
 {
     /// <summary>
-    /// The part cameras: every camera module (HullcamVDS) on the vessel's parts, one camera each.
-    /// A camera on a kerbal out on EVA is left to the kerbal's own camera (EvaPovDedupe).
+    /// The cameras a vessel carries: every camera module (HullcamVDS) on its parts, one camera
+    /// each, then one at each crew member, named by the kerbal. A camera on a kerbal out on EVA
+    /// is left to the kerbal's own camera (EvaPovDedupe).
     /// </summary>
     internal sealed class PartCameraProvider : ICameraSourceProvider
     {
@@ -33,70 +34,30 @@ namespace Kerbcast
                 if (part == null) continue;
                 List<MuMechModuleHullCamera> modules = part.FindModulesImplementing<MuMechModuleHullCamera>();
                 for (int i = 0; modules != null && i < modules.Count; i++)
-                {
-                    uint id = CameraId.PartCameraWireId(part.flightID, i);
-                    if (existingFlightIds.Contains(id) || !EvaPovDedupe.ShouldSurface(id, vessel.isEVA)) continue;
-                    ICamera cam = PartSources.Build(_failed, id, () => new KerbcastCamera(new HullcamMount(part, modules[i]), id,
-                        _ringDir, _ringSlots, _settings.Width, _settings.Height, _settings.Width, _settings.Height,
-                        CameraLayers.All, false, AtmoFxLayers.None, "part", null));
-                    if (cam != null) cams.Add(cam);
-                }
+                    Add(cams, vessel, existingFlightIds, CameraId.PartCameraWireId(part.flightID, i), "part", () => new HullcamMount(part, modules[i]));
             }
-            return cams;
-        }
-    }
-
-    /// <summary>The kerbal cameras: one at each crew member of the vessel, named by the kerbal.</summary>
-    internal sealed class KerbalCameraProvider : ICameraSourceProvider
-    {
-        private readonly KerbcastSettings _settings;
-        private readonly string _ringDir;
-        private readonly int _ringSlots;
-        private readonly HashSet<uint> _failed = new HashSet<uint>();
-
-        public KerbalCameraProvider(KerbcastSettings settings, string ringDir, int ringSlots)
-        {
-            _settings = settings;
-            _ringDir = ringDir;
-            _ringSlots = ringSlots;
-        }
-
-        public IEnumerable<ICamera> Enumerate(Vessel vessel, IReadOnlyCollection<uint> existingFlightIds)
-        {
-            var cams = new List<ICamera>();
-            if (vessel == null || vessel.parts == null) return cams;
             foreach (Part part in vessel.parts)
             {
                 if (part == null || part.protoModuleCrew == null) continue;
                 foreach (ProtoCrewMember crew in part.protoModuleCrew)
-                {
-                    uint id = CameraId.KerbalWireId(crew.name);
-                    if (existingFlightIds.Contains(id) || !EvaPovDedupe.ShouldSurface(id, vessel.isEVA)) continue;
-                    ICamera cam = PartSources.Build(_failed, id, () => new KerbcastCamera(new KerbalCameraMount(part, crew), id,
-                        _ringDir, _ringSlots, _settings.Width, _settings.Height, _settings.Width, _settings.Height,
-                        CameraLayers.All, false, AtmoFxLayers.None, "kerbal", null));
-                    if (cam != null) cams.Add(cam);
-                }
+                    Add(cams, vessel, existingFlightIds, CameraId.KerbalWireId(crew.name), "kerbal", () => new KerbalCameraMount(part, crew));
             }
             return cams;
         }
-    }
 
-    internal static class PartSources
-    {
-        /// <summary>Builds a camera; one that cannot be built is logged once and not tried again this scene.</summary>
-        public static ICamera Build(HashSet<uint> failed, uint id, Func<KerbcastCamera> build)
+        /// <summary>Builds a camera not served yet; one that cannot be built is logged once and not tried again this scene.</summary>
+        private void Add(List<ICamera> cams, Vessel vessel, IReadOnlyCollection<uint> existingFlightIds, uint id, string role, Func<ICameraMountSource> mount)
         {
-            if (failed.Contains(id)) return null;
+            if (existingFlightIds.Contains(id) || !EvaPovDedupe.ShouldSurface(id, vessel.isEVA) || _failed.Contains(id)) return;
             try
             {
-                return build();
+                cams.Add(new KerbcastCamera(mount(), id, _ringDir, _ringSlots, _settings.Width, _settings.Height,
+                    _settings.Width, _settings.Height, CameraLayers.All, false, AtmoFxLayers.None, role, null));
             }
             catch (Exception ex)
             {
-                failed.Add(id);
+                _failed.Add(id);
                 Debug.LogWarning("[Kerbcast] cam=" + id + " not created: " + ex);
-                return null;
             }
         }
     }

@@ -220,8 +220,8 @@ namespace Kerbcast
         }
 
         // Writes one frame: width * height RGBA pixels from pixels, and metaLength bytes of meta
-        // (FrameMeta.Json and Length). Returns its sequence.
-        public long Write(byte[] pixels, int width, int height, float fovDeg, double liveLightTimeS, byte[] meta, int metaLength)
+        // (FrameMeta.Json and Length).
+        public void Write(byte[] pixels, int width, int height, float fovDeg, double liveLightTimeS, byte[] meta, int metaLength)
         {
             if (width > _width || height > _height)
                 throw new ArgumentException("frame " + width + "x" + height + " exceeds the ring's " + _width + "x" + _height);
@@ -239,7 +239,6 @@ namespace Kerbcast
             _w.Write(seq);
             _w.Flush();
             Sequence = seq;
-            return seq;
         }
 
         public void Dispose() => _file.Dispose();

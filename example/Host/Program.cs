@@ -21,9 +21,7 @@ foreach (string name in new[] { "Camera 00", "Camera 01", "Camera ScaledSpace", 
     UnityEngine.Object.DontDestroyOnLoad(new GameObject(name).AddComponent<Camera>().gameObject);
 HighLogic.LoadScene(GameScenes.FLIGHT);
 
-ConfigNode settings = ConfigNode.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData/Kerbcast/PluginData/settings.cfg"))?.GetNode("Settings");
-Console.WriteLine("[Host] flight scene up; the sidecar serves viewers on http://"
-    + (settings?.GetValue("bindAddress") ?? "127.0.0.1") + ":" + (settings?.GetValue("port") ?? "8080") + "/cameras");
+Console.WriteLine("[Host] flight scene up");
 
 const double dt = 0.02;
 double ut = Planetarium.GetUniversalTime();

@@ -13,11 +13,9 @@ namespace KerbcastHost
         public const string SaveFolder = "kerbcast-example";
         public const double PadLatitude = -0.0972, PadLongitude = -74.5577;
 
-        public static CelestialBody Sun, Home;
+        public static CelestialBody Home;
         public static Vessel Craft;
         public static Part Pod, CameraPart;
-        public static MuMechModuleHullCameraZoom Camera;
-        public static ProtoCrewMember Kerbal;
         public static CommNetHome Station;
 
         // Builds the game at the given time, or at the time of the save already in the game folder. Its
@@ -29,13 +27,13 @@ namespace KerbcastHost
             if (game != null) ut = game.flightState.universalTime;
             HighLogic.CurrentGame = game ?? new Game { Title = "Kerbcast example" };
 
-            Sun = Body("Sun", 0, 261600000, 1.1723328e18, 432000, null);
-            Sun.isStar = true;
-            Sun.referenceBody = Sun;
+            CelestialBody sun = Body("Sun", 0, 261600000, 1.1723328e18, 432000, null);
+            sun.isStar = true;
+            sun.referenceBody = sun;
             global::Sun.Instance = Keep(new GameObject("SunLight")).AddComponent<global::Sun>();
-            global::Sun.Instance.transform.SetParent(Sun.transform, false);
+            global::Sun.Instance.transform.SetParent(sun.transform, false);
 
-            Home = Body("Kerbin", 1, 600000, 3.5316e12, 21549.425, new Orbit(0, 0, 13599840256, 0, 0, 3.14, 0, Sun));
+            Home = Body("Kerbin", 1, 600000, 3.5316e12, 21549.425, new Orbit(0, 0, 13599840256, 0, 0, 3.14, 0, sun));
             Home.isHomeWorld = true;
             Home.initialRotation = 90;
             Home.atmosphere = Home.ocean = true;
@@ -49,7 +47,7 @@ namespace KerbcastHost
 
             // The launch pad, as the planetary system lists it, and the space centre's ground station.
             PSystemSetup.Instance = Keep(new GameObject("PSystemSetup")).AddComponent<PSystemSetup>();
-            var spawn = new PSystemSetup.SpaceCenterFacility.SpawnPoint { name = "LaunchPad", latitude = PadLatitude, longitude = PadLongitude, latlonaltSet = true };
+            var spawn = new PSystemSetup.SpaceCenterFacility.SpawnPoint { latitude = PadLatitude, longitude = PadLongitude, latlonaltSet = true };
             PSystemSetup.Instance.SpaceCentreFacilities.Add(new PSystemSetup.SpaceCenterFacility
             {
                 facilityName = "LaunchPad", facilityDisplayName = "Launch Pad", hostBody = Home, spawnPoints = new[] { spawn }
@@ -59,7 +57,7 @@ namespace KerbcastHost
             Station.displaynodeName = "Kerbal Space Center";
             Station.isKSC = Station.isPermanent = true;
             Station.transform.SetParent(Home.transform, false);
-            Station.transform.localPosition = OnSurface(-0.0917, -74.5573, 75);
+            Station.transform.localPosition = Home.transform.InverseTransformPoint(Home.GetWorldSurfacePosition(-0.0917, -74.5573, 75));
             Station.nodeTransform = Station.transform;
             Station.Place(Home, -0.0917, -74.5573, 75);
 
@@ -74,24 +72,22 @@ namespace KerbcastHost
             Craft.altitude = 1;
             Craft.launchedFrom = "LaunchPad";
             Craft.localCoM = new Vector3(0, 0.5f, 0);
-            Craft.srfRelRotation = Quaternion.FromToRotation(Vector3.up, OnSurface(PadLatitude, PadLongitude, 0).normalized);
+            Craft.srfRelRotation = Quaternion.FromToRotation(Vector3.up, Home.transform.InverseTransformPoint(Home.GetWorldSurfacePosition(PadLatitude, PadLongitude, 0)).normalized);
             Craft.rootPart = Pod;
-            Kerbal = new ProtoCrewMember("Jebediah Kerman");
-            Pod.protoModuleCrew.Add(Kerbal);
+            Pod.protoModuleCrew.Add(new ProtoCrewMember("Jebediah Kerman"));
             AddPart(Pod, 2001, "mk1pod.v2", "Mk1 Command Pod");
             CameraPart = new GameObject("camera").AddComponent<Part>();
             CameraPart.transform.SetParent(Pod.transform, false);
             CameraPart.transform.localPosition = CameraPart.orgPos = new Vector3(0, 1.2f, 0);
             CameraPart.parent = Pod;
             AddPart(CameraPart, 2002, "hullcam.test", "Test Hullcam");
-            Camera = CameraPart.AddModule<MuMechModuleHullCameraZoom>();
-            Camera.cameraName = "Pad Cam";
+            CameraPart.AddModule<MuMechModuleHullCameraZoom>().cameraName = "Pad Cam";
 
             FlightGlobals.fetch = new FlightGlobals();
             FlightGlobals.Vessels.Add(Craft);
             FlightGlobals.ActiveVessel = Craft;
             pqs.target = Craft.transform;
-            Planetarium.fetch = new Planetarium { Sun = Sun };
+            Planetarium.fetch = new Planetarium { Sun = sun };
             Planetarium.SetUniversalTime(ut);
             Craft.protoVessel = new ProtoVessel(Craft);
             HighLogic.CurrentGame.flightState.protoVessels.Add(Craft.protoVessel);
@@ -115,11 +111,9 @@ namespace KerbcastHost
             PSystemSetup.Instance = null;
             global::Sun.Instance = null;
             PartLoader.LoadedPartsList.Clear();
-            Sun = Home = null;
+            Home = null;
             Craft = null;
             Pod = CameraPart = null;
-            Camera = null;
-            Kerbal = null;
             Station = null;
         }
 
@@ -151,13 +145,6 @@ namespace KerbcastHost
             p.partInfo = new AvailablePart { name = name, title = title };
             PartLoader.LoadedPartsList.Add(p.partInfo);
             Craft.parts.Add(p);
-        }
-
-        // A point above the home body's surface, in the body's own axes (y towards the north pole).
-        private static Vector3 OnSurface(double lat, double lon, double alt)
-        {
-            double la = lat * System.Math.PI / 180, lo = lon * System.Math.PI / 180, r = 600000 + alt;
-            return new Vector3((float)(System.Math.Cos(la) * System.Math.Cos(lo) * r), (float)(System.Math.Sin(la) * r), (float)(System.Math.Cos(la) * System.Math.Sin(lo) * r));
         }
 
         private static GameObject Keep(GameObject go)

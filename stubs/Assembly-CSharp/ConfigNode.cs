@@ -44,27 +44,11 @@ public class ConfigNode
 
     public ConfigNode GetNode(string name) => nodes.Find(n => n.name == name);
     public ConfigNode[] GetNodes(string name) => nodes.FindAll(n => n.name == name).ToArray();
-    public ConfigNode[] GetNodes() => nodes.ToArray();
 
     public ConfigNode AddNode(string name) { ConfigNode n = new ConfigNode(name); nodes.Add(n); return n; }
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
 
     public void AddValue(string name, object value) { values.Add(new Value(name, Text(value))); }
-
-    public bool SetValue(string name, object value, bool createIfNotFound = false)
-    {
-        Value v = values.Find(x => x.name == name);
-        if (v != null) { v.value = Text(value); return true; }
-        if (createIfNotFound) AddValue(name, value);
-        return createIfNotFound;
-    }
-
-    public bool TryGetValue(string name, ref string value)
-    {
-        if (!HasValue(name)) return false;
-        value = GetValue(name);
-        return true;
-    }
 
     public bool TryGetValue(string name, ref double value)
     {
@@ -143,13 +127,6 @@ public class ConfigNode
         StringBuilder sb = new StringBuilder();
         WriteBody(sb, 0);
         File.WriteAllText(path, sb.ToString());
-    }
-
-    public override string ToString()
-    {
-        StringBuilder sb = new StringBuilder();
-        Write(sb, 0);
-        return sb.ToString();
     }
 
     private void Write(StringBuilder sb, int depth)

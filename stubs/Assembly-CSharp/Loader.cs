@@ -12,7 +12,7 @@ using UnityEngine;
 public class KSPAddon : Attribute
 {
     // A scene's startup has the scene's number.
-    public enum Startup { Instantly = -2, EveryScene = -1, SpaceCentre = 5, Flight = 7, TrackingStation = 8 }
+    public enum Startup { Instantly = -2, EveryScene = -1, Flight = 7 }
 
     public Startup startup;
     public bool once;
@@ -63,10 +63,10 @@ public static class AssemblyLoader
     public class LoadedAssembly
     {
         public Assembly assembly;
-        public string name, path, url;
-        public LoadedAssembly(Assembly assembly, string path, string url)
+        public string name;
+        public LoadedAssembly(Assembly assembly)
         {
-            this.assembly = assembly; this.path = path; this.url = url;
+            this.assembly = assembly;
             name = assembly.GetName().Name;
         }
     }
@@ -87,7 +87,7 @@ public static class AssemblyLoader
             {
                 Assembly a = Assembly.LoadFrom(file);
                 string url = file.Substring(gameData.Length + 1).Replace('\\', '/');
-                loadedAssemblies.Add(new LoadedAssembly(a, file, Path.GetDirectoryName(url)));
+                loadedAssemblies.Add(new LoadedAssembly(a));
                 Debug.Log("[AssemblyLoader] loaded " + url);
                 EngineLoop.RunInitializers(a);
             }
@@ -99,7 +99,7 @@ public static class AssemblyLoader
     public static void Add(Assembly assembly)
     {
         if (loadedAssemblies.Exists(a => a.assembly == assembly)) return;
-        loadedAssemblies.Add(new LoadedAssembly(assembly, assembly.Location, ""));
+        loadedAssemblies.Add(new LoadedAssembly(assembly));
         EngineLoop.RunInitializers(assembly);
     }
 
@@ -197,17 +197,17 @@ public static class GamePersistence
         game.Parameters.Save(g.AddNode("PARAMETERS"));
         foreach (ProtoScenarioModule p in game.scenarios) { ConfigNode n = p.Save(); if (n != null) g.AddNode(n); }
         g.AddNode("FLIGHTSTATE").AddValue("UT", game.flightState.universalTime);
-        string path = Path.Combine(Path.Combine(Path.Combine(KSPUtil.ApplicationRootPath, "saves"), saveFolder), saveFileName + ".sfs");
-        root.Save(path);
+        root.Save(SavePath(saveFileName, saveFolder));
         GameEvents.onGameStateSaved.Fire(game);
         return saveFileName;
     }
 
+    private static string SavePath(string name, string saveFolder) => Path.Combine(KSPUtil.ApplicationRootPath, "saves", saveFolder, name + ".sfs");
+
     // Reads a save written by SaveGame; null when there is none.
     public static Game LoadGame(string filename, string saveFolder, bool nullIfIncompatible, bool suppressIncompatibleMessage)
     {
-        string path = Path.Combine(Path.Combine(Path.Combine(KSPUtil.ApplicationRootPath, "saves"), saveFolder), filename + ".sfs");
-        ConfigNode g = ConfigNode.Load(path)?.GetNode("GAME");
+        ConfigNode g = ConfigNode.Load(SavePath(filename, saveFolder))?.GetNode("GAME");
         if (g == null) return null;
         var game = new Game { Title = g.GetValue("Title") ?? "" };
         int seed = 0; if (g.TryGetValue("Seed", ref seed)) game.Seed = seed;

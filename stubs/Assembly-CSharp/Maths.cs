@@ -24,10 +24,6 @@ public struct Vector3d
     public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static Vector3d operator *(double d, Vector3d a) => a * d;
     public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3d a, Vector3d b) => (a - b).sqrMagnitude < 9.999999E-11;
-    public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
-    public override bool Equals(object o) => o is Vector3d v && x == v.x && y == v.y && z == v.z;
-    public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2);
 
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
@@ -44,30 +40,5 @@ namespace UnityEngine
         public QuaternionD(double x, double y, double z, double w) { this.x = x; this.y = y; this.z = z; this.w = w; }
 
         public static QuaternionD identity => new QuaternionD(0, 0, 0, 1);
-
-        public static QuaternionD AngleAxis(double angleDeg, Vector3d axis)
-        {
-            Vector3d n = axis.normalized;
-            double h = angleDeg * Math.PI / 360.0, s = Math.Sin(h);
-            return new QuaternionD(n.x * s, n.y * s, n.z * s, Math.Cos(h));
-        }
-
-        public static QuaternionD operator *(QuaternionD a, QuaternionD b) => new QuaternionD(
-            a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-            a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-            a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-            a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-
-        public static Vector3d operator *(QuaternionD q, Vector3d v)
-        {
-            Vector3d u = new Vector3d(q.x, q.y, q.z);
-            Vector3d t = 2.0 * Vector3d.Cross(u, v);
-            return v + q.w * t + Vector3d.Cross(u, t);
-        }
-
-        public static QuaternionD Inverse(QuaternionD q) => new QuaternionD(-q.x, -q.y, -q.z, q.w);
-
-        public static implicit operator Quaternion(QuaternionD q) => new Quaternion((float)q.x, (float)q.y, (float)q.z, (float)q.w);
-        public static implicit operator QuaternionD(Quaternion q) => new QuaternionD(q.x, q.y, q.z, q.w);
     }
 }

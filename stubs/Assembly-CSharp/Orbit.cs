@@ -14,17 +14,12 @@ public class Orbit
 
     public Orbit() { }
 
-    public Orbit(double inc, double e, double sma, double lan, double argPe, double mEp, double t, CelestialBody body)
-    {
-        SetOrbit(inc, e, sma, lan, argPe, mEp, t, body);
-    }
-
     public Orbit(Orbit o) : this(o.inclination, o.eccentricity, o.semiMajorAxis, o.LAN, o.argumentOfPeriapsis, o.meanAnomalyAtEpoch, o.epoch, o.referenceBody)
     {
         StartUT = o.StartUT;
     }
 
-    public void SetOrbit(double inc, double e, double sma, double lan, double argPe, double mEp, double t, CelestialBody body)
+    public Orbit(double inc, double e, double sma, double lan, double argPe, double mEp, double t, CelestialBody body)
     {
         if (body == null) throw new ArgumentNullException(nameof(body));
         if (double.IsNaN(inc + e + sma + lan + argPe + mEp + t) || e < 0 || sma == 0 || (e < 1) != (sma > 0))

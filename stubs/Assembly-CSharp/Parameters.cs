@@ -26,7 +26,6 @@ public class GameParameters
     {
         public string title;
         public string toolTip = "";
-        public bool autoPersistance = true;
         public CustomParameterUI(string title) { this.title = title; }
     }
 
@@ -60,10 +59,7 @@ public class GameParameters
     private static IEnumerable<FieldInfo> Persisted(Type t)
     {
         foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public))
-        {
-            var ui = (CustomParameterUI)Attribute.GetCustomAttribute(f, typeof(CustomParameterUI));
-            if (ui != null && ui.autoPersistance) yield return f;
-        }
+            if (Attribute.IsDefined(f, typeof(CustomParameterUI))) yield return f;
     }
 
     public void Save(ConfigNode node)

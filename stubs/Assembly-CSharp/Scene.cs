@@ -14,7 +14,6 @@ public class PSystemSetup : MonoBehaviour
     {
         public class SpawnPoint
         {
-            public string name = "";
             public string spawnTransformURL = "";
             public double latitude, longitude, altitude;
             public bool latlonaltSet;

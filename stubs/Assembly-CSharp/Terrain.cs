@@ -49,7 +49,7 @@ public class PQS : MonoBehaviour
         for (int i = 0; i < 6; i++)
         {
             Vector3d u = Math.Abs(n[i].y) > 0.5 ? new Vector3d(1, 0, 0) : new Vector3d(0, 1, 0);
-            quads[i] = PQ.Make(this, null, 0, n[i], u, Vector3d.Cross(n[i], u), 1.0);
+            quads[i] = PQ.Make(this, 0, n[i], u, Vector3d.Cross(n[i], u), 1.0);
         }
         if (radiusMax < radius) radiusMax = radius;
     }
@@ -84,7 +84,6 @@ public class PQS : MonoBehaviour
 public class PQ : MonoBehaviour
 {
     public PQS sphereRoot;
-    public PQ parent;
     public PQ[] subNodes;
     public int subdivision;
     public bool isSubdivided, isVisible;
@@ -97,12 +96,12 @@ public class PQ : MonoBehaviour
     private double half;
 
     // A quad on its own object in the sphere's storage, centred on a point of the cube's face.
-    internal static PQ Make(PQS sphere, PQ parent, int level, Vector3d centre, Vector3d u, Vector3d v, double half)
+    internal static PQ Make(PQS sphere, int level, Vector3d centre, Vector3d u, Vector3d v, double half)
     {
         var go = new GameObject(sphere.name + " quad " + level);
         go.transform.SetParent(sphere.LocalSpacePQStorage, false);
         PQ q = go.AddComponent<PQ>();
-        q.sphereRoot = sphere; q.parent = parent; q.subdivision = level;
+        q.sphereRoot = sphere; q.subdivision = level;
         q.cubeCentre = centre; q.axisU = u; q.axisV = v; q.half = half;
         q.positionPlanetRelative = centre.normalized;
         return q;
@@ -150,7 +149,7 @@ public class PQ : MonoBehaviour
         int i = 0;
         for (int a = -1; a <= 1; a += 2)
             for (int b = -1; b <= 1; b += 2)
-                subNodes[i++] = Make(sphereRoot, this, subdivision + 1, cubeCentre + axisU * (a * h) + axisV * (b * h), axisU, axisV, h);
+                subNodes[i++] = Make(sphereRoot, subdivision + 1, cubeCentre + axisU * (a * h) + axisV * (b * h), axisU, axisV, h);
         isSubdivided = true;
     }
 }

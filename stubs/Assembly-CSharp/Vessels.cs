@@ -46,10 +46,10 @@ public class ManeuverNode
 
 public class Vessel : MonoBehaviour, ITargetable
 {
-    public enum State { INACTIVE = 0, ACTIVE = 1, DEAD = 2 }
+    public enum State { ACTIVE = 1, DEAD = 2 }
 
     [Flags]
-    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, ORBITING = 32 }
+    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, ORBITING = 32 }
 
     public string vesselName = "";
     public uint persistentId;
@@ -127,8 +127,6 @@ public class Part : MonoBehaviour
     public T AddModule<T>() where T : PartModule
     {
         T m = gameObject.AddComponent<T>();
-        m.part = this;
-        m.vessel = vessel;
         Modules.Add(m);
         return m;
     }
@@ -162,11 +160,7 @@ public class Part : MonoBehaviour
     }
 }
 
-public class PartModule : MonoBehaviour
-{
-    public Part part;
-    public Vessel vessel;
-}
+public class PartModule : MonoBehaviour { }
 
 // A part's kind, as the part list knows it.
 public class AvailablePart
@@ -205,17 +199,16 @@ public class OrbitSnapshot
 
 public class ProtoPartSnapshot
 {
-    public uint persistentId, flightID;
+    public uint persistentId;
     public string partName;
     public AvailablePart partInfo;
     public Vector3 position;
     public Quaternion rotation;
-    public List<ProtoCrewMember> protoModuleCrew;
 
     public ProtoPartSnapshot(Part p)
     {
-        persistentId = p.persistentId; flightID = p.flightID; partInfo = p.partInfo; partName = p.partInfo?.name;
-        position = p.orgPos; rotation = p.orgRot; protoModuleCrew = new List<ProtoCrewMember>(p.protoModuleCrew);
+        persistentId = p.persistentId; partInfo = p.partInfo; partName = p.partInfo?.name;
+        position = p.orgPos; rotation = p.orgRot;
     }
 }
 

@@ -9,7 +9,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
 
     public class Object
     {
@@ -31,7 +31,6 @@ namespace UnityEngine
         public int GetInstanceID() => m_id;
         public override int GetHashCode() => m_id;
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         private static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.m_destroyed;
         public static implicit operator bool(Object o) => Alive(o);
@@ -128,7 +127,6 @@ namespace UnityEngine
         internal bool m_keep;
         private Transform m_transform;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -259,7 +257,7 @@ namespace UnityEngine
             foreach (KeyValuePair<Object, Object> kv in map)
                 if (kv.Value is Component c && !(c is Transform)) Remap(c, map);
             if (parent != null) copy.m_transform.SetParent(parent, worldPositionStays);
-            Wake(copy);
+            if (copy.activeInHierarchy) copy.ActivationChanged(true);
             return copy;
         }
 
@@ -297,15 +295,6 @@ namespace UnityEngine
                 foreach (FieldInfo f in ty.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (typeof(Object).IsAssignableFrom(f.FieldType) && f.GetValue(c) is Object o && map.TryGetValue(o, out Object to))
                         f.SetValue(c, to);
-        }
-
-        private static void Wake(GameObject go)
-        {
-            if (!go.activeInHierarchy) return;
-            foreach (Component c in go.m_components.ToArray())
-                if (c is Behaviour b) b.ActiveChanged(true);
-            foreach (Transform child in go.m_transform.m_children.ToArray())
-                Wake(child.gameObject);
         }
     }
 
@@ -394,8 +383,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -445,9 +432,8 @@ namespace UnityEngine
 
         public void SetPositionAndRotation(Vector3 p, Quaternion q) { position = p; rotation = q; }
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -461,7 +447,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
 
@@ -500,7 +485,7 @@ namespace UnityEngine
         public AddComponentMenu(string menuName) { }
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1, AfterAssembliesLoaded = 2, BeforeSplashScreen = 3, SubsystemRegistration = 4 }
+    public enum RuntimeInitializeLoadType { BeforeSceneLoad = 1 }
 
     /// <summary>Marks a static method the host runs when the assembly is loaded (EngineLoop.RunInitializers).</summary>
     [AttributeUsage(AttributeTargets.Method)]

@@ -13,8 +13,8 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; }
+        public bool receiveShadows { get; set; }
         public Material sharedMaterial { get; set; }
 
         /// <summary>World bounds: the mesh's local bounds through the transform, where there is a mesh.</summary>
@@ -57,7 +57,7 @@ namespace UnityEngine
 
     public sealed class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { get; }
         internal override Mesh LocalMesh() => sharedMesh;
     }
 
@@ -68,14 +68,14 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
-    public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
+    public enum LightType { Directional = 1 }
+    public enum LightShadows { }
 
-    public enum LightRenderMode { Auto = 0, ForcePixel = 1, ForceVertex = 2 }
+    public enum LightRenderMode { }
 
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
+        public LightType type { get; set; }
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float bounceIntensity { get; set; } = 1f;
@@ -96,45 +96,44 @@ namespace UnityEngine
 
     public sealed class LensFlare : Behaviour
     {
-        public float brightness { get; set; } = 1f;
+        public float brightness { get; } = 1f;
     }
 
     public static class RenderSettings
     {
         public static float reflectionIntensity { get; set; } = 1f;
-        public static DefaultReflectionMode defaultReflectionMode { get; set; }
+        public static DefaultReflectionMode defaultReflectionMode { get; }
     }
 
     public sealed class Mesh : Object
     {
         private Vector3[] m_vertices = new Vector3[0];
-        private Vector3[] m_normals = new Vector3[0];
-        private Vector2[] m_uv = new Vector2[0];
         private int[] m_triangles = new int[0];
 
         public Mesh() { }
-        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
+        public IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
         public Bounds bounds { get; set; }
 
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
-        public Vector2[] uv { get => (Vector2[])m_uv.Clone(); set => m_uv = (Vector2[])(value ?? new Vector2[0]).Clone(); }
         /// <summary>Setting the triangles recalculates the bounds, as the engine does.</summary>
         public int[] triangles { get => (int[])m_triangles.Clone(); set { m_triangles = (int[])(value ?? new int[0]).Clone(); RecalculateBounds(); } }
 
-        private Color[] m_colors = new Color[0];
+        // Normals, UVs and colours only feed drawing, which draws nothing: they are not kept.
+        public Vector3[] normals { set { } }
+        public Vector2[] uv { set { } }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetColors(List<Color> c) { }
+        public void RecalculateNormals() { }
 
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
-        public void SetColors(List<Color> c) => m_colors = c.ToArray();
         public void SetTriangles(List<int> t, int submesh, bool calculateBounds = true)
         {
             m_triangles = t.ToArray();
             if (calculateBounds) RecalculateBounds();
         }
         public void MarkDynamic() { }
-        public void Clear() { m_vertices = new Vector3[0]; m_normals = new Vector3[0]; m_uv = new Vector2[0]; m_colors = new Color[0]; m_triangles = new int[0]; bounds = default(Bounds); }
+        public void Clear() { m_vertices = new Vector3[0]; m_triangles = new int[0]; bounds = default(Bounds); }
 
         public void RecalculateBounds()
         {
@@ -142,19 +141,6 @@ namespace UnityEngine
             var b = new Bounds(m_vertices[0], Vector3.zero);
             foreach (Vector3 v in m_vertices) b.Encapsulate(v);
             bounds = b;
-        }
-
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[m_vertices.Length];
-            for (int i = 0; i + 2 < m_triangles.Length; i += 3)
-            {
-                int a = m_triangles[i], b = m_triangles[i + 1], c = m_triangles[i + 2];
-                Vector3 f = Vector3.Cross(m_vertices[b] - m_vertices[a], m_vertices[c] - m_vertices[a]);
-                n[a] += f; n[b] += f; n[c] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            m_normals = n;
         }
     }
 
@@ -208,26 +194,26 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
+        private readonly MaterialPropertyBlock m_values = new MaterialPropertyBlock();
         private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
 
-        public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => m_values[MainTexId] = value; }
+        public Shader shader { get; }
+        public int renderQueue { get; } = 2000;
+        public Texture mainTexture { get => GetTexture("_MainTex"); set => m_values.m_values[MainTexId] = value; }
 
         /// <summary>A property the shader declares, or one set on this material (shaders' own lists are not known here).</summary>
         public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-        public bool HasProperty(int id) => (shader != null && shader.Declares(id)) || m_values.ContainsKey(id);
+        public bool HasProperty(int id) => (shader != null && shader.Declares(id)) || m_values.m_values.ContainsKey(id);
 
-        public void SetInt(string name, int v) => m_values[Shader.PropertyToID(name)] = (float)v;
+        public void SetInt(string name, int v) => m_values.SetFloat(Shader.PropertyToID(name), v);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int id) => m_values.TryGetValue(id, out object v) && v is float f ? f : 0f;
-        public void SetColor(int id, Color v) => m_values[id] = v;
+        public float GetFloat(int id) => m_values.GetFloat(id);
+        public void SetColor(int id, Color v) => m_values.SetColor(id, v);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int id) => m_values.TryGetValue(id, out object v) && v is Color c ? c : default(Color);
-        public Texture GetTexture(string name) => m_values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
+        public Color GetColor(int id) => m_values.GetColor(id);
+        public Texture GetTexture(string name) => m_values.m_values.TryGetValue(Shader.PropertyToID(name), out object v) ? v as Texture : null;
 
         /// <summary>Readies the material for GL drawing; nothing is drawn, so it always succeeds.</summary>
         public bool SetPass(int pass) => true;
@@ -248,26 +234,22 @@ namespace UnityEngine
     }
 
     public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11, RFloat = 14, DefaultHDR = 9 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
 
     /// <summary>A texture (no GPU object here).</summary>
     public class Texture : Object
     {
-        private static long s_nextNative = 0x1000;
-        private readonly long m_native = ++s_nextNative;
-
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; set; }
+        public int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
-        public virtual bool isReadable => true;
+        public int anisoLevel { get; } = 1;
+        public bool isReadable => true;
 
-        /// <summary>The texture's native handle; a unique number per texture here (no GPU object).</summary>
-        public IntPtr GetNativeTexturePtr() => new IntPtr(m_native);
+        /// <summary>The texture's native handle; its instance id here (no GPU object).</summary>
+        public IntPtr GetNativeTexturePtr() => new IntPtr(GetInstanceID());
     }
 
     /// <summary>A texture whose pixels are colours in memory, kept at 8 bits a channel as its formats store them.</summary>
@@ -319,35 +301,30 @@ namespace UnityEngine
         private static readonly List<RenderTexture> s_temporary = new List<RenderTexture>();
         private bool m_created;
         private byte[] m_data = new byte[0];
-        private int m_width, m_height;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            m_width = width;
-            m_height = height;
+            base.width = width;
+            base.height = height;
             this.depth = depth;
             this.format = format;
         }
 
         public static RenderTexture active { get; set; }
 
-        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor { width = m_width, height = m_height, colorFormat = format, depthBufferBits = depth, msaaSamples = antiAliasing };
+        public RenderTextureDescriptor descriptor => new RenderTextureDescriptor { width = width, height = height, colorFormat = format, depthBufferBits = depth, msaaSamples = antiAliasing };
 
-        public override int width { get => m_width; set { m_width = value; Free(); } }
-        public override int height { get => m_height; set { m_height = value; Free(); } }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
+        public int depth { get; }
+        public RenderTextureFormat format { get; }
         public int antiAliasing { get; set; } = 1;
 
-        /// <summary>Bytes per pixel of the format (ARGBHalf 8, ARGBFloat 16, RFloat 4, else 4).</summary>
-        internal int BytesPerPixel => FormatBytes(format);
-        internal static int FormatBytes(RenderTextureFormat f) =>
-            f == RenderTextureFormat.ARGBHalf || f == RenderTextureFormat.DefaultHDR ? 8 : f == RenderTextureFormat.ARGBFloat ? 16 : 4;
+        /// <summary>Bytes per pixel of the format (ARGBHalf 8, ARGBFloat 16, else 4).</summary>
+        internal int BytesPerPixel => format == RenderTextureFormat.ARGBHalf ? 8 : format == RenderTextureFormat.ARGBFloat ? 16 : 4;
 
         /// <summary>Allocates the pixel buffer (width * height * bytes per pixel).</summary>
         public bool Create()
         {
-            if (!m_created) { m_data = new byte[m_width * m_height * BytesPerPixel]; m_created = true; }
+            if (!m_created) { m_data = new byte[width * height * BytesPerPixel]; m_created = true; }
             return true;
         }
         public void Release() => Free();
@@ -357,8 +334,8 @@ namespace UnityEngine
         internal Color GetPixel(int x, int y)
         {
             byte[] b = Bytes;
-            if (x < 0 || y < 0 || x >= m_width || y >= m_height) return Color.clear;
-            int n = BytesPerPixel, i = (y * m_width + x) * n;
+            if (x < 0 || y < 0 || x >= width || y >= height) return Color.clear;
+            int n = BytesPerPixel, i = (y * width + x) * n;
             var c = new float[4];
             for (int k = 0; k < 4; k++)
                 c[k] = n == 16 ? BitConverter.ToSingle(b, i + 4 * k) : n == 8 ? HalfToFloat(BitConverter.ToUInt16(b, i + 2 * k)) : b[i + k] / 255f;
@@ -377,7 +354,7 @@ namespace UnityEngine
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
         {
-            RenderTexture rt = s_temporary.Find(t => t && t.m_width == width && t.m_height == height && t.depth == depthBuffer && t.format == format);
+            RenderTexture rt = s_temporary.Find(t => t && t.width == width && t.height == height && t.depth == depthBuffer && t.format == format);
             if (rt != null) { s_temporary.Remove(rt); return rt; }
             return new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer" };
         }
@@ -466,19 +443,19 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.OpenGLCore;
+        public static GraphicsDeviceType graphicsDeviceType { get; } = GraphicsDeviceType.OpenGLCore;
         public static bool supportsAsyncGPUReadback { get; set; } = true;
-        public static bool graphicsUVStartsAtTop { get; set; }
+        public static bool graphicsUVStartsAtTop { get; }
     }
 
     public class Collider : Component { }
 
     public struct RaycastHit
     {
-        public Collider collider { get; set; }
+        public Collider collider { get; }
     }
 
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
+    public enum QueryTriggerInteraction { Ignore = 1 }
 
     /// <summary>Physics queries: there is no collision world here, so rays hit nothing.</summary>
     public static class Physics
@@ -491,14 +468,14 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { OpenGL2 = 0, Direct3D9 = 1, Direct3D11 = 2, Null = 4, OpenGLES2 = 8, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
-    public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum DefaultReflectionMode { Skybox = 0, Custom = 1 }
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4 }
+    public enum GraphicsDeviceType { OpenGLCore = 17 }
+    public enum BlendMode { Zero = 0, One = 1, DstColor = 2 }
+    public enum CompareFunction { Always = 8 }
+    public enum CullMode { Off = 0 }
+    public enum IndexFormat { UInt32 = 1 }
+    public enum ShadowCastingMode { Off = 0 }
+    public enum DefaultReflectionMode { Skybox = 0 }
+    public enum ShaderPropertyType { Color = 0, Float = 2, Range = 3, Texture = 4 }
 
     /// <summary>A readback of a texture's bytes, done at the end of the frame after the one it was asked in.</summary>
     public struct AsyncGPUReadbackRequest
@@ -559,7 +536,7 @@ namespace UnityEngine.Rendering
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { None = 1 }
 
     /// <summary>A fixed-length array of structs (managed memory here).</summary>
     public struct NativeArray<T> where T : struct

@@ -9,18 +9,15 @@ namespace UnityEngine
     /// <summary>Clocks set by EngineLoop.Frame (deterministic: they advance by each frame's dt).</summary>
     public static class Time
     {
-        public static float time { get; set; }
-        public static float deltaTime { get; set; }
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
         public static float realtimeSinceStartup { get; set; }
-        public static float fixedTime { get; set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; } = 0.02f;
+        public static float timeScale { get; } = 1f;
         public static int frameCount { get; set; }
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     /// <summary>Writes to stdout with a level prefix; LogSink sees every line.</summary>
     public static class Debug
@@ -39,21 +36,19 @@ namespace UnityEngine
         public static void LogWarning(object message) => Write(LogType.Warning, message?.ToString() ?? "Null");
         public static void LogError(object message) => Write(LogType.Error, message?.ToString() ?? "Null");
         public static void LogException(Exception exception) => Write(LogType.Exception, exception?.ToString() ?? "Null");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
     }
 
-    public enum RuntimePlatform { OSXEditor = 0, OSXPlayer = 1, WindowsPlayer = 2, WindowsEditor = 7, LinuxPlayer = 13, LinuxEditor = 16 }
+    public enum RuntimePlatform { LinuxPlayer = 13 }
 
     public static class Application
     {
-        public static RuntimePlatform platform { get; set; } = RuntimePlatform.LinuxPlayer;
+        public static RuntimePlatform platform { get; } = RuntimePlatform.LinuxPlayer;
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     /// <summary>
@@ -77,22 +72,16 @@ namespace UnityEngine
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
-            Time.time += Time.deltaTime;
 
             foreach (MonoBehaviour b in Running())
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; Send(b, "Start"); }
 
-            float frameDt = Time.deltaTime;
-            s_fixedAccumulator += frameDt;
-            while (Time.fixedDeltaTime > 0f && s_fixedAccumulator >= Time.fixedDeltaTime)
+            s_fixedAccumulator += deltaTime * Time.timeScale;
+            while (s_fixedAccumulator >= Time.fixedDeltaTime)
             {
                 s_fixedAccumulator -= Time.fixedDeltaTime;
-                Time.fixedTime += Time.fixedDeltaTime;
-                Time.deltaTime = Time.fixedDeltaTime;
                 foreach (MonoBehaviour b in Running()) if (Live(b)) Send(b, "FixedUpdate");
             }
-            Time.deltaTime = frameDt;
 
             foreach (MonoBehaviour b in Running()) if (Live(b)) Send(b, "Update");
             foreach (MonoBehaviour b in Running()) if (Live(b)) Send(b, "LateUpdate");
@@ -119,12 +108,9 @@ namespace UnityEngine
             Object.s_live.Clear();
             s_pendingDestroy.Clear();
             s_fixedAccumulator = 0f;
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = Time.fixedTime = 0f;
-            Time.fixedDeltaTime = 0.02f;
-            Time.timeScale = 1f;
+            Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = 0f;
             Time.frameCount = 0;
             UnityEngine.Rendering.AsyncGPUReadback.Clear();
-            Camera.ResetAll();
             Shader.ResetAll();
             RenderTexture.ResetAll();
         }

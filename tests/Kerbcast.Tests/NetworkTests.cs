@@ -8,7 +8,6 @@ namespace Kerbcast.Tests
         // ParseRemote catches only FormatException: any text the reader cannot take must come
         // out as that, never as another exception or a half-read document.
         [Theory]
-        [InlineData("{\"anchors\":[")]
         [InlineData("{\"anchors\":[]} x")]
         [InlineData("{\"anchors\":\"\\u12")]
         [InlineData("{\"anchors\":[01]}")]

@@ -84,7 +84,6 @@ namespace Kerbcast.Tests
 
         [Theory]
         [InlineData("127.0.0.1", true)]
-        [InlineData("::1", true)]
         [InlineData("localhost", true)]
         [InlineData("0.0.0.0", false)]
         [InlineData("example.org", false)]

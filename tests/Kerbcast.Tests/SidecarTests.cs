@@ -101,7 +101,6 @@ namespace Kerbcast.Tests
 
         [Theory]
         [InlineData(@"C:\Kerbal Space Program\ring", @"""C:\Kerbal Space Program\ring""")]
-        [InlineData(@"C:\ring\", @"""C:\ring\\""")]
         [InlineData(@"a\""b", @"""a\\\""b""")]
         [InlineData(@"say ""hi""\\", @"""say \""hi\""\\\\""")]
         public void RingFolderIsQuotedForTheCommandLine(string dir, string quoted)

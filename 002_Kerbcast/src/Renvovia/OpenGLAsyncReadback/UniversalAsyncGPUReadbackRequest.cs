@@ -1,4 +1,3 @@
-using System;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -17,8 +16,6 @@ namespace Renvovia.OpenGLAsyncReadback {
 		public static UniversalAsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0) {
 			if (SystemInfo.supportsAsyncGPUReadback)
 				return new UniversalAsyncGPUReadbackRequest { _engine = AsyncGPUReadback.Request(src, mipIndex) };
-			if (!NativeReadbackLibrary.IsLoaded)
-				throw new InvalidOperationException("no asynchronous readback: the engine has none and the native library is not loaded");
 			return new UniversalAsyncGPUReadbackRequest {
 				_native = true,
 				_gl = OpenGLAsyncReadbackRequest.CreateTextureRequest(RenderTextureRegistery.GetFor(src).ToInt32(), mipIndex)

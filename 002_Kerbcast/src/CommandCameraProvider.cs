@@ -768,6 +768,8 @@ namespace Kerbcast
                     _pendingAim = null;
                     _pendingOrbit = null;                // consumed by this build
                     PendingShownFov = double.NaN;
+                    // Written again with the rig attached, so the manifest carries the feed's own limits.
+                    cam.WriteManifest(false);
                 }
                 catch { cam.Dispose(); throw; }
 

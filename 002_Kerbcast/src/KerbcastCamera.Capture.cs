@@ -225,6 +225,7 @@ namespace Kerbcast
             CaptureOrientation.ApplyReadbackFlip(_target);
             Record(timings, RenderPhase.Blit, ref t);
             UniversalAsyncGPUReadbackRequest request = UniversalAsyncGPUReadbackRequest.Request(_target, 0);
+            if (timings != null) Telemetry.ReadbackIssue.Record(Telemetry.Ms(Stopwatch.GetTimestamp() - t));
             int others = _inFlight.Count;
             _inFlight.SetCurrent(RenderWidth, RenderHeight);
             int slot = _inFlight.Issue(Time.frameCount);
@@ -283,10 +284,12 @@ namespace Kerbcast
                 }
                 return;
             }
+            long t = Stopwatch.GetTimestamp();
             if (_pixels == null || _pixels.Length < bytes) _pixels = new byte[bytes];
             NativeArray<byte>.Copy(data, 0, _pixels, 0, bytes);
             FrameMeta meta = _metas[slot];
             _ring.Write(_pixels, w, h, meta.FovDeg, meta.LiveLightTimeS, meta.Json, meta.Length);
+            if (KerbcastSettings.EnableTelemetry) Telemetry.FrameCopy.Record(Telemetry.Ms(Stopwatch.GetTimestamp() - t));
         }
 
         private static void Record(PhaseTimings timings, RenderPhase phase, ref long start)

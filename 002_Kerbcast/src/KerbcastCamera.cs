@@ -454,6 +454,12 @@ namespace Kerbcast
             var go = new GameObject("Kerbcast_" + FlightId + "_" + layer);
             Camera cam = go.AddComponent<Camera>();
             cam.CopyFrom(found[0]);
+            // Built while the main screen is throttled: the game camera's own rect and mask, not the sliver.
+            if (KerbcastCore.Instance != null && KerbcastCore.Instance.Throttle.TryGetOriginal(found[0], out Rect rect, out int mask))
+            {
+                cam.rect = rect;
+                cam.cullingMask = mask;
+            }
             cam.enabled = false;
             cam.targetTexture = _target;
             if (parent != null)
@@ -521,7 +527,7 @@ namespace Kerbcast
         /// The camera's manifest, beside its ring: its own fields, then the provider's. A tombstone
         /// is the same manifest marked as such.
         /// </summary>
-        private void WriteManifest(bool tombstone)
+        internal void WriteManifest(bool tombstone)
         {
             var inv = CultureInfo.InvariantCulture;
             Vessel vessel = Rig != null ? null : Mount.Vessel;
@@ -556,8 +562,8 @@ namespace Kerbcast
         public void Dispose() => Dispose(CameraDisposal.Normal);
 
         /// <summary>
-        /// Takes the camera down. Its ring and control file go; its manifest goes too, or, for a
-        /// camera destroyed while the scene runs, stays as a tombstone.
+        /// Takes the camera down. Its ring goes; its control file and manifest go too, or, for a
+        /// camera destroyed while the scene runs, stay, the manifest as a tombstone.
         /// </summary>
         public void Dispose(CameraDisposal disposal)
         {
@@ -568,11 +574,16 @@ namespace Kerbcast
             Rig?.Dispose();
             _ring?.Dispose();
             TryDelete(SidecarFiles.RingPath(_ringDir, FlightId));
-            TryDelete(SidecarFiles.ControlPath(_ringDir, FlightId));
             try
             {
+                // A tombstone keeps the control file beside it, so a camera built again under the
+                // same id keeps its viewers; the sweep at the next start removes both.
                 if (disposal == CameraDisposal.Destroyed) WriteManifest(true);
-                else TryDelete(SidecarFiles.InfoPath(_ringDir, FlightId));
+                else
+                {
+                    TryDelete(SidecarFiles.ControlPath(_ringDir, FlightId));
+                    TryDelete(SidecarFiles.InfoPath(_ringDir, FlightId));
+                }
             }
             catch (IOException e)
             {

@@ -51,6 +51,7 @@ namespace Kerbcast
         private string _sitesJson;
 
         public IReadOnlyList<ICamera> Cameras => _cameras;
+        internal MainScreenThrottle Throttle => _throttle;
         public CommandAuthority CommandAuthority { get; private set; }
         public CommandCameraProvider CommandProvider { get; private set; }
         public AnchorRegistry Anchors { get; private set; }
@@ -386,10 +387,12 @@ namespace Kerbcast
 
         // ---- the main screen, the sites, telemetry
 
-        // The save's switch shrinks the game's own cameras to a sliver; off puts them back.
+        // The save's switch shrinks the game's own cameras to a sliver while a viewer has a camera
+        // subscribed; off, or with none subscribed, puts them back.
         private void ApplyThrottle()
         {
-            bool on = HighLogic.CurrentGame?.Parameters?.CustomParams<KerbcastGameParameters>()?.ThrottleMainScreen == true;
+            bool on = HighLogic.CurrentGame?.Parameters?.CustomParams<KerbcastGameParameters>()?.ThrottleMainScreen == true
+                && _cameras.Exists(c => c is KerbcastCamera k && k.Subscribed);
             if (on == _throttle.Applied)
             {
                 _throttle.Enforce();
@@ -468,18 +471,31 @@ namespace Kerbcast
             Meter(sb, "world", Telemetry.WorldModelFill);
             Meter(sb, "light", Telemetry.LiveLight);
             Meter(sb, "history", Telemetry.RingTick);
+            Meter(sb, "save", Telemetry.Save);
+            Meter(sb, "load", Telemetry.Load);
+            Meter(sb, "framecopy", Telemetry.FrameCopy);
+            Meter(sb, "readbackissue", Telemetry.ReadbackIssue);
+            Meter(sb, "metabytes", Telemetry.MetaBytes, "B");
+            Rate(sb, "carries", Telemetry.BodyCarries, Telemetry.BodyCarriesTotal, now);
+            Rate(sb, "hides", Telemetry.BodyHides, Telemetry.BodyHidesTotal, now);
+            Rate(sb, "entries", Telemetry.RingEntries, LightHistoryHost.History.EntriesWritten, now);
+            Rate(sb, "galaxyskips", Telemetry.GalaxySkips, Telemetry.GalaxySkipsTotal, now);
             Debug.Log(sb.ToString());
             _gc.ResetInterval();
             _timings.ResetMax();
         }
 
-        private static void Meter(StringBuilder sb, string name, CostMeter meter)
+        private static void Meter(StringBuilder sb, string name, CostMeter meter, string unit = "ms")
         {
             CostReading r = meter.TakeInterval();
             if (!r.Seen) return;
             sb.Append(' ').Append(name).Append('=').Append(r.Ema.ToString("F2", CultureInfo.InvariantCulture))
-              .Append('/').Append(r.Max.ToString("F2", CultureInfo.InvariantCulture)).Append("ms");
+              .Append('/').Append(r.Max.ToString("F2", CultureInfo.InvariantCulture)).Append(unit);
         }
+
+        private static void Rate(StringBuilder sb, string name, RateMeter meter, long total, float now)
+            => sb.Append(' ').Append(name).Append('=')
+                 .Append(meter.TakeInterval(total, now).ToString("F1", CultureInfo.InvariantCulture)).Append("/s");
 
         // ---- the game's events, and the end
 

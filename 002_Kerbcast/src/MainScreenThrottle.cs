@@ -111,6 +111,16 @@ namespace Kerbcast
             return restored;
         }
 
+        // A captured camera's own rect and mask, as the throttle found them; false for any other.
+        public bool TryGetOriginal(UnityEngine.Camera cam, out UnityEngine.Rect rect, out int mask)
+        {
+            foreach (Saved s in _saved)
+                if (s.Camera == cam) { rect = s.Rect; mask = s.ManagesMask ? s.Mask : cam.cullingMask; return true; }
+            rect = default(UnityEngine.Rect);
+            mask = 0;
+            return false;
+        }
+
         private void Throttle(Saved s)
         {
             if (s.ManagesMask) s.Camera.cullingMask = 0;

@@ -53,7 +53,7 @@ namespace UnityEngine
 
     /// <summary>
     /// The host's side of the engine (not called by the mod): runs frames, unloads the scene,
-    /// and resets between tests. See /tmp/kb/STANDIN_API.md.
+    /// and resets between tests.
     /// </summary>
     public static class EngineLoop
     {
@@ -68,6 +68,8 @@ namespace UnityEngine
         /// </summary>
         public static void Frame(float deltaTime)
         {
+            // What was destroyed outside a frame (a scene load's Awake) is gone before this one starts.
+            RunDestroys();
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;

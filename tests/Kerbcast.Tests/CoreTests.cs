@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Kerbcast.Api;
+using KerbcastHost;
 using UnityEngine;
 using Xunit;
 
@@ -117,17 +118,28 @@ namespace Kerbcast.Tests
         }
 
         [Fact]
-        public void TheMainScreenThrottleShrinksTheGameCamerasAndPutsThemBack()
+        public void TheMainScreenThrottleShrinksTheGameCamerasWhileAViewerWatches()
         {
-            _flight.Enter();
+            string ring = _flight.Enter().RingDir;
             Camera near = KerbcastCamera.FindKspCamerasByName("Camera 00")[0];
-            ThrottleSettings throttle = KerbcastApi.Instance.Cameras.Throttle;
-            throttle.SetMainScreen(true);
-            _flight.Run(0.02);
-            MainScreenThrottlePolicy.CheapViewport(Screen.width, Screen.height, out float width, out float height);
-            Assert.Equal((0f, 0f, width, height, 0), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
-            throttle.SetMainScreen(false);
-            _flight.Run(0.02);
+            KerbcastApi.Instance.Cameras.Throttle.SetMainScreen(true);
+            _flight.Run(0.1);
+            Assert.Equal((0f, 0f, 1f, 1f, -1), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
+
+            // A viewer subscribes the part camera: 8 pixels of the screen each way, drawing nothing.
+            string control = SidecarFiles.ControlPath(ring, SmallGame.CameraPart.persistentId);
+            SidecarFiles.WriteControl(control, new ControlSnapshot { Subscribed = true, Seq = 1 });
+            _flight.Run(0.1);
+            Assert.Equal((0f, 0f, 8f / 1920, 8f / 1080, 0), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
+            // A camera made meanwhile copies the game camera as it was, not the sliver.
+            uint made = KerbcastControl.CreateCommandCamera(CommandVantage.Station("KSC", 30));
+            _flight.Run(0.1);
+            Camera copy = KerbcastControl.Find(made).NearLayer;
+            Assert.Equal((1f, 1f), (copy.rect.width, copy.rect.height));
+            Assert.NotEqual(0, copy.cullingMask);
+
+            SidecarFiles.WriteControl(control, new ControlSnapshot { Subscribed = false, Seq = 2 });
+            _flight.Run(0.1);
             Assert.Equal((0f, 0f, 1f, 1f, -1), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
         }
     }

@@ -83,6 +83,8 @@ namespace Renvovia.OpenGLAsyncReadback {
 			LoadedPath = path;
 			// Set last, so IsLoaded is true only once every delegate is bound.
 			IsLoaded = true;
+			// The updater drives the native requests every frame.
+			RuntimeInitializer.Initialize();
 			return true;
 		}
 

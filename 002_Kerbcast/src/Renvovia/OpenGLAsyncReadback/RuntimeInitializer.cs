@@ -34,11 +34,12 @@ namespace Renvovia.OpenGLAsyncReadback {
 	}
 	
 	/// <summary>
-	/// Creates the plugin updater once the native readback library is loaded.
+	/// Creates the plugin updater once the native readback library is loaded, whether that is
+	/// before the first scene or later (NativeReadbackLibrary.TryLoad calls it too).
 	/// </summary>
 	public static class RuntimeInitializer {
 		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
-		private static void Initialize() {
+		internal static void Initialize() {
 			// The instance check keeps this from creating a second updater.
 			if (NativeReadbackLibrary.IsLoaded && AsyncReadbackUpdater.instance == null) {
 				var updaterObject = new GameObject("__OpenGL Async Readback Updater__");

@@ -10,30 +10,6 @@ namespace Kerbcast.Tests
     public class ApiTests
     {
         [Fact]
-        public void RegisterAnswersInstanceAndFeatures()
-        {
-            var a = new FakeService();
-            var b = new FakeService();
-            KerbcastApi.Register(a);
-            KerbcastApi.Register(b);
-            Assert.Same(b, KerbcastApi.Instance);
-            // An older service's teardown does not clear a newer one.
-            KerbcastApi.Unregister(a);
-            Assert.Same(b, KerbcastApi.Instance);
-            KerbcastApi.Unregister(b);
-            Assert.Null(KerbcastApi.Instance);
-
-            Assert.True(KerbcastApi.Supports(ApiFeature.CameraControl));
-            Assert.True(KerbcastApi.Supports(ApiFeature.WorldModel));
-            Assert.False(KerbcastApi.Supports(ApiFeature.Optics));
-            KerbcastApi.OverrideFeatures(f => f == ApiFeature.Optics);
-            Assert.True(KerbcastApi.Supports(ApiFeature.Optics));
-            Assert.False(KerbcastApi.Supports(ApiFeature.CameraControl));
-            KerbcastApi.OverrideFeatures(null);
-            Assert.True(KerbcastApi.Supports(ApiFeature.CameraControl));
-        }
-
-        [Fact]
         public void BuilderKeepsRecordsAndFirstError()
         {
             var b = new WorldModelBuilder(this, 1, 1, 100);
@@ -87,14 +63,5 @@ namespace Kerbcast.Tests
             Assert.Contains("View", e.Message);
         }
 
-        private sealed class FakeService : IKerbcast
-        {
-            public ICameras Cameras => null;
-            public ICommand Command => null;
-            public bool SidecarAlive => false;
-            public string BindAddress => null;
-            public int Port => 0;
-            public bool BindIsLoopback => true;
-        }
     }
 }

@@ -117,5 +117,21 @@ namespace Kerbcast.Tests
             HighLogic.LoadScene(GameScenes.LOADING);
             Assert.False(File.Exists(SidecarFiles.InfoPath(ring, kerbal)));
         }
+
+        [Fact]
+        public void SlowFramesShrinkASubscribedCamerasCaptureUntilFramesAreFastAgain()
+        {
+            uint id = Fly().FlightId;
+            SidecarFiles.WriteControl(SidecarFiles.ControlPath(Ring, id), new ControlSnapshot { Subscribed = true, Seq = 1 });
+            Frames(5);
+            KerbcastCamera cam = KerbcastControl.Find(id);
+            Assert.Equal((1280, 720), (cam.RenderWidth, cam.RenderHeight));
+            // Five frames a second, far under the 15 the first step sheds below: three quarters.
+            _flight.Run(4, 0.2f);
+            Assert.Equal((960, 544), (cam.RenderWidth, cam.RenderHeight));
+            // Fast frames again, for longer than the restore dwell: full size.
+            _flight.Run(16);
+            Assert.Equal((1280, 720), (cam.RenderWidth, cam.RenderHeight));
+        }
     }
 }

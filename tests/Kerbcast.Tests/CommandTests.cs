@@ -58,6 +58,8 @@ namespace Kerbcast.Tests
                 Assert.Equal(AimResult.Ok, Command.SetAim(feed, aim, null));
                 Assert.Equal(aim.Kind.ToString(), ((CommandCameraRig)KerbcastControl.Find(feed).Rig).Aim.Kind.ToString());
             }
+            Assert.Equal(AimResult.Ok, Command.SetAim(feed, Aim.Vessel(CraftPid), null));
+            Assert.Contains(Command.Targets(feed), t => t.PersistentId == CraftPid);
         }
 
         [Theory]
@@ -113,9 +115,13 @@ namespace Kerbcast.Tests
         }
 
         [Fact]
-        public void LineOfSightSeesAPointOverheadAndNotOneBehindTheBody()
+        public void PlanningListsTheStationResolvesVantagesAndSeesAPointOverheadButNotOneBehindTheBody()
         {
             Start();
+            Assert.Equal("KSC", Command.GroundStations().Single().NodeName);
+            VantageResolution station = Command.VantageResolution(Ksc);
+            VantageResolution pad = Command.VantageResolution(new NetworkVantage { Kind = SiteKind.LaunchSite, Name = "LaunchPad", Distance = 500, Height = 5 });
+            Assert.Equal((true, 0.5, true, 10.0), (station.Known, station.FovMinDeg, pad.Known, pad.FovMinDeg));
             // 100 km over the station, and as high over the far side, in the body-relative Z-up axes.
             Vector3d up = ((Vector3d)SmallGame.Station.transform.position - SmallGame.Home.position).normalized * 700000;
             LineOfSightResult over = Command.LineOfSight(Ksc, _flight.Ut, Home, new Vec3d(up.x, up.z, up.y));
@@ -206,8 +212,10 @@ namespace Kerbcast.Tests
             }
             StationTerrain.StationInSphere(pqs, SmallGame.Home, SmallGame.Station.transform.position, out Vector3d under, out _);
             Assert.Equal(1, StationDetail.Count);
-            Assert.InRange(pqs.maxLevelAtCurrentTgtSpeed, 0, pqs.maxLevel - 1);
-            Assert.Equal(pqs.maxLevel, StationTerrain.LeafAt(pqs, under).Level);
+            // The quad under the station is split to the sphere's deepest level, past the speed cap.
+            int level = StationTerrain.LeafAt(pqs, under).Level;
+            Assert.Equal(pqs.maxLevel, level);
+            Assert.True(level > pqs.maxLevelAtCurrentTgtSpeed);
             _flight.Leave();
             Assert.Equal(0, StationDetail.Count);
         }

@@ -45,13 +45,14 @@ namespace Kerbcast.Tests
             return KerbcastCore.Instance;
         }
 
-        public void Run(double seconds)
+        // Frames of frameSeconds each (50 a second unless given) for the seconds given.
+        public void Run(double seconds, float frameSeconds = 0.02f)
         {
-            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds * 50)); i++)
+            for (int i = 0; i < Math.Max(1, (int)Math.Round(seconds / frameSeconds)); i++)
             {
-                Ut += 0.02;
+                Ut += frameSeconds;
                 Planetarium.SetUniversalTime(Ut);
-                EngineLoop.Frame(0.02f);
+                EngineLoop.Frame(frameSeconds);
             }
         }
 

@@ -380,17 +380,17 @@ namespace Kerbcast
             object v; return o.TryGetValue(key, out v) && v is string ? (string)v : "";
         }
 
-        private static double Num(Dictionary<string, object> o, string key, double fallback)
+        internal static double Num(Dictionary<string, object> o, string key, double fallback)
         {
             object v; return o.TryGetValue(key, out v) && v is double ? (double)v : fallback;
         }
 
-        private static bool Bool(Dictionary<string, object> o, string key)
+        internal static bool Bool(Dictionary<string, object> o, string key)
         {
             object v; return o.TryGetValue(key, out v) && v is bool && (bool)v;
         }
 
-        private static uint U32(Dictionary<string, object> o, string key)
+        internal static uint U32(Dictionary<string, object> o, string key)
         {
             double d = Num(o, key, 0);
             // A negative, fractional or over-range number becomes 0. For example 3.5 or 4294967296

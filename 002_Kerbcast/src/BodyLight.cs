@@ -91,8 +91,7 @@ namespace Kerbcast
                 return false;
             }
 
-            double pixelRad = fovDeg * Math.PI / 180.0 / height;
-            double radiusPx = DiscRadius(disc) / pixelRad;
+            double radiusPx = CommandCameraMath.AngleInPixels(DiscRadius(disc), fovDeg, height);
             return radiusPx >= (favoured ? OutrankPx * 0.75 : OutrankPx);
         }
 

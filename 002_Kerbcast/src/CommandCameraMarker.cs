@@ -23,6 +23,18 @@ namespace Kerbcast
             "KSP/Particles/Additive", "Legacy Shaders/Particles/Additive",
             "Particles/Additive", "KSP/Unlit", "Unlit/Texture"
         };
+
+        // The first shader found in list order wins; later names are only tried when earlier
+        // ones are not loaded. Null when none is.
+        internal static Shader FindShader()
+        {
+            foreach (var name in ShaderNames)
+            {
+                Shader sh = Shader.Find(name);
+                if (sh != null) return sh;
+            }
+            return null;
+        }
         // Warm off-white led by red: the radio-contact dot is amber
         // (1,0.78,0.28) and reads as "other craft"; warm white reads as
         // "ground", per KSP's own UI intent coding.
@@ -104,14 +116,7 @@ namespace Kerbcast
                     + mask.ToString("X8") + ")");
                 return null;
             }
-            Shader sh = null;
-            // The first shader found in list order wins; later names are only tried when earlier
-            // ones are not loaded.
-            foreach (var name in ShaderNames)
-            {
-                sh = Shader.Find(name);
-                if (sh != null) break;
-            }
+            Shader sh = FindShader();
             if (sh == null)
             {
                 UnityEngine.Debug.LogWarning(Tag + " cam=" + flightId

@@ -96,14 +96,7 @@ namespace Kerbcast
         // again on the next call.
         public static bool Available()
         {
-            if (s_sprite == null)
-            {
-                foreach (string name in CommandCameraMarker.ShaderNames)
-                {
-                    s_sprite = Shader.Find(name);
-                    if (s_sprite != null) break;
-                }
-            }
+            if (s_sprite == null) s_sprite = CommandCameraMarker.FindShader();
             if (s_colour == null)
                 s_colour = Shader.Find(ColourShader);
             return s_sprite != null && s_colour != null;
@@ -256,7 +249,7 @@ namespace Kerbcast
             CelestialBody body, DVec3 toCentre, PicturePass picture)
         {
             int w = target.width, h = target.height;
-            int maxLevel = Math.Min(OpticsModel.MaxPyramidLevel, OpticsModel.MaxLevelFor(source.width, source.height));
+            int maxLevel = OpticsModel.MaxLevelFor(source.width, source.height);
             int level;
             double share;
             OpticsModel.PyramidPlan(frame.SigmaPx, maxLevel, out level, out share);

@@ -16,7 +16,7 @@ namespace Kerbcast
             return Json(stations, null);
         }
 
-        public static string Json(IList<GroundStation> stations, IList<CatalogVessel> vessels)
+        public static string Json(IList<GroundStation> stations, IList<CatalogVessel> vessels, string lensLevels = null)
         {
             CultureInfo inv = CultureInfo.InvariantCulture;
             StringBuilder b = new StringBuilder(64 + (stations.Count * 160));
@@ -84,6 +84,7 @@ namespace Kerbcast
                         .Append(omitted.ToString(CultureInfo.InvariantCulture));
                 }
             }
+            if (lensLevels != null) b.Append(",\"lensLevels\":").Append(lensLevels);
             b.Append("}\n");
             return b.ToString();
         }

@@ -53,15 +53,7 @@ namespace Kerbcast
         {
             offset = default(DVec3);
             CelestialBody b = Body(body);
-            if (b == null || b.orbit == null)
-            {
-                return false;
-            }
-
-            // xzy swaps the orbit's y and z back into the world's order before the turn.
-            Vector3d p = b.orbit.getRelativePositionAtUT(ut).xzy;
-            offset = _turn.Rotate(new DVec3(p.x, p.y, p.z));
-            return CommandCameraMath.Finite(offset.X);
+            return b != null && b.orbit != null && new PicturePass.OrbitConic { Orbit = b.orbit, Turn = _turn }.Offset(ut, out offset);
         }
     }
 }

@@ -86,7 +86,6 @@ namespace Kerbcast
                 Picture = new PicturePass(PictureCraft, () => PositionWorld, () => NearLayer, () => _target,
                     NativeFar, ReachFar, () => ScaledLayer);
                 _projector = new AnchorProjector(flightId);
-                Directory.CreateDirectory(ringDir);
                 _ring = new FrameRing(SidecarFiles.RingPath(ringDir, flightId), ringSlots, width, height, AnchorProjector.MetaSlotBytes);
                 WriteManifest(false);
             }
@@ -552,11 +551,7 @@ namespace Kerbcast
             if (tombstone) sb.Append(",\n  \"tombstone\": true");
             if (!string.IsNullOrEmpty(_extraManifest)) sb.Append(",\n").Append(_extraManifest);
             sb.Append("\n}\n");
-            string path = SidecarFiles.InfoPath(_ringDir, FlightId);
-            // Written whole beside, then moved over, so the sidecar never reads half of it.
-            File.WriteAllText(path + ".tmp", sb.ToString());
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(path + ".tmp", path);
+            SidecarFiles.WriteWhole(SidecarFiles.InfoPath(_ringDir, FlightId), sb.ToString());
         }
 
         public void Dispose() => Dispose(CameraDisposal.Normal);

@@ -264,9 +264,9 @@ namespace Kerbcast
                 else if (op == "aim") r.Op = CommandRequestOp.Aim;
                 else if (op != "create") throw new FormatException("unknown op '" + op + "'");
                 r.NetworkId = Str(o, "networkId") ?? "";
-                r.BaseRevision = (long)Num(o, "baseRevision", -1);
+                r.BaseRevision = (long)AnchorSpec.Num(o, "baseRevision", -1);
                 r.Name = Str(o, "name");
-                r.FlightId = (uint)Num(o, "flightId", 0);
+                r.FlightId = AnchorSpec.U32(o, "flightId");
                 if (o.TryGetValue("vantages", out object list) && list is List<object> vantages)
                     foreach (object item in vantages)
                     {
@@ -276,16 +276,16 @@ namespace Kerbcast
                         {
                             Vantage = Vantage(v.TryGetValue("vantage", out object at) ? at as Dictionary<string, object> : null),
                             Label = Str(v, "label"),
-                            Fallback = v.TryGetValue("fallback", out object f) && f is bool b && b,
+                            Fallback = AnchorSpec.Bool(v, "fallback"),
                         });
                     }
                 if (o.TryGetValue(r.Op == CommandRequestOp.Aim ? "aim" : "watch", out object aim) && aim is Dictionary<string, object> a)
-                    r.Aim = new CommandAimSpec { Kind = Str(a, "kind") ?? "", PersistentId = (uint)Num(a, "persistentId", 0), FramingMarginM = Num(a, "framingMarginM", 0) };
+                    r.Aim = new CommandAimSpec { Kind = Str(a, "kind") ?? "", PersistentId = AnchorSpec.U32(a, "persistentId"), FramingMarginM = AnchorSpec.Num(a, "framingMarginM", 0) };
                 if (o.TryGetValue("options", out object opts) && opts is Dictionary<string, object> t)
                 {
-                    r.MinHoldUt = Num(t, "minHoldUt", double.NaN);
-                    r.MinHoldRealSeconds = Num(t, "minHoldRealSeconds", double.NaN);
-                    r.MarginStops = Num(t, "marginStops", double.NaN);
+                    r.MinHoldUt = AnchorSpec.Num(t, "minHoldUt", double.NaN);
+                    r.MinHoldRealSeconds = AnchorSpec.Num(t, "minHoldRealSeconds", double.NaN);
+                    r.MarginStops = AnchorSpec.Num(t, "marginStops", double.NaN);
                 }
             }
             catch (FormatException e)
@@ -302,18 +302,16 @@ namespace Kerbcast
             if (v == null) return null;
             switch (Str(v, "kind"))
             {
-                case "launchSite": return CommandVantage.LaunchSite(Str(v, "site"), Num(v, "distance", 500), Num(v, "bearing", 180), Num(v, "height", 5));
-                case "station": return CommandVantage.Station(Str(v, "station"), Num(v, "height", 30));
-                case "surface": return CommandVantage.Surface(Str(v, "body"), Num(v, "latitude", double.NaN), Num(v, "longitude", double.NaN), Num(v, "height", 5));
-                case "vessel": return CommandVantage.Vessel((uint)Num(v, "persistentId", 0));
+                case "launchSite": return CommandVantage.LaunchSite(Str(v, "site"), AnchorSpec.Num(v, "distance", 500), AnchorSpec.Num(v, "bearing", 180), AnchorSpec.Num(v, "height", 5));
+                case "station": return CommandVantage.Station(Str(v, "station"), AnchorSpec.Num(v, "height", 30));
+                case "surface": return CommandVantage.Surface(Str(v, "body"), AnchorSpec.Num(v, "latitude", double.NaN), AnchorSpec.Num(v, "longitude", double.NaN), AnchorSpec.Num(v, "height", 5));
+                case "vessel": return CommandVantage.Vessel(AnchorSpec.U32(v, "persistentId"));
                 default: return null;
             }
         }
 
         private static string Str(Dictionary<string, object> o, string key) => o.TryGetValue(key, out object v) ? v as string : null;
 
-        private static double Num(Dictionary<string, object> o, string key, double fallback)
-            => o.TryGetValue(key, out object v) && v is double d ? d : fallback;
 
         // ---- the cameras
 
@@ -432,18 +430,13 @@ namespace Kerbcast
                     Loaded = v.loaded, Active = v == FlightGlobals.ActiveVessel
                 });
             }
-            string json = GroundStationList.Json(stations, vessels);
             // The lens levels the settings give ride along, for the viewers' lens graph.
-            string lens = LensLevelsStatus.Json(_settings);
-            if (lens != null) json = json.Substring(0, json.LastIndexOf('}')) + ",\"lensLevels\":" + lens + "}\n";
+            string json = GroundStationList.Json(stations, vessels, LensLevelsStatus.Json(_settings));
             if (json == _sitesJson) return;
             string path = Path.Combine(RingDir, GroundStationList.FileName);
             try
             {
-                // Written beside, then moved over, so the sidecar never reads half of it.
-                File.WriteAllText(path + ".tmp", json);
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(path + ".tmp", path);
+                SidecarFiles.WriteWhole(path, json);
                 _sitesJson = json;
             }
             catch (IOException e)

@@ -18,8 +18,7 @@ namespace Kerbcast
         // Logged once, or every failed change repeats it.
         private static bool _saveFailureLogged;
 
-        private static string FilePath
-            => Path.Combine(KSPUtil.ApplicationRootPath, "GameData", "Kerbcast", "PluginData", "settings.cfg");
+        private static string FilePath => KerbcastSettings.FilePath;
 
         public static LockReservation Reservation
         {

@@ -33,7 +33,7 @@ namespace Kerbcast
             {
                 if (part == null) continue;
                 List<MuMechModuleHullCamera> modules = part.FindModulesImplementing<MuMechModuleHullCamera>();
-                for (int i = 0; modules != null && i < modules.Count; i++)
+                for (int i = 0; i < modules.Count; i++)
                     Add(cams, vessel, existingFlightIds, CameraId.PartCameraWireId(part.flightID, i), "part", () => new HullcamMount(part, modules[i]));
             }
             foreach (Part part in vessel.parts)

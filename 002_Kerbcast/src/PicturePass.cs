@@ -23,7 +23,7 @@ namespace Kerbcast
             public Renderer Shell;
         }
 
-        private struct OrbitConic : IConic
+        internal struct OrbitConic : IConic
         {
             public Orbit Orbit;
             public DQuat Turn;

@@ -58,12 +58,7 @@ namespace Kerbcast
             int layer = CommandCameraMarker.PickLayer(cam.cullingMask);
             // Without a layer the camera draws, a point could not be seen, so no batch is made.
             if (layer < 0) return null;
-            Shader shader = null;
-            foreach (string name in CommandCameraMarker.ShaderNames)
-            {
-                shader = Shader.Find(name);
-                if (shader != null) break;
-            }
+            Shader shader = CommandCameraMarker.FindShader();
             if (shader == null)
             {
                 Debug.LogWarning("[Kerbcast][PICTURE] points of light off: none of " + string.Join(", ", CommandCameraMarker.ShaderNames) + " found");

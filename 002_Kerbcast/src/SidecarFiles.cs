@@ -20,6 +20,14 @@ namespace Kerbcast
 
         private static string Id(uint flightId) => flightId.ToString(CultureInfo.InvariantCulture);
 
+        // A manifest or list written whole beside, then moved over, so the sidecar never reads half of it.
+        public static void WriteWhole(string path, string text)
+        {
+            File.WriteAllText(path + ".tmp", text);
+            if (File.Exists(path)) File.Delete(path);
+            File.Move(path + ".tmp", path);
+        }
+
         // ---- <flightId>.control.bin: the viewer's controls (ControlSnapshot), written by the sidecar.
         //  0 magic u32 "KCCT"     4 version i32     8 Seq i64        16 FieldsPresent u32
         // 20 Subscribed u32      24 LayersMask u32 28 Width u32     32 Height u32
@@ -60,7 +68,6 @@ namespace Kerbcast
             if (r.ReadUInt32() != ControlMagic || r.ReadInt32() != ControlVersion) return false;
             long seq = r.ReadInt64();
             uint p = r.ReadUInt32();
-            s.FieldsPresent = p;
             s.Seq = seq;
             s.Subscribed = r.ReadUInt32() != 0;
             s.HasLayers = Has(p, ControlField.Layers);

@@ -17,8 +17,6 @@ KSPUtil.ApplicationRootPath = Path.Combine(AppContext.BaseDirectory, "game") + P
 AssemblyLoader.LoadPlugins();
 HighLogic.LoadScene(GameScenes.LOADING);
 SmallGame.Build();
-foreach (string name in new[] { "Camera 00", "Camera 01", "Camera ScaledSpace", "GalaxyCamera" })
-    UnityEngine.Object.DontDestroyOnLoad(new GameObject(name).AddComponent<Camera>().gameObject);
 HighLogic.LoadScene(GameScenes.FLIGHT);
 
 Console.WriteLine("[Host] flight scene up");

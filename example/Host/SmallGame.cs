@@ -17,6 +17,8 @@ namespace KerbcastHost
         public static Vessel Craft;
         public static Part Pod, CameraPart;
         public static CommNetHome Station;
+        // The game's own cameras on the main screen, which the mod's cameras copy.
+        public static readonly string[] GameCameras = { "Camera 00", "Camera 01", "Camera ScaledSpace", "GalaxyCamera" };
 
         // Builds the game at the given time, or at the time of the save already in the game folder. Its
         // objects outlive scene changes, as the game's planetary system does.
@@ -91,6 +93,8 @@ namespace KerbcastHost
             Planetarium.SetUniversalTime(ut);
             Craft.protoVessel = new ProtoVessel(Craft);
             HighLogic.CurrentGame.flightState.protoVessels.Add(Craft.protoVessel);
+            foreach (string name in GameCameras)
+                Keep(new GameObject(name)).AddComponent<Camera>();
         }
 
         // Takes the game away: every object (the engine's too), the registries, the loaded assemblies.

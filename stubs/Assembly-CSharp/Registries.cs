@@ -47,12 +47,6 @@ public class FlightGlobals
         return vessel != null;
     }
 
-    public static bool FindVessel(Guid id, out Vessel vessel)
-    {
-        vessel = Vessels.Find(v => v != null && v.id == id);
-        return vessel != null;
-    }
-
     public static bool FindLoadedPart(uint persistentId, out Part part)
     {
         part = null;

@@ -88,7 +88,7 @@ namespace UnityEngine
 
         /// <summary>
         /// A new object of the source's type with its fields copied: every field of the engine's
-        /// own types, and the serialized ones (public or [SerializeField]) of the mod's and the game's,
+        /// own types, and the public ones of the mod's and the game's,
         /// as the engine copies them. Fields of Object, Component, Behaviour and MonoBehaviour stay fresh.
         /// </summary>
         internal static Object FieldCopy(Object src)
@@ -98,7 +98,7 @@ namespace UnityEngine
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     bool engine = t.Assembly == typeof(Object).Assembly;
-                    if (!engine && (f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))) continue;
+                    if (!engine && !f.IsPublic) continue;
                     object v = f.GetValue(src);
                     if (v is Array a) v = a.Clone();
                     f.SetValue(copy, v);
@@ -111,7 +111,7 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (Object o in s_live)
             {
-                if (!(o is T t) || o.m_destroyed) continue;
+                if (!(o is T t)) continue;
                 if (o is Component c && !c.gameObject.activeInHierarchy) continue;
                 if (o is GameObject g && !g.activeInHierarchy) continue;
                 found.Add(t);
@@ -188,7 +188,7 @@ namespace UnityEngine
         public Component GetComponent(Type type)
         {
             foreach (Component c in m_components)
-                if (type.IsInstanceOfType(c) && !c.m_destroyed) return c;
+                if (type.IsInstanceOfType(c)) return c;
             return null;
         }
         public T GetComponentInChildren<T>(bool includeInactive)
@@ -213,7 +213,7 @@ namespace UnityEngine
         {
             if (!includeInactive && !go.activeInHierarchy) return;
             foreach (Component c in go.m_components)
-                if (c is T t && !c.m_destroyed) results.Add(t);
+                if (c is T t) results.Add(t);
             foreach (Transform child in go.m_transform.m_children)
                 Collect(child.gameObject, includeInactive, results);
         }
@@ -275,7 +275,7 @@ namespace UnityEngine
             map[st] = t;
             foreach (Component c in src.m_components)
             {
-                if (c is Transform || c.m_destroyed) continue;
+                if (c is Transform) continue;
                 var cc = (Component)FieldCopy(c);
                 go.Attach(cc);
                 if (cc is Behaviour b) b.enabled = ((Behaviour)c).enabled;
@@ -435,20 +435,22 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
 
-        public Matrix4x4 localToWorldMatrix
+        public Vector3 TransformVector(Vector3 v)
         {
-            get
-            {
-                Matrix4x4 m = Matrix4x4.TRS(m_localPosition, m_localRotation, m_localScale);
-                return m_parent != null ? m_parent.localToWorldMatrix * m : m;
-            }
+            Vector3 local = m_localRotation * Vector3.Scale(m_localScale, v);
+            return m_parent != null ? m_parent.TransformVector(local) : local;
         }
-        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-
-        public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            Vector3 local = m_localRotation * Vector3.Scale(m_localScale, p) + m_localPosition;
+            return m_parent != null ? m_parent.TransformPoint(local) : local;
+        }
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            Vector3 q = Quaternion.Inverse(m_localRotation) * ((m_parent != null ? m_parent.InverseTransformPoint(p) : p) - m_localPosition);
+            return new Vector3(Div(q.x, m_localScale.x), Div(q.y, m_localScale.y), Div(q.z, m_localScale.z));
+        }
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
 
         /// <summary>Turns by Euler angles about the object's own axes.</summary>
         public void Rotate(Vector3 eulers) => localRotation = m_localRotation * Quaternion.Euler(eulers.x, eulers.y, eulers.z);
@@ -475,9 +477,6 @@ namespace UnityEngine
             return false;
         }
     }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class AddComponentMenu : Attribute

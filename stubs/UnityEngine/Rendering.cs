@@ -25,11 +25,11 @@ namespace UnityEngine
                 Mesh m = LocalMesh();
                 if (m == null) return new Bounds(transform.position, Vector3.zero);
                 Bounds lb = m.bounds;
-                Matrix4x4 w = transform.localToWorldMatrix;
-                var b = new Bounds(w.MultiplyPoint3x4(lb.center), Vector3.zero);
+                Transform w = transform;
+                var b = new Bounds(w.TransformPoint(lb.center), Vector3.zero);
                 Vector3 e = lb.extents;
                 for (int i = 0; i < 8; i++)
-                    b.Encapsulate(w.MultiplyPoint3x4(lb.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z)));
+                    b.Encapsulate(w.TransformPoint(lb.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z)));
                 return b;
             }
         }
@@ -156,9 +156,6 @@ namespace UnityEngine
         private static readonly Dictionary<string, (string, ShaderPropertyType)[]> s_builtIn = new Dictionary<string, (string, ShaderPropertyType)[]>
         {
             ["Hidden/Internal-Colored"] = new[] { ("_Color", ShaderPropertyType.Color), ("_SrcBlend", ShaderPropertyType.Float), ("_DstBlend", ShaderPropertyType.Float), ("_ZWrite", ShaderPropertyType.Float), ("_ZTest", ShaderPropertyType.Float), ("_Cull", ShaderPropertyType.Float), ("_ZBias", ShaderPropertyType.Float) },
-            ["Legacy Shaders/Particles/Additive"] = new[] { ("_TintColor", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture), ("_InvFade", ShaderPropertyType.Range) },
-            ["Particles/Additive"] = new[] { ("_TintColor", ShaderPropertyType.Color), ("_MainTex", ShaderPropertyType.Texture), ("_InvFade", ShaderPropertyType.Range) },
-            ["Unlit/Texture"] = new[] { ("_MainTex", ShaderPropertyType.Texture) },
         };
 
         private Shader(string name)
@@ -233,7 +230,7 @@ namespace UnityEngine
         public Vector4 GetVector(int id) => m_values.TryGetValue(id, out object v) && v is Vector4 w ? w : default(Vector4);
     }
 
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
     public enum TextureWrapMode { Clamp = 1 }
     public enum TextureFormat { RGBA32 = 4 }
     public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }

@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         public static float unscaledTime { get; set; }
         public static float unscaledDeltaTime { get; set; }
-        public static float realtimeSinceStartup { get; set; }
+        public static float realtimeSinceStartup => unscaledTime;
         public static float fixedDeltaTime { get; } = 0.02f;
         public static float timeScale { get; } = 1f;
         public static int frameCount { get; set; }
@@ -73,7 +73,6 @@ namespace UnityEngine
             Time.frameCount++;
             Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.realtimeSinceStartup += deltaTime;
 
             foreach (MonoBehaviour b in Running())
                 if (!b.m_started && b.isActiveAndEnabled) { b.m_started = true; Send(b, "Start"); }
@@ -97,7 +96,7 @@ namespace UnityEngine
         {
             RunDestroys();
             foreach (Object o in Object.s_live.ToArray())
-                if (o is GameObject g && !g.m_destroyed && g.transform.parent == null && !g.m_keep)
+                if (o is GameObject g && g.transform.parent == null && !g.m_keep)
                     g.DestroyNow();
         }
 
@@ -107,10 +106,9 @@ namespace UnityEngine
             foreach (Object o in Object.s_live.ToArray())
                 if (o is GameObject g && g.transform.parent == null) g.DestroyNow();
             foreach (Object o in Object.s_live.ToArray()) o.DestroyNow();
-            Object.s_live.Clear();
             s_pendingDestroy.Clear();
             s_fixedAccumulator = 0f;
-            Time.unscaledTime = Time.unscaledDeltaTime = Time.realtimeSinceStartup = 0f;
+            Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
             UnityEngine.Rendering.AsyncGPUReadback.Clear();
             Shader.ResetAll();

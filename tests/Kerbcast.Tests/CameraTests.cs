@@ -15,13 +15,7 @@ namespace Kerbcast.Tests
         private const uint CraftPid = 1001, UnknownId = 12345;
         private readonly Flight _flight = new Flight();
 
-        public CameraTests() => LightHistoryHost.History.SetLightSpeed(null);
-
-        public void Dispose()
-        {
-            _flight.Dispose();
-            LightHistoryHost.History.SetLightSpeed(null);
-        }
+        public void Dispose() => _flight.Dispose();
 
         private static ICameras Cameras => KerbcastApi.Instance.Cameras;
 
@@ -122,7 +116,7 @@ namespace Kerbcast.Tests
         public void SlowFramesShrinkASubscribedCamerasCaptureUntilFramesAreFastAgain()
         {
             uint id = Fly().FlightId;
-            SidecarFiles.WriteControl(SidecarFiles.ControlPath(Ring, id), new ControlSnapshot { Subscribed = true, Seq = 1 });
+            _flight.Subscribe(id);
             Frames(5);
             KerbcastCamera cam = KerbcastControl.Find(id);
             Assert.Equal((1280, 720), (cam.RenderWidth, cam.RenderHeight));

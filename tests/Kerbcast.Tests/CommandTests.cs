@@ -37,7 +37,7 @@ namespace Kerbcast.Tests
         // The feed subscribed by a viewer for a second: its newest frame's metadata.
         private string Meta(uint id)
         {
-            SidecarFiles.WriteControl(SidecarFiles.ControlPath(Ring, id), new ControlSnapshot { Subscribed = true, Seq = 1 });
+            _flight.Subscribe(id);
             _flight.Run(1);
             return Encoding.UTF8.GetString(FrameRing.ReadNewest(SidecarFiles.RingPath(Ring, id)).Meta);
         }
@@ -200,7 +200,7 @@ namespace Kerbcast.Tests
             HighLogic.CurrentGame.Parameters.CustomParams<KerbcastGameParameters>().StationDetailedGround = true;
             uint id = KerbcastControl.CreateCommandCamera(CommandVantage.Station("KSC", 30));
             _flight.Run(0.1);
-            SidecarFiles.WriteControl(SidecarFiles.ControlPath(Ring, id), new ControlSnapshot { Subscribed = true, Seq = 1 });
+            _flight.Subscribe(id);
             // The terrain follows a target racing round the body, so the stock speed cap stays
             // under the sphere's deepest level.
             PQS pqs = SmallGame.Home.pqsController;

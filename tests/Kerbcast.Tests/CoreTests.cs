@@ -75,7 +75,7 @@ namespace Kerbcast.Tests
                 Assert.Null(_flight.Enter());
                 _flight.Run(0.5);
                 Assert.Null(KerbcastApi.Instance);
-                Assert.All(UnityEngine.Object.FindObjectsOfType<Camera>(), c => Assert.Contains(c.name, Flight.GameCameras));
+                Assert.All(UnityEngine.Object.FindObjectsOfType<Camera>(), c => Assert.Contains(c.name, SmallGame.GameCameras));
             }
             finally
             {
@@ -127,8 +127,7 @@ namespace Kerbcast.Tests
             Assert.Equal((0f, 0f, 1f, 1f, -1), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
 
             // A viewer subscribes the part camera: 8 pixels of the screen each way, drawing nothing.
-            string control = SidecarFiles.ControlPath(ring, SmallGame.CameraPart.persistentId);
-            SidecarFiles.WriteControl(control, new ControlSnapshot { Subscribed = true, Seq = 1 });
+            _flight.Subscribe(SmallGame.CameraPart.persistentId);
             _flight.Run(0.1);
             Assert.Equal((0f, 0f, 8f / 1920, 8f / 1080, 0), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
             // A camera made meanwhile copies the game camera as it was, not the sliver.
@@ -138,7 +137,7 @@ namespace Kerbcast.Tests
             Assert.Equal((1f, 1f), (copy.rect.width, copy.rect.height));
             Assert.NotEqual(0, copy.cullingMask);
 
-            SidecarFiles.WriteControl(control, new ControlSnapshot { Subscribed = false, Seq = 2 });
+            SidecarFiles.WriteControl(SidecarFiles.ControlPath(ring, SmallGame.CameraPart.persistentId), new ControlSnapshot { Subscribed = false, Seq = 2 });
             _flight.Run(0.1);
             Assert.Equal((0f, 0f, 1f, 1f, -1), (near.rect.x, near.rect.y, near.rect.width, near.rect.height, near.cullingMask));
         }

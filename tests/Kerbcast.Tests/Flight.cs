@@ -12,7 +12,6 @@ namespace Kerbcast.Tests
     internal sealed class Flight : IDisposable
     {
         public const double StartUt = 1000;
-        public static readonly string[] GameCameras = { "Camera 00", "Camera 01", "Camera ScaledSpace", "GalaxyCamera" };
 
         public readonly string Root = Path.Combine(Path.GetTempPath(), "kb-flight-" + Guid.NewGuid().ToString("N"));
         public double Ut = StartUt;
@@ -27,6 +26,8 @@ namespace Kerbcast.Tests
             typeof(KerbcastApiImpl).GetField("shared", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             Directory.CreateDirectory(Root);
             KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
+            LightHistoryHost.History.SetLightSpeed(null);
+            LightHistoryHost.History.Clear();
         }
 
         // The first time, the mod is loaded and the game built; the core of the scene is returned.
@@ -37,8 +38,6 @@ namespace Kerbcast.Tests
                 AssemblyLoader.Add(typeof(KerbcastCore).Assembly);
                 HighLogic.LoadScene(GameScenes.LOADING);
                 SmallGame.Build(Ut);
-                foreach (string name in GameCameras)
-                    UnityEngine.Object.DontDestroyOnLoad(new GameObject(name).AddComponent<Camera>().gameObject);
             }
             HighLogic.LoadScene(scene);
             _ringDir = KerbcastCore.Instance?.RingDir ?? _ringDir;
@@ -56,12 +55,18 @@ namespace Kerbcast.Tests
             }
         }
 
+        // A viewer subscribes the camera, as the sidecar writes it.
+        public void Subscribe(uint id)
+            => SidecarFiles.WriteControl(SidecarFiles.ControlPath(KerbcastCore.Instance.RingDir, id), new ControlSnapshot { Subscribed = true, Seq = 1 });
+
         // To a scene the mod does not run in.
         public void Leave() => HighLogic.LoadScene(GameScenes.TRACKSTATION);
 
         public void Dispose()
         {
             SmallGame.Reset();
+            LightHistoryHost.History.SetLightSpeed(null);
+            LightHistoryHost.History.Clear();
             KerbcastSidecarHost.Stop();
             KSPUtil.ApplicationRootPath = _oldRoot;
             KerbcastSettings.Load();

@@ -16,18 +16,7 @@ namespace Kerbcast.Tests
         private readonly Flight _flight = new Flight();
         private Vessel _far;
 
-        public LightHistoryTests()
-        {
-            LightHistoryHost.History.SetLightSpeed(null);
-            LightHistoryHost.History.Clear();
-        }
-
-        public void Dispose()
-        {
-            _flight.Dispose();
-            LightHistoryHost.History.SetLightSpeed(null);
-            LightHistoryHost.History.Clear();
-        }
+        public void Dispose() => _flight.Dispose();
 
         // The game as the loader starts it, with the dev marker and a light speed in the settings,
         // the pad craft and one in a 300 km orbit, flown for some seconds in flight; the orbiting

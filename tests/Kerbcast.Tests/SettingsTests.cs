@@ -11,26 +11,23 @@ namespace Kerbcast.Tests
 {
     public class SettingsTests : IDisposable
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "kb-settings-" + Guid.NewGuid().ToString("N"));
-        private readonly string _oldRoot = KSPUtil.ApplicationRootPath;
+        // A game folder of its own, no scene entered.
+        private readonly Flight _flight = new Flight();
         private readonly List<string> _warnings = new List<string>();
 
         public SettingsTests()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(KerbcastSettingsPath));
-            KSPUtil.ApplicationRootPath = _root + Path.DirectorySeparatorChar;
             UnityEngine.Debug.LogSink = (t, text) => { if (t == LogType.Warning) _warnings.Add(text); };
         }
 
         public void Dispose()
         {
             UnityEngine.Debug.LogSink = null;
-            KSPUtil.ApplicationRootPath = _oldRoot;
-            KerbcastSettings.Load();   // the static switches back to their defaults
-            Directory.Delete(_root, true);
+            _flight.Dispose();
         }
 
-        private string KerbcastSettingsPath => Path.Combine(_root, "GameData", "Kerbcast", "PluginData", "settings.cfg");
+        private static string KerbcastSettingsPath => KerbcastSettings.FilePath;
 
         private static string Shipped([CallerFilePath] string here = null)
             => Path.Combine(Path.GetDirectoryName(here), "..", "..", "002_Kerbcast", "GameData", "Kerbcast", "PluginData", "settings.cfg");

@@ -13,18 +13,17 @@ namespace Kerbcast.Tests
 {
     public class SidecarTests : IDisposable
     {
-        private readonly string _ring = Path.Combine(Path.GetTempPath(), "kb-sidecar-" + Guid.NewGuid().ToString("N"), "ring dir");
         private readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
         // A session of its own: the API started here takes this test's thread for the main one.
         private readonly Flight _flight = new Flight();
+        private readonly string _ring;
 
-        public SidecarTests() => Directory.CreateDirectory(_ring);
+        public SidecarTests() => Directory.CreateDirectory(_ring = Path.Combine(_flight.Root, "ring dir"));
 
         public void Dispose()
         {
             _flight.Dispose();
             _http.Dispose();
-            Directory.Delete(Path.GetDirectoryName(_ring), true);
         }
 
         [Fact]
@@ -98,20 +97,15 @@ namespace Kerbcast.Tests
             return port;
         }
 
-        // The stand-in sidecar as the build leaves it beside the tests (artifacts layout, or the
-        // projects' own bin folders).
+        // The stand-in sidecar as the build leaves it in its project's bin folder.
         private static string StandIn()
         {
             string exe = OperatingSystem.IsWindows() ? "kerbcast-sidecar.exe" : "kerbcast-sidecar";
             string d = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
-            string leaf = Path.GetFileName(d), parent = Path.GetFileName(Path.GetDirectoryName(d));
-            string[] candidates =
-            {
-                Path.Combine(d, "..", "..", "Sidecar", leaf, exe),
-                Path.Combine(d, "..", "..", "..", "..", "..", "stubs", "sidecar", "bin", parent, leaf, exe),
-            };
-            foreach (string c in candidates) if (File.Exists(c)) return Path.GetFullPath(c);
-            throw new FileNotFoundException("the stand-in sidecar is not built", candidates[0]);
+            string c = Path.Combine(d, "..", "..", "..", "..", "..", "stubs", "sidecar", "bin",
+                Path.GetFileName(Path.GetDirectoryName(d)), Path.GetFileName(d), exe);
+            if (!File.Exists(c)) throw new FileNotFoundException("the stand-in sidecar is not built", c);
+            return Path.GetFullPath(c);
         }
     }
 }

@@ -296,7 +296,7 @@ namespace Kerbcast
                     p, centreAtT, centreNow, spin, dt);
                 Vector3d v = new Vector3d(bodyFixed.X, bodyFixed.Y, bodyFixed.Z);
                 return b.Radius + b.TerrainAltitude(
-                    b.GetLatitude(v), b.GetLongitude(v), false);
+                    b.GetLatitude(v), b.GetLongitude(v), !b.ocean);
             };
 
             // radiusMax bounds the terrain, so the sampler can skip stretches that lie above it.

@@ -70,7 +70,7 @@ namespace Kerbcast
 			// Invariant culture, so the log always uses a point as the decimal separator.
 			var inv = System.Globalization.CultureInfo.InvariantCulture;
 			double msPerToggle = s_sumToggles > 0 ? s_toggleMs / s_sumToggles : 0;
-			Debug.Log("[Kerbcast][PICTURE] hide cost over " + s_frames + " frames: meanMs=" + (s_sumMs / s_frames).ToString("F4", inv) +
+			UnityEngine.Debug.Log("[Kerbcast][PICTURE] hide cost over " + s_frames + " frames: meanMs=" + (s_sumMs / s_frames).ToString("F4", inv) +
 				" maxMs=" + s_maxMs.ToString("F4", inv) +
 				" collectMs/frame=" + (s_collectMs / s_frames).ToString("F4", inv) +
 				" toggleMs/frame=" + (s_toggleMs / s_frames).ToString("F4", inv) +

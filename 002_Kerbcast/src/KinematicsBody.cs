@@ -32,11 +32,13 @@ namespace Kerbcast
             // degree; with SpinDegPerS 0 the offset is left as is.
             double a = w * (ut - AxesUt);
             double ca = Math.Cos(a), sa = Math.Sin(a);
-            // Rotates only the X and Y components, which is a turn about the world Z axis.
-            DVec3 position = new DVec3(offset.X * ca - offset.Y * sa, offset.X * sa + offset.Y * ca, offset.Z);
-            // Surface velocity is the spin rate crossed with the position about Z. It is zero for
+            // Rotates only the AxisX and AxisY components, which is a turn about the spin axis AxisZ.
+            double ox = DVec3.Dot(offset, AxisX), oy = DVec3.Dot(offset, AxisY);
+            double px = ox * ca - oy * sa, py = ox * sa + oy * ca;
+            DVec3 position = offset + AxisX * (px - ox) + AxisY * (py - oy);
+            // Surface velocity is the spin rate crossed with the position about AxisZ. It is zero for
             // a body with no spin.
-            velocity = new DVec3(-w * position.Y, w * position.X, 0.0);
+            velocity = AxisX * (-w * py) + AxisY * (w * px);
             return position;
         }
 
@@ -49,8 +51,8 @@ namespace Kerbcast
             // back to its latitude and longitude.
             double a = -SpinDegPerS * Kinematics.Deg2Rad * (ut - AxesUt);
             double ca = Math.Cos(a), sa = Math.Sin(a);
-            DVec3 p = new DVec3(position.X * ca - position.Y * sa, position.X * sa + position.Y * ca, position.Z);
-            double x = DVec3.Dot(p, AxisX), y = DVec3.Dot(p, AxisY), z = DVec3.Dot(p, AxisZ);
+            double x0 = DVec3.Dot(position, AxisX), y0 = DVec3.Dot(position, AxisY), z = DVec3.Dot(position, AxisZ);
+            double x = x0 * ca - y0 * sa, y = x0 * sa + y0 * ca;
             // Atan2 keeps latitude within [-90, 90] and longitude within [-180, 180], even on the
             // axis.
             latitudeDeg = Math.Atan2(z, Math.Sqrt(x * x + y * y)) / Kinematics.Deg2Rad;

@@ -376,8 +376,10 @@ namespace Kerbcast
             // At most two frames are tried, so two bodies naming each other's frames cannot loop.
             for (int chain = 0; chain < 2; chain++)
             {
+                // Unsolved in the first frame; in the second, the first frame's answer, still
+                // held in tr, lens and path.Frame, stands.
                 if (ancestor < 0 || !TryAbout(ref tree, lensBody, ancestor, t, out var eval))
-                    return PastStatus.Unsolved;
+                    return status;
 
                 path.Frame = ancestor;
                 lens = eval + lensOffset;
@@ -387,6 +389,16 @@ namespace Kerbcast
                 status = Solve(ref path, lens, arrive, c,
                     ring.MaxSpeedAbout(track, ancestor, in path.Spin, t - lo, arrival, c),
                     lo, track.EndUt, out tr);
+                // The repeated solve is compared below when it is found; otherwise the first
+                // frame's answer stands.
+                if (chain == 1)
+                {
+                    if (status == PastStatus.Found) break;
+                    tr = retained;
+                    lens = retLens;
+                    path.Frame = retainedFrame;
+                    return PastStatus.Found;
+                }
                 if (status != PastStatus.Found
                     || !ring.TryStateAt(track, tr, out var past))
                     return status;

@@ -14,7 +14,7 @@ namespace Kerbcast
         private Quaternion _sunWas;
         private readonly MaterialPropertyBlock _block = new MaterialPropertyBlock();
         private readonly List<Saved> _saved = new List<Saved>();
-        private struct Saved { public Renderer Renderer; public int Property; public Vector4 Value; }
+        private struct Saved { public Renderer Renderer; public int Property; public Vector4 Value; public bool Empty; }
         private bool _turnedLogged;
         private bool _turnedWas;
 
@@ -66,7 +66,7 @@ namespace Kerbcast
                 int property = Shader.PropertyToID(set.valueName);
                 // The current block is read first so other properties it carries are kept.
                 mesh.GetPropertyBlock(_block);
-                _saved.Add(new Saved { Renderer = mesh, Property = property, Value = _block.GetVector(property) });
+                _saved.Add(new Saved { Renderer = mesh, Property = property, Value = _block.GetVector(property), Empty = _block.isEmpty });
                 // Stored in the mesh's local frame rather than in world space.
                 _block.SetVector(property, mesh.transform.InverseTransformDirection(newForward).normalized);
                 mesh.SetPropertyBlock(_block);
@@ -83,6 +83,8 @@ namespace Kerbcast
                     var s = _saved[i];
                     // A renderer destroyed since Begin is skipped.
                     if (s.Renderer == null) continue;
+                    // A renderer that had no block before Begin gets none back, so its material applies.
+                    if (s.Empty) { s.Renderer.SetPropertyBlock(null); continue; }
                     s.Renderer.GetPropertyBlock(_block);
                     _block.SetVector(s.Property, s.Value);
                     s.Renderer.SetPropertyBlock(_block);

@@ -185,6 +185,20 @@ namespace Kerbcast.Tests
         }
 
         [Fact]
+        public void AFeedsRenderLeavesAScaledBodyWithNoPropertyBlockToItsMaterial()
+        {
+            uint feed = Start();
+            // Without planet phases the scene sun is turned to the lens for the feed's scaled render.
+            KerbcastSettings.PlanetPhases = false;
+            var mesh = SmallGame.Home.scaledBody.AddComponent<MeshRenderer>();
+            SmallGame.Home.scaledBody.AddComponent<MaterialSetDirection>().valueName = "_localLightDirection";
+            Meta(feed);
+            var block = new MaterialPropertyBlock();
+            mesh.GetPropertyBlock(block);
+            Assert.True(block.isEmpty);
+        }
+
+        [Fact]
         public void SetCommandBlankBlanksAFeedWithItsReason()
         {
             uint feed = Start();

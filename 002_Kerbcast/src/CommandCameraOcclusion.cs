@@ -270,7 +270,7 @@ namespace Kerbcast
             {
                 DVec3 local = CommandCameraMath.ToBodyFrameNow(p, centreAtT, centreNow, spin, dt);
                 Vector3d world = new Vector3d(local.X, local.Y, local.Z);
-                return b.Radius + b.TerrainAltitude(b.GetLatitude(world), b.GetLongitude(world), false);
+                return b.Radius + b.TerrainAltitude(b.GetLatitude(world), b.GetLongitude(world), !b.ocean);
             };
             double radiusMax = b.pqsController.radiusMax;
             // With a target radius the segment runs to the target itself; otherwise it is cut

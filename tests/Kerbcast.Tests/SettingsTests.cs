@@ -30,7 +30,7 @@ namespace Kerbcast.Tests
         private static string KerbcastSettingsPath => KerbcastSettings.FilePath;
 
         private static string Shipped([CallerFilePath] string here = null)
-            => Path.Combine(Path.GetDirectoryName(here), "..", "..", "002_Kerbcast", "GameData", "Kerbcast", "PluginData", "settings.cfg");
+            => Path.Combine(Path.GetDirectoryName(here), "..", "..", "Kerbcast", "GameData", "Kerbcast", "PluginData", "settings.cfg");
 
         [Fact]
         public void ShippedFileHoldsEveryDefaultAndEveryKeyIsRead()

@@ -611,20 +611,20 @@ namespace Kerbcast
                 }
 
                 solveSpin = CommandCameraRig.SpinOf(camBody);
-                BodyMotion cameraBody = BodyMotion.OnPath(body, a.Path, zup);
+                BodyMotion pathMotion = BodyMotion.OnPath(body, a.Path, zup);
                 double pathSpeed = CommandCameraForecast.SpeedBound(
-                    cameraBody, onFrame, double.NaN, double.NaN);
-                double topRadiusM;
-                double bottomRadiusM;
-                bool hasRadii = a.Path.TryRadii(out topRadiusM, out bottomRadiusM);
+                    pathMotion, onFrame, double.NaN, double.NaN);
+                double lowestRadiusM;
+                double highestRadiusM;
+                bool hasRadii = a.Path.TryRadii(out lowestRadiusM, out highestRadiusM);
                 // The spin speed bound is added unless the path's lowest radius stays at or above
                 // the spinning body's top radius. Missing radii also add it; a NaN radius fails
                 // the >= test.
-                if (!hasRadii || !solveSpin.Turns || !(topRadiusM >= solveSpin.TopRadiusM))
+                if (!hasRadii || !solveSpin.Turns || !(lowestRadiusM >= solveSpin.TopRadiusM))
                 {
                     pathSpeed += PastInstant.TurnSpeedBoundAbout(
                         in solveSpin, body.flightGlobalsIndex, pathSpeed,
-                        double.PositiveInfinity, hasRadii ? bottomRadiusM : double.NaN,
+                        double.PositiveInfinity, hasRadii ? highestRadiusM : double.NaN,
                         (eye - ToD(camBody.position)).Magnitude, speed.Value, 0.0);
                 }
 
@@ -650,10 +650,10 @@ namespace Kerbcast
 
                 // A body the picture hides or draws takes the path's own position at the found
                 // instant.
-                double drawnRadiusM;
-                DVec3 toSurface;
+                double drawnDt;
+                DVec3 drawnCentre;
                 if (picture.HidesBody(body) ||
-                    picture.TryDrawnBody(body, out toSurface, out drawnRadiusM))
+                    picture.TryDrawnBody(body, out drawnCentre, out drawnDt))
                 {
                     DVec3 onSurface;
                     if (!solving.TryAt(untilUt, out onSurface))
@@ -688,27 +688,26 @@ namespace Kerbcast
         private static DVec3 OnDrawnBody(PicturePass picture, CelestialBody b, DVec3 live)
         {
             DVec3 center;
-            double drawn;
-            if (!picture.TryDrawnBody(b, out center, out drawn))
+            double dt;
+            if (!picture.TryDrawnBody(b, out center, out dt))
             {
                 return live;
             }
             return CommandCameraMath.CarriedByBody(
                 live - ToD(b.position), center,
-                CommandCameraOcclusion.Spin(b), drawn);
+                CommandCameraOcclusion.Spin(b), dt);
         }
 
         private static bool KinematicAt(AnchorSpec a, in KinematicsBody kb, double ut,
                                         out DVec3 rel)
         {
-            DVec3 dummyVel;
+            DVec3 velocity;
             if (a.Motion == AnchorMotion.Surface)
             {
-                KinematicsBody surfaceBody = kb;
-                rel = surfaceBody.SurfaceAt(a.Latitude, a.Longitude, a.Altitude, ut, out dummyVel);
+                rel = kb.SurfaceAt(a.Latitude, a.Longitude, a.Altitude, ut, out velocity);
                 return true;
             }
-            return a.Path.TryAt(ut, out rel, out dummyVel);
+            return a.Path.TryAt(ut, out rel, out velocity);
         }
 
         // The docking face of a loaded part, expressed in the part's own frame.

@@ -457,8 +457,8 @@ namespace Kerbcast
             sb.Append(",\"inFrame\":").Append(InFrame ? "true" : "false");
             // Behind, distance and off-axis angle are written only for an anchor that is neither
             // observed nor withheld, since they give away where the subject is.
-            bool sign = !Observed && !PoseWithheld;
-            if (sign)
+            bool revealsWhere = !Observed && !PoseWithheld;
+            if (revealsWhere)
             {
                 sb.Append(",\"behind\":").Append(Behind ? "true" : "false");
                 // A NaN distance means there is no subject, so the key is left out instead of
@@ -468,7 +468,7 @@ namespace Kerbcast
             }
             if (show)
                 sb.Append(",\"apparentRadiusPx\":").Append(AnchorJson.Num(ApparentRadiusPx));
-            if (sign)
+            if (revealsWhere)
                 sb.Append(",\"angleOffAxis\":").Append(AnchorJson.Num(AngleOffAxisDeg));
             if (HasOrientation && show)
             {

@@ -536,10 +536,10 @@ namespace Kerbcast
             v.RangeM = delta.Magnitude;
             v.TooFar = v.RangeM > maxRange;
 
-            // `up` is the body's centre. `dir` is the station's local vertical, used both for the
+            // `centre` is the body's centre. `dir` is the station's local vertical, used both for the
             // subject's elevation and for the sun's.
-            DVec3 up = ToD(body.position);
-            DVec3 dir = (station - up).Normalized;
+            DVec3 centre = ToD(body.position);
+            DVec3 dir = (station - centre).Normalized;
             // A subject of unknown size is treated as 2 m in radius for the blocking test;
             // LosesSight uses the same figure.
             double targetRadius = double.IsNaN(fix.RadiusM) ? 2.0 : fix.RadiusM;
@@ -564,7 +564,7 @@ namespace Kerbcast
             }
 
             // This is the distance from the body's centre, not the height above the surface.
-            double air = CommandCameraOptics.AirAt(body, (station - up).Magnitude);
+            double air = CommandCameraOptics.AirAt(body, (station - centre).Magnitude);
             double sunElevation = double.NaN;
             if (sun != null && sun != body)
             {
@@ -1186,15 +1186,15 @@ namespace Kerbcast
 
             // The current vantage holds for the minimum time in both UT and real time; once the hold is
             // over, an alternative clearer by the margin takes over.
-            bool holding = !(ut >= _cutUt && ut - _cutUt < tuning.MinHoldUt)
+            bool holdsOver = !(ut >= _cutUt && ut - _cutUt < tuning.MinHoldUt)
                            && !(real - _cutReal < tuning.MinHoldRealSeconds);
-            // `holding` is true once both holds are over, not while one runs. Before any cut,
+            // `holdsOver` is true once both holds are over, not while one runs. Before any cut,
             // _cutUt and _cutReal are NaN, every comparison is false, and the holds count as over.
             // A UT earlier than the last cut, as when time moves back, also ends the UT hold.
             // Example with defaults: after a cut at UT 100 and real 50 s, a clearer vantage can
             // take over at UT 110 and real 53 s, and only if it beats the current score by 0.5
             // stops.
-            if (holding && best >= 0 && best != Current && scores[best] >= scores[Current] + tuning.MarginStops)
+            if (holdsOver && best >= 0 && best != Current && scores[best] >= scores[Current] + tuning.MarginStops)
             {
                 return new NetworkPick { Index = best, Reason = CutReason.Better };
             }

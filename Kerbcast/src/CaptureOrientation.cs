@@ -17,8 +17,7 @@ namespace Kerbcast
             }
             // The temporary copies rt's descriptor, so the rows land back at the same size and
             // format.
-            var td = rt.descriptor;
-            var temp = RenderTexture.GetTemporary(td);
+            var temp = RenderTexture.GetTemporary(rt.descriptor);
             // Scale -1 with offset 1 maps v to 1 - v, flipping the rows; the copy goes through a
             // temporary because rt is both source and target.
             Graphics.Blit(rt, temp, new Vector2(1f, -1f), new Vector2(0f, 1f));

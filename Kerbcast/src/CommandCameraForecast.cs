@@ -143,9 +143,9 @@ namespace Kerbcast
             var a1 = PositionAt(_aim, _aimBody, toUt);
             // Speeds are bounded relative to the station's body, so body motion shared by the
             // whole system is not counted.
-            var aimFrame = _bodies[_stationBody];
-            double ownStation = SpeedBound(_station, aimFrame, _now, toUt);
-            double ownAim = SpeedBound(_aim, aimFrame, _now, toUt);
+            var stationFrame = _bodies[_stationBody];
+            double ownStation = SpeedBound(_station, stationFrame, _now, toUt);
+            double ownAim = SpeedBound(_aim, stationFrame, _now, toUt);
 
             bool lit = _sun >= 0;
             DVec3 sun0 = default(DVec3), sun1 = default(DVec3);
@@ -154,7 +154,7 @@ namespace Kerbcast
             {
                 sun0 = CentreAt(_sun, _now);
                 sun1 = CentreAt(_sun, toUt);
-                sunSlack = BodySpeedBound(_bodies[_sun], aimFrame);
+                sunSlack = BodySpeedBound(_bodies[_sun], stationFrame);
             }
 
             var occluding = _occlusion.MaskBody;
@@ -164,7 +164,7 @@ namespace Kerbcast
                 if (b == null) continue;
                 var c0 = CentreAt(i, _now);
                 var c1 = CentreAt(i, toUt);
-                double slack = BodySpeedBound(b, aimFrame);
+                double slack = BodySpeedBound(b, stationFrame);
 
                 // A body is kept as an occluder if its distance to the sight line, at either end
                 // of the span, could close to its bound radius given the combined speed over the

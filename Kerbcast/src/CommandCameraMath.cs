@@ -232,7 +232,7 @@ namespace Kerbcast
         {
             if (double.IsNaN(sunElevationDeg))
                 return 1.0;
-            var x = (sunElevationDeg - -6) / 12;
+            var x = (sunElevationDeg - LensTwilightFromDeg) / (LensTwilightToDeg - LensTwilightFromDeg);
             if (x <= 0)
                 return 0.0;
             if (x >= 1)
@@ -373,7 +373,7 @@ namespace Kerbcast
             if (!CommandCameraMath.SegmentInsideSphere(a, b, centre, radiusMax, out t0, out t1))
                 return true;
             var seg = b - a;
-            var length2 = seg.Magnitude;
+            var trimmedLength = seg.Magnitude;
             var reach = CommandCameraMath.LandedGroundReach(lowerEnd);
             var reachAtStart = CommandCameraMath.LandedGroundReach(lowerStart);
             // Takes samples + 1 points, both ends of the shell crossing included. Lowering is full
@@ -386,9 +386,9 @@ namespace Kerbcast
                 var p = a + seg * t;
                 var down = 0.0;
                 if (lowerEnd > 0)
-                    down = System.Math.Max(down, lowerEnd * System.Math.Max(0.0, System.Math.Min(1.0, 2 - (1 - t) * length2 / reach)));
+                    down = System.Math.Max(down, lowerEnd * System.Math.Max(0.0, System.Math.Min(1.0, 2 - (1 - t) * trimmedLength / reach)));
                 if (lowerStart > 0)
-                    down = System.Math.Max(down, lowerStart * System.Math.Max(0.0, System.Math.Min(1.0, 2 - t * length2 / reachAtStart)));
+                    down = System.Math.Max(down, lowerStart * System.Math.Max(0.0, System.Math.Min(1.0, 2 - t * trimmedLength / reachAtStart)));
                 if ((p - centre).Magnitude < surfaceRadiusAt(p) - down)
                     return false;
             }
@@ -423,11 +423,11 @@ namespace Kerbcast
             if ((target - centre).Magnitude >= capping + epsilon)
                 return target;
             var inset = 2 * (capping - radius) + epsilon;
-            var forwardViewOfT = target - from;
-            var viewLength = forwardViewOfT.Magnitude;
+            var toTarget = target - from;
+            var viewLength = toTarget.Magnitude;
             if (viewLength <= inset)
                 return from;
-            return target - forwardViewOfT * (inset / viewLength);
+            return target - toTarget * (inset / viewLength);
         }
         /// <summary>
         /// Gives t0 and t1 as the part of a..b inside the sphere, each in 0..1. A line that only
@@ -559,13 +559,13 @@ namespace Kerbcast
         /// </summary>
         public static double BracketHalfPxForTan(double halfTan, double fovDeg, int rows)
         {
-            var per = System.Math.Max(1, rows);
+            var rowCount = System.Math.Max(1, rows);
             if (!(halfTan > 0))
                 return 0;
             if (double.IsInfinity(halfTan))
-                return per;
-            var pixelSize = CommandCameraMath.PixelSizeAtUnit(fovDeg, per);
-            return !(pixelSize > 0) ? per : System.Math.Min(halfTan / pixelSize, per);
+                return rowCount;
+            var pixelSize = CommandCameraMath.PixelSizeAtUnit(fovDeg, rowCount);
+            return !(pixelSize > 0) ? rowCount : System.Math.Min(halfTan / pixelSize, rowCount);
         }
         public static double SubjectSizeM(double modelRadiusM, double partsSizeM, double unknownM) => modelRadiusM > 0 ? modelRadiusM : partsSizeM > 0 ? partsSizeM : unknownM;
         public const double PlaceholderSiteHeightM = 10;
@@ -579,8 +579,8 @@ namespace Kerbcast
                 return true;
             if (!marker)
                 return false;
-            var halfPx = 2 * CommandCameraMath.BracketHalfPx(radius, distance, fovDeg, rows);
-            return halfPx >= (wasModel ? 4 : 6);
+            var bracketPx = 2 * CommandCameraMath.BracketHalfPx(radius, distance, fovDeg, rows);
+            return bracketPx >= (wasModel ? ModelLeaveBelowPx : PointBelowPx);
         }
         public static bool ShowsModel(bool decided, bool modelMatches, bool modelSetting, bool sizeGuessed) => decided & modelMatches && (modelSetting || !sizeGuessed);
         public static bool FramingFits(double radius, double distance, double fovMaxDeg)
@@ -859,8 +859,8 @@ namespace Kerbcast
         /// </summary>
         public static bool MayReach(double d0, double d1, double rate, double span, double radius)
         {
-            var fastest = Math.Max(d0 - rate * span, 0.5 * (d0 + d1 - rate * span));
-            return fastest <= radius;
+            var closest = Math.Max(d0 - rate * span, 0.5 * (d0 + d1 - rate * span));
+            return closest <= radius;
         }
 
         /// <summary>

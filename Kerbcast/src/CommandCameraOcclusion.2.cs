@@ -153,12 +153,12 @@ namespace Kerbcast
                 if (picture.HidesBody(b)) continue;
                 DVec3 centre = ToD(b.position);
                 DVec3 drawn;
-                double drawnRadius;
+                double dt;
                 // The picture's drawn position stands in for the sample-time centre, while the
                 // true centre stays as "now". The rotation into the body-fixed frame therefore
                 // still uses the real body.
-                DVec3 at = picture.TryDrawnBody(b, out drawn, out drawnRadius) ? drawn : centre;
-                if (Blocks(b, station, target, at, centre, Spin(b), drawnRadius,
+                DVec3 at = picture.TryDrawnBody(b, out drawn, out dt) ? drawn : centre;
+                if (Blocks(b, station, target, at, centre, Spin(b), dt,
                     out source, targetRadius))
                     return b.bodyName;
             }

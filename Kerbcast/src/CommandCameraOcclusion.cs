@@ -124,7 +124,7 @@ namespace Kerbcast
         /// <summary>
         /// Same question for the pass that knows how each body was DRAWN this frame.
         /// Bodies the picture hides are skipped; a body the picture drew elsewhere is
-        /// tested at its drawn centre, with the drawn range passed on as the time offset.
+        /// tested at its drawn centre, with its drawn time gap passed on as the time offset.
         /// </summary>
         public string FindDrawnOccluder(PicturePass picture, DVec3 station, DVec3 target, out string source, double targetRadius = 0.0)
         {
@@ -135,10 +135,10 @@ namespace Kerbcast
                 CelestialBody b = bodies[i];
                 if (b == null || picture.HidesBody(b)) continue;
                 DVec3 centre = ToD(b.position);
-                DVec3 eye;
-                double eyeRange;
-                DVec3 useCentre = picture.TryDrawnBody(b, out eye, out eyeRange) ? eye : centre;
-                if (Blocks(b, station, target, useCentre, centre, Spin(b), eyeRange, out source, targetRadius)) return b.bodyName;
+                DVec3 drawnCentre;
+                double drawnDt;
+                DVec3 useCentre = picture.TryDrawnBody(b, out drawnCentre, out drawnDt) ? drawnCentre : centre;
+                if (Blocks(b, station, target, useCentre, centre, Spin(b), drawnDt, out source, targetRadius)) return b.bodyName;
             }
             return null;
         }

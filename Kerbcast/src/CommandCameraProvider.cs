@@ -167,8 +167,8 @@ namespace Kerbcast
         {
             if (vantages == null || vantages.Count == 0) return "a network needs at least one vantage";
             // A network may have from 1 to 64 vantages.
-            if (vantages.Count > 64)
-                return $"a network takes at most {64} vantages";
+            if (vantages.Count > NetworkMath.MaxVantages)
+                return $"a network takes at most {NetworkMath.MaxVantages} vantages";
             if (!tuning.Valid) return "hold times and margin must be finite, 0 or more";
             for (int i = 0; i < vantages.Count; i++)
             {
@@ -382,10 +382,9 @@ namespace Kerbcast
         /// resolves finer. `named` fills the player-facing title.</summary>
         internal LensChoice LensAt(CommandCameraSite site, bool named, bool? inVacuum = null)
         {
-            var s = _settings;
-            double res1 = s.OpticsResolutionLevel1;
-            double res2 = s.OpticsResolutionLevel2;
-            double res3 = s.OpticsResolutionLevel3;
+            double res1 = _settings.OpticsResolutionLevel1;
+            double res2 = _settings.OpticsResolutionLevel2;
+            double res3 = _settings.OpticsResolutionLevel3;
             if (site.IsLaunchSite)
                 return new LensChoice(OpticsModel.ResolutionForLevel(0d, res1, res2, res3), LensKind.LaunchSite, 1,
                                       named ? "Tracking Station level 1" : null, "launch site, level 1 lens");
@@ -401,10 +400,10 @@ namespace Kerbcast
             if (!site.HasVantage || !(inVacuum ?? site.VantageInVacuum)) return station;
             // A negative step means no space lens is researched. Steps are shown to the player
             // counted from 1.
-            int step = SpaceLens.BestStep(s.SpaceLensSteps, SpaceLensTech.Researched);
-            if (step < 0 || !SpaceLens.Beats(s.SpaceLensSteps[step].Arcsec, station.Arcsec)) return station;
-            string tech = s.SpaceLensSteps[step].TechId;
-            return new LensChoice(s.SpaceLensSteps[step].Arcsec, LensKind.SpaceLens, step + 1,
+            int step = SpaceLens.BestStep(_settings.SpaceLensSteps, SpaceLensTech.Researched);
+            if (step < 0 || !SpaceLens.Beats(_settings.SpaceLensSteps[step].Arcsec, station.Arcsec)) return station;
+            string tech = _settings.SpaceLensSteps[step].TechId;
+            return new LensChoice(_settings.SpaceLensSteps[step].Arcsec, LensKind.SpaceLens, step + 1,
                                   named ? SpaceLensTech.Title(tech) : null, $"space lens step {step + 1} ({tech})");
         }
 
@@ -418,14 +417,13 @@ namespace Kerbcast
 
         private Func<OpticsLens> LensOptics(CommandCameraSite site)
         {
-            var s = _settings;
             // This returns null when deep-space optics are off. Unlike FovMinAt and LensLimitsAt,
             // it does not also check CommandCameraOptics.Available().
-            if (!s.DeepSpaceOptics) return null;
+            if (!_settings.DeepSpaceOptics) return null;
             return () =>
             {
                 var lens = LensAt(site, false);
-                return new OpticsLens(s.OpticsDefaults(lens.Arcsec), lens.Label, lens.Kind == LensKind.SpaceLens);
+                return new OpticsLens(_settings.OpticsDefaults(lens.Arcsec), lens.Label, lens.Kind == LensKind.SpaceLens);
             };
         }
 
@@ -802,8 +800,8 @@ namespace Kerbcast
             {
                 if (S.CommandCameraAnchor == "vessel")
                 {
-                    var now2 = Time.realtimeSinceStartup;
-                    if (_siteAttempts == 0) _siteFirstAttemptAt = now2;
+                    var now = Time.realtimeSinceStartup;
+                    if (_siteAttempts == 0) _siteFirstAttemptAt = now;
                     _siteAttempts++;
                     _site = CommandCameraSite.ResolveVessel(S.CommandCameraVantageName);
                     if (_site != null)
@@ -813,11 +811,11 @@ namespace Kerbcast
                     }
                     else
                     {
-                        if (!_vantageLost && now2 - _siteFirstAttemptAt < SiteRetrySeconds)
+                        if (!_vantageLost && now - _siteFirstAttemptAt < SiteRetrySeconds)
                         {
                             if (_siteAttempts == 1)
                                 UnityEngine.Debug.LogWarning($"[Kerbcast][CMDCAM] vantage vessel '{S.CommandCameraVantageName}' not found; retrying every {SiteRetryInterval:F0}s for up to {SiteRetrySeconds:F0}s");
-                            Retry(now2);
+                            Retry(now);
                             return false;
                         }
 
@@ -900,12 +898,11 @@ namespace Kerbcast
                 var now = Time.realtimeSinceStartup;
                 if (_siteAttempts == 0) _siteFirstAttemptAt = now;
                 _siteAttempts++;
-                var v = Vantage;
                 // An unnamed launch-site vantage stands at the launch site of the active vessel,
                 // or of the tracked subject at the space center.
-                string launchedFrom = v.Kind == CommandVantageKind.LaunchSite && v.Name.Length <= 0
-                    ? (!_p._spaceCenter ? (FlightGlobals.ActiveVessel ?? vessel)?.launchedFrom : _track.LaunchedFrom) : v.Name;
-                _site = CommandCameraProvider.ResolveVantage(v, launchedFrom, out var why, out var fatal);
+                string launchedFrom = Vantage.Kind == CommandVantageKind.LaunchSite && Vantage.Name.Length <= 0
+                    ? (!_p._spaceCenter ? (FlightGlobals.ActiveVessel ?? vessel)?.launchedFrom : _track.LaunchedFrom) : Vantage.Name;
+                _site = CommandCameraProvider.ResolveVantage(Vantage, launchedFrom, out var why, out var fatal);
                 // A fatal result drops the feed on the first attempt, so a wrong body or an
                 // unknown launch site never uses the 30 s window.
                 if (fatal != null) return Drop(fatal);                   // wrong for good: stop retrying at once
@@ -917,7 +914,7 @@ namespace Kerbcast
                 }
                 // transient (craft not loaded yet, site not placed yet): retry within the settle window
                 if (now - _siteFirstAttemptAt >= SiteRetrySeconds) return Drop($"{why} after {SiteRetrySeconds:F0}s");
-                if (_siteAttempts == 1) UnityEngine.Debug.LogWarning($"[Kerbcast][CMDCAM] {Label} at {v}: {why}; retrying every {SiteRetryInterval:F0}s for up to {SiteRetrySeconds:F0}s");
+                if (_siteAttempts == 1) UnityEngine.Debug.LogWarning($"[Kerbcast][CMDCAM] {Label} at {Vantage}: {why}; retrying every {SiteRetryInterval:F0}s for up to {SiteRetrySeconds:F0}s");
                 Retry(now);
                 return false;
             }

@@ -871,7 +871,7 @@ namespace Kerbcast
             // Easing floor is the distance that spans 1/4320 of the field at the current range.
             // Example: 100 km at a 1° fov gives 100000 / 4320 × 0.01745 ≈ 0.40 m.
             double floor = _lastDistance * (1.0 / 4320.0) * _fov * Math.PI / 180.0;
-            _handover.Step(_frames.Clip(dt), 0.25, 1.0, floor);
+            _handover.Step(_frames.Clip(dt), AimHandover.TauS, 1.0, floor);
             // Kept for next frame's comparison. A null body when ineligible forces a reset on the
             // next eligible frame.
             _handoverBody = eligible ? _aimedBody : null;
@@ -1388,14 +1388,13 @@ namespace Kerbcast
             {
                 case CommandAimKind.Orbit:
                     {
-                        Orbit orbit = aimOrbit;
-                        if (orbit == null || orbit.referenceBody == null)
+                        if (aimOrbit == null || aimOrbit.referenceBody == null)
                             return false;
-                        body = orbit.referenceBody;
-                        world = ToD(orbit.getPositionAtUT(ut));
+                        body = aimOrbit.referenceBody;
+                        world = ToD(aimOrbit.getPositionAtUT(ut));
                         double? lightSpeed = LightTime.LightSpeed;
                         if (lightSpeed.HasValue)
-                            return PastAimPlace(new AimLightPath { Orbit = orbit, OnOrbit = true }, BodyMotion.OnOrbit(orbit), body, ut, station, lensBody, lightSpeed.Value, out world, out lightS);
+                            return PastAimPlace(new AimLightPath { Orbit = aimOrbit, OnOrbit = true }, BodyMotion.OnOrbit(aimOrbit), body, ut, station, lensBody, lightSpeed.Value, out world, out lightS);
                         return true;
                     }
                 case CommandAimKind.Surface:
@@ -2655,10 +2654,10 @@ namespace Kerbcast
             _utStripe.Draw(near != null ? near.targetTexture : null, _frameUt);
         }
 
-        private void UpdateSubpixel(KerbcastCamera cam, double ut, double distance, double planDistance, double planScale, bool occluded, bool lit, bool standIn)
+        private void UpdateSubpixel(KerbcastCamera cam, double ut, double distance, double planDistance, double planScale, bool occluded, bool lit, bool model)
         {
             _subpixelActive = false;
-            if (_standIn == null || _subpixel == null || !standIn)
+            if (_standIn == null || _subpixel == null || !model)
             {
                 if (_standIn != null)
                     _standIn.SubpixelMode = false;
@@ -2933,7 +2932,7 @@ namespace Kerbcast
                 int width = target != null ? target.width : _cam.RenderWidth;
                 // Largest full width at half maximum the blur pyramid can reach at this size.
                 // 2.35482 is the sigma-to-FWHM factor of a Gaussian.
-                double maxFwhm = OpticsModel.PyramidSigma(OpticsModel.MaxLevelFor(width, rows)) * 2.3548200450309493;
+                double maxFwhm = OpticsModel.PyramidSigma(OpticsModel.MaxLevelFor(width, rows)) * OpticsModel.FwhmPerSigma;
                 // Blur beyond the pyramid limit is squeezed to the limit. Seeing and diffraction
                 // widths are scaled by the same factor to keep their ratio.
                 double squeeze = blurPx > maxFwhm ? maxFwhm / blurPx : 1.0;
@@ -2948,7 +2947,7 @@ namespace Kerbcast
                 _opticsFrame = new OpticsFrame
                 {
                     Active = true,
-                    SigmaPx = fwhm / 2.3548200450309493,
+                    SigmaPx = fwhm / OpticsModel.FwhmPerSigma,
                     BlurFwhmPx = fwhm,
                     DiffFwhmPx = reading.ResolutionArcsec / pixelArcsec * squeeze,
                     SeeingFwhmPx = seeingPx,

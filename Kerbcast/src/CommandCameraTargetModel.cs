@@ -306,10 +306,10 @@ namespace Kerbcast
             Vector3 s = t.lossyScale;
             Vector3 g = root.lossyScale;
             float partScale = Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z)));
-            float gizmoScale = Mathf.Max(Mathf.Abs(g.x), Mathf.Max(Mathf.Abs(g.y), Mathf.Abs(g.z)));
+            float rootScale = Mathf.Max(Mathf.Abs(g.x), Mathf.Max(Mathf.Abs(g.y), Mathf.Abs(g.z)));
             // Extents of (1,2,2) have magnitude 3; a part scale of 2 over a root scale of 1 gives
             // 6. A zero root scale skips the division.
-            return gizmoScale > 0f ? extents.magnitude * partScale / gizmoScale : extents.magnitude * partScale;
+            return rootScale > 0f ? extents.magnitude * partScale / rootScale : extents.magnitude * partScale;
         }
 
         /// <summary>

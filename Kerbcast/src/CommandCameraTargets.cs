@@ -94,11 +94,11 @@ namespace Kerbcast
             // values are read only when gated, which also means GameVariables.Instance is
             // non-null.
             double dsnRange = double.PositiveInfinity;
-            int trackedLimitSource = int.MaxValue;
+            int trackedLimit = int.MaxValue;
             if (gated)
             {
                 dsnRange = GameVariables.Instance.GetDSNRange(norm);
-                trackedLimitSource = GameVariables.Instance.GetTrackedObjectLimit(norm);
+                trackedLimit = GameVariables.Instance.GetTrackedObjectLimit(norm);
             }
 
             IFixSource fixes = FixSources.For(site);
@@ -110,7 +110,7 @@ namespace Kerbcast
             {
                 // Range honesty: only a positioned subject gets a range.
                 double range = stationOk ? RangeFrom(station, craft) : double.NaN;
-                Add(result, craft, range, fixes.ListsUnplacedByCareerRules, gated, trackedLimitSource, dsnRange, fovMaxDeg);
+                Add(result, craft, range, fixes.ListsUnplacedByCareerRules, gated, trackedLimit, dsnRange, fovMaxDeg);
             }
             Craft.Clear();
 

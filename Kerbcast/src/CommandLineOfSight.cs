@@ -76,15 +76,15 @@ namespace Kerbcast
             CelestialBody standsOn = motion.Body;
             DVec3 centre = ToD(standsOn.getTruePositionAtUT(ut));
             // The Orbit chain, the relative-vector carry, and the raymarch all run on doubles.
-            DVec3 stationKm = motion.Kind == BodyMotionKind.Orbit
+            DVec3 station = motion.Kind == BodyMotionKind.Orbit
                 ? centre + ToD(motion.Orbit.getRelativePositionAtUT(ut).xzy)
                 : CommandCameraMath.CarriedByBody(motion.RelNow, centre, CommandCameraOcclusion.Spin(standsOn), dt);
-            DVec3 targetKm = ToD(body.getTruePositionAtUT(ut)) + world.Zup.ToWorld(position);
+            DVec3 target = ToD(body.getTruePositionAtUT(ut)) + world.Zup.ToWorld(position);
 
             // A non-finite or non-positive radius is treated as a point target.
             double radius = Finite(radiusM) && radiusM > 0.0 ? radiusM : 0.0;
             // A switched-off station skips the occlusion scan.
-            if (powerOff) return Resolved(LineOfSightMath.SwitchedOff(stationKm, targetKm), site, standsOn, centre, stationKm, targetKm);
+            if (powerOff) return Resolved(LineOfSightMath.SwitchedOff(station, target), site, standsOn, centre, station, target);
             entry.Occlusion.UseSite(site);
             // Any mask fallback during the scan makes the answer Unknown instead of an occlusion
             // result built on a fallback.
@@ -97,18 +97,18 @@ namespace Kerbcast
                 {
                     CelestialBody occ = all[i];
                     if (occ == null) continue;
-                    DVec3 occCentreKm = ToD(occ.getTruePositionAtUT(ut));
+                    DVec3 occCentre = ToD(occ.getTruePositionAtUT(ut));
                     string reason;
                     if (entry.Occlusion.Blocks(
-                            occ, stationKm, targetKm,
-                            occCentreKm, ToD(occ.position), CommandCameraOcclusion.Spin(occ),
+                            occ, station, target,
+                            occCentre, ToD(occ.position), CommandCameraOcclusion.Spin(occ),
                             dt, out reason, radius))
                         occluder = occ.bodyName;
                 }
             if (entry.Occlusion.MaskFallbacks != fallbacksBefore) return LineOfSightMath.Unknown;
             return Resolved(
-                LineOfSightMath.Answer(stationKm, targetKm, occluder, standsOn.bodyName),
-                site, standsOn, centre, stationKm, targetKm);
+                LineOfSightMath.Answer(station, target, occluder, standsOn.bodyName),
+                site, standsOn, centre, station, target);
         }
 
         /// <summary>The resolved site's lens limits, or Unknown when the site is unresolved

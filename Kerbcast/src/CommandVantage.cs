@@ -137,16 +137,16 @@ namespace Kerbcast
             if (!string.IsNullOrEmpty(requested) && requested.Trim().Length > 0) return requested.Trim();
             // The display name wins over the node name; with neither, names start with a space, as
             // in " camera".
-            string iv = !string.IsNullOrEmpty(siteDisplayName) ? siteDisplayName : siteNodeName ?? "";
+            string siteName = !string.IsNullOrEmpty(siteDisplayName) ? siteDisplayName : siteNodeName ?? "";
             switch (kind)
             {
                 case CommandVantageKind.LaunchSite:
                     // Ordinal match on the node name, not the display name.
-                    return siteNodeName == "LaunchPad" ? "Launchpad camera" : iv + " camera";
+                    return siteNodeName == "LaunchPad" ? "Launchpad camera" : siteName + " camera";
                 case CommandVantageKind.Station:
-                    return iv + " tracking";
+                    return siteName + " tracking";
                 case CommandVantageKind.Vessel:
-                    return iv + " camera";
+                    return siteName + " camera";
                 default:
                     // Surface and any unknown kind land here; only the body decides the name.
                     return !string.IsNullOrEmpty(body) ? body + " surface camera" : "Surface camera";

@@ -50,24 +50,24 @@ namespace Kerbcast
             }
 
             Vector3d sp = body.position;
-            var toBody = eye - new DVec3(sp.x, sp.y, sp.z);
-            var dir = toBody.Normalized;
+            var bodyToEye = eye - new DVec3(sp.x, sp.y, sp.z);
+            var dir = bodyToEye.Normalized;
             Vector3d lp = sun.position;
             var lightDir = new DVec3(lp.x, lp.y, lp.z) - eye;
 
             // Radians to degrees (180 / π).
             var daytimeDeg = CommandCameraMath.AngleBetween(dir, lightDir) * 57.29577951308232;
-            var flightDeg = CommandCameraMath.AngleBetween(forward, lightDir) * 57.29577951308232;
+            var sunOffAxisDeg = CommandCameraMath.AngleBetween(forward, lightDir) * 57.29577951308232;
             // dir points from the body's centre to the eye, so under 90° the sun is on the eye's
             // side of the body.
             var lightVis = daytimeDeg < 90.0;
-            var altitude = toBody.Magnitude - body.Radius;
+            var altitude = bodyToEye.Magnitude - body.Radius;
             // Outside the atmosphere, or on an airless body, the pressure is zero.
             var atm = body.atmosphere && altitude < body.atmosphereDepth
                 ? FlightGlobals.getStaticPressure(altitude, body) * KpaToAtm
                 : 0.0;
 
-            fade = CommandCameraMath.GalaxyFade(atm, daytimeDeg, lightVis, flightDeg,
+            fade = CommandCameraMath.GalaxyFade(atm, daytimeDeg, lightVis, sunOffAxisDeg,
                 fovDeg, atmos, daytime, air, glare);
             // Color.Lerp clamps the fade to 0..1, so a fade outside that range still gives a
             // colour between the two limits.

@@ -66,9 +66,9 @@ namespace Kerbcast
         {
             // A station at or below sea level sees no horizon arc of its own, so this term is zero
             // rather than the NaN Acos would give for a ratio above one.
-            double toPaste = stationRadius > seaRadius ? Math.Acos(seaRadius / stationRadius) : 0.0;
-            double toLowest = radiusMax > seaRadius ? Math.Acos(seaRadius / radiusMax) : 0.0;
-            return Math.Min(Math.PI, toPaste + toLowest);
+            double fromStation = stationRadius > seaRadius ? Math.Acos(seaRadius / stationRadius) : 0.0;
+            double fromHighest = radiusMax > seaRadius ? Math.Acos(seaRadius / radiusMax) : 0.0;
+            return Math.Min(Math.PI, fromStation + fromHighest);
         }
 
         // The last sample is exactly arcLimit.

@@ -21,10 +21,10 @@ namespace Kerbcast
         {
             // A camera the plugin does not treat as a zoom camera fails this cast, so it gets no
             // capability and keeps only its linear FOV.
-            var zz = cam as HullcamVDS.MuMechModuleHullCameraZoom;
-            if (zz == null)
+            var zoomCam = cam as HullcamVDS.MuMechModuleHullCameraZoom;
+            if (zoomCam == null)
                 return null;
-            float fovMin = zz.cameraFoVMin, fovMax = zz.cameraFoVMax;
+            float fovMin = zoomCam.cameraFoVMin, fovMax = zoomCam.cameraFoVMax;
             // The cap only ever lowers the maximum. For example, a declared maximum of 60 with a
             // cap of 45 gives FovMax 45. The minimum is copied unchanged.
             if (fovMaxCap.HasValue && fovMax > fovMaxCap.Value)

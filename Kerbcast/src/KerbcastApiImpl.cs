@@ -378,10 +378,10 @@ namespace Kerbcast
                 FovMinDeg = lens.FovMinDeg,
                 FrameWidthPx = lens.WidthPx,
                 FrameHeightPx = lens.HeightPx,
-                PixelRad = lens.PixelArcsec / 206264.80624709636,
+                PixelRad = lens.PixelArcsec / OpticsModel.ArcsecPerRadian,
                 OpticsOn = lens.OpticsOn,
                 LensArcsec = lens.LensArcsec,
-                BestResolutionRad = lens.ResolutionArcsec(0, 90) / 206264.80624709636,
+                BestResolutionRad = lens.ResolutionArcsec(0, 90) / OpticsModel.ArcsecPerRadian,
                 LensSource = Source(lens.Lens.Kind),
                 LensLevel = lens.Lens.Level,
                 LensName = lens.Lens.Name
@@ -451,7 +451,7 @@ namespace Kerbcast
             // Null and empty lists are both NoVantages. The limit of 64 is checked before any
             // vantage is converted.
             if (vantages == null || vantages.Count == 0) { bad = NetworkResult.NoVantages; return null; }
-            if (vantages.Count > 64) { bad = NetworkResult.BadVantage; return null; }
+            if (vantages.Count > NetworkMath.MaxVantages) { bad = NetworkResult.BadVantage; return null; }
             List<NetworkVantageSpec> specs = new List<NetworkVantageSpec>(vantages.Count);
             foreach (NetworkVantage v in vantages)
             {
@@ -647,8 +647,8 @@ namespace Kerbcast
             // The target is vessel-relative; it is offset by the vessel's centre of mass.
             Vessel vessel = cam.Mount.Vessel;
             // With no vessel, the target is used as it is, as a world position.
-            Vector3 origin = vessel != null ? vessel.CoM + target : target;
-            cam.AimAt(origin);
+            Vector3 world = vessel != null ? vessel.CoM + target : target;
+            cam.AimAt(world);
             return true;
         }
 
@@ -703,10 +703,10 @@ namespace Kerbcast
                 FlightId = c.FlightId,
                 Kind = command ? CameraKind.Command : CameraId.IsKerbalId(c.FlightId) ? CameraKind.Kerbal : CameraKind.Part,
                 Name = c.CameraName,
-                VesselPersistentId = (uint)(vessel != null ? vessel.persistentId : 0),
+                VesselPersistentId = vessel != null ? vessel.persistentId : 0,
                 VesselId = vessel != null ? vessel.id : Guid.Empty,
-                PartFlightId = (uint)(part != null ? part.flightID : 0),
-                PartPersistentId = (uint)(part != null ? part.persistentId : 0),
+                PartFlightId = part != null ? part.flightID : 0,
+                PartPersistentId = part != null ? part.persistentId : 0,
                 PartName = c.PartName,
                 PartTitle = c.PartTitle,
                 SupportsZoom = c.SupportsZoom,

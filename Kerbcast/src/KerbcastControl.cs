@@ -422,8 +422,8 @@ namespace Kerbcast
             var provider = core?.CommandProvider;
             if (core == null || provider == null) return NetworkResult.NotRunning;
             // Ok means proceed: either no registered lock, or the caller holds it.
-            NetworkResult lock_ = NetworkLock(core, owner);
-            if (lock_ != NetworkResult.Ok) return lock_;
+            NetworkResult lockCheck = NetworkLock(core, owner);
+            if (lockCheck != NetworkResult.Ok) return lockCheck;
             NetworkResult listCheck = NetworkListResult(vantages, tuning);
             // Ok here means the list passed validation.
             if (listCheck != NetworkResult.Ok) return listCheck;
@@ -453,8 +453,8 @@ namespace Kerbcast
             var core = KerbcastCore.Instance;
             var provider = core?.CommandProvider;
             if (core == null || provider == null) return NetworkResult.NotRunning;
-            NetworkResult lock_ = NetworkLock(core, owner);
-            if (lock_ != NetworkResult.Ok) return lock_;
+            NetworkResult lockCheck = NetworkLock(core, owner);
+            if (lockCheck != NetworkResult.Ok) return lockCheck;
             // Saved networks, another owner's networks and non-network ids are all NotLockHolder.
             if (!provider.IsNetwork(flightId) || core.IsSavedNetwork(flightId) || provider.OwnedByOther(flightId, owner))
                 return NetworkResult.NotLockHolder;
@@ -477,8 +477,8 @@ namespace Kerbcast
             var core = KerbcastCore.Instance;
             var provider = core?.CommandProvider;
             if (core == null || provider == null) return NetworkResult.NotRunning;
-            NetworkResult lock_ = NetworkLock(core, owner);
-            if (lock_ != NetworkResult.Ok) return lock_;
+            NetworkResult lockCheck = NetworkLock(core, owner);
+            if (lockCheck != NetworkResult.Ok) return lockCheck;
             if (!provider.IsNetwork(flightId) || core.IsSavedNetwork(flightId) || provider.OwnedByOther(flightId, owner))
                 return NetworkResult.NotLockHolder;
             // Ok is the success value for a destroy.
@@ -503,13 +503,13 @@ namespace Kerbcast
                 vantages.Add(new NetworkVantageSpec { Vantage = v.Vantage, Label = v.Label, Fallback = v.Fallback });
             // A carried LiveAim wins even when its Aim is null: the stored watch is then not
             // consulted.
-            CommandAim only = carried != null ? carried.Aim : null;
+            CommandAim aim = carried != null ? carried.Aim : null;
             if (carried == null)
                 switch (SavedNetwork.WatchAtStart(n.WatchPersistentId,
                     CommandCameraSite.VantageExists(n.WatchPersistentId), SceneCraftLoaded))
                 {
                     // The saved watch aims at the craft with a framing margin of 0.
-                    case SavedWatchStart.Aim: only = CommandAim.Vessel(n.WatchPersistentId, 0); break;
+                    case SavedWatchStart.Aim: aim = CommandAim.Vessel(n.WatchPersistentId, 0); break;
                     // A missing craft warns, and the network starts with no aim.
                     case SavedWatchStart.Missing: WarnWatchGone(n); break;
                     // Wait starts with no aim; waitsForCraft tells the caller to settle the watch
@@ -517,7 +517,7 @@ namespace Kerbcast
                     case SavedWatchStart.Wait: waitsForCraft = true; break;
                 }
             // Shown is NaN when nothing was carried.
-            return provider.CreateSavedNetwork(n.FlightId, vantages, n.Name, n.Tuning, only,
+            return provider.CreateSavedNetwork(n.FlightId, vantages, n.Name, n.Tuning, aim,
                 core.CameraFlightIds(), out error, carried != null ? carried.Orbit : null,
                 carried != null ? carried.Shown : double.NaN);
         }
@@ -589,11 +589,11 @@ namespace Kerbcast
         internal static void ApplySavedWatch(SavedNetwork n)
         {
             // A watch of 0, or a craft that no longer exists, gives null, which clears the aim.
-            CommandAim only = n.WatchPersistentId != 0 && CommandCameraSite.VantageExists(n.WatchPersistentId)
+            CommandAim aim = n.WatchPersistentId != 0 && CommandCameraSite.VantageExists(n.WatchPersistentId)
                 ? CommandAim.Vessel(n.WatchPersistentId, 0) : null;
             // With no live rig the aim goes to the pending record instead.
-            if (Find(n.FlightId)?.Rig is CommandCameraRig rig) rig.SetAim(only);
-            else KerbcastCore.Instance?.CommandProvider?.SetPendingAim(n.FlightId, only);
+            if (Find(n.FlightId)?.Rig is CommandCameraRig rig) rig.SetAim(aim);
+            else KerbcastCore.Instance?.CommandProvider?.SetPendingAim(n.FlightId, aim);
         }
 
         /// <summary>The owner gate of the network calls: Ok means no objection (no registered lock, or the caller holds it).</summary>
@@ -675,11 +675,11 @@ namespace Kerbcast
             // then each key in order. Only the first refusal other than Unknown is kept, so a
             // later site cannot hide why an earlier one failed. With no rig and no keys, or when
             // every site answers Unknown, the result is Refused.
-            AimResult last = AimResult.Unknown;
+            AimResult firstRefusal = AimResult.Unknown;
             if (rig != null)
             {
-                last = TryResolveAim(flightId, rig.Site.NodeName, rig, aim, out orbit);
-                if (last == AimResult.Ok) return last;
+                firstRefusal = TryResolveAim(flightId, rig.Site.NodeName, rig, aim, out orbit);
+                if (firstRefusal == AimResult.Ok) return firstRefusal;
             }
             for (int i = 0; i < siteKeys.Count; i++)
             {
@@ -687,9 +687,9 @@ namespace Kerbcast
                 // resolution.
                 AimResult r = TryResolveAim(flightId, siteKeys[i], null, aim, out orbit);
                 if (r == AimResult.Ok) return r;
-                if (last == AimResult.Unknown) last = r;
+                if (firstRefusal == AimResult.Unknown) firstRefusal = r;
             }
-            return last != AimResult.Unknown ? last : AimResult.Refused;
+            return firstRefusal != AimResult.Unknown ? firstRefusal : AimResult.Refused;
         }
 
         static AimResult TryResolveAim(uint flightId, string siteKey, CommandCameraRig rig, CommandAim aim, out Orbit orbit)
@@ -792,8 +792,7 @@ namespace Kerbcast
             // A command feed is either a live camera with a command rig, or an id the provider
             // still has pending.
             if (cam is KerbcastCamera k && k.Rig is CommandCameraRig) return true;
-            var core = KerbcastCore.Instance;
-            return core?.CommandProvider?.IsPending(flightId) ?? false;
+            return KerbcastCore.Instance?.CommandProvider?.IsPending(flightId) ?? false;
         }
 
         internal static KerbcastCamera Find(uint flightId) => KerbcastApiImpl.Find(flightId);

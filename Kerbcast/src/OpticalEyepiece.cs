@@ -198,7 +198,7 @@ namespace Kerbcast
                 AirFactor = airFactor,
                 ElevationDeg = elevationDeg,
                 SunElevationDeg = double.NaN,
-            }, double.NaN, 1.5);
+            }, double.NaN, OpticsModel.DaySkyStops);
             // A NaN blur makes the result NaN as well.
             return Math.Max(pixel, reading.BlurArcsec);
         }

@@ -145,7 +145,7 @@ namespace Kerbcast
 
         // The whole reading for a site at a range. ClarityStops falls with the blur on target, extinction and daylight;
         // without air the airmass is 1.
-        public static OpticsReading Assess(OpticsSite site, double rangeM, double daySkyStops = 1.5)
+        public static OpticsReading Assess(OpticsSite site, double rangeM, double daySkyStops = DaySkyStops)
         {
             // Without air, Airmass is never evaluated, and extinction and seeing stay at 0.
             double a = site.AirFactor > 0.0 ? Airmass(site.ElevationDeg) : 1.0;
@@ -260,7 +260,7 @@ namespace Kerbcast
             // Starts at 1, so even a tiny texture gets one level. For example, 16x16 gives 3 and
             // 1920x1080 hits the cap of 8.
             int level = 1;
-            while (level < 8 && (width >> (level + 1)) >= 2 && (height >> (level + 1)) >= 2) level++;
+            while (level < MaxPyramidLevel && (width >> (level + 1)) >= 2 && (height >> (level + 1)) >= 2) level++;
             return level;
         }
 
@@ -422,11 +422,11 @@ namespace Kerbcast
             if (hi <= lo) return 0.0;
             const int N = 64;
             double h = (hi - lo) / N, sum = 0.0;
-            double is2 = sigma * sigma;
+            double s2 = sigma * sigma;
             for (int k = 0; k <= N; k++)
             {
                 double rp = lo + k * h;
-                double f = rp / is2 * Math.Exp(-Sq(r - rp) / (2.0 * is2)) * BesselI0e(r * rp / is2);
+                double f = rp / s2 * Math.Exp(-Sq(r - rp) / (2.0 * s2)) * BesselI0e(r * rp / s2);
                 sum += (k == 0 || k == N) ? f : (k % 2 == 1 ? 4 * f : 2 * f);
             }
             // The clamp absorbs quadrature error at the disc centre and edge.

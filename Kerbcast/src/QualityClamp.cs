@@ -33,15 +33,15 @@ public static class QualityClamp {
     public static int AlignDown(int v) {
         // Clearing the low four bits rounds down to a multiple of 16, e.g. 1000 becomes 992.
         int alignedDown = v & ~15;          // 16 is a power of two
-        return alignedDown >= 16 ? alignedDown : 16;
+        return alignedDown >= FrameAlignment ? alignedDown : FrameAlignment;
     }
 
     /// <summary>Rounds up to the codec frame granularity, never below one frame.</summary>
     static int AlignUp(double v) {
         // Ceiling then multiply, e.g. 100.5 gives 112; the floor of 16 also covers zero and
         // negatives.
-        int alignedUp = (int)Math.Ceiling(v / 16.0) * 16;
-        return alignedUp >= 16 ? alignedUp : 16;
+        int alignedUp = (int)Math.Ceiling(v / FrameAlignment) * FrameAlignment;
+        return alignedUp >= FrameAlignment ? alignedUp : FrameAlignment;
     }
 
     /// <summary>
@@ -74,15 +74,15 @@ public static class QualityClamp {
     public static (int width, int height) AlignedCover(double wantW, double wantH, int limitW, int limitH, double aspect) {
         int maxW = AlignDown(limitW), maxH = AlignDown(limitH);
         // The width must cover the requested width, less the slack.
-        double wantCap = wantW - 2.0;
+        double wantCap = wantW - CoverSlackPx;
         // The search starts at the aligned target height less slack and grows a frame per step up
         // to the limit.
-        for (int h = AlignUp(wantH - 2.0); h <= maxH; h += 16) {
-            double heightPx = h * (double)aspect;
-            int cover = AlignUp(Math.Max(wantCap, heightPx * 0.99));
+        for (int h = AlignUp(wantH - CoverSlackPx); h <= maxH; h += FrameAlignment) {
+            double aspectWidth = h * aspect;
+            int cover = AlignUp(Math.Max(wantCap, aspectWidth * 0.99));
             // The width must fit the limit and stay within one percent above the aspect-true
             // width.
-            if (cover <= maxW && cover <= heightPx * 1.01)
+            if (cover <= maxW && cover <= aspectWidth * 1.01)
                 return (cover, h);
         }
         return AlignedDown(wantW, wantH, limitW, limitH, aspect);
@@ -98,13 +98,13 @@ public static class QualityClamp {
         // The request is truncated, and both axes are clipped to the limits before aligning.
         int maxW = AlignDown(Math.Min((int)wantW, limitW)), maxH = AlignDown(Math.Min((int)wantH, limitH));
         for (int step = 0; step < DownSteps; step++) {
-            int h = maxH - step * 16;
+            int h = maxH - step * FrameAlignment;
             if (h < MinEncodeDimension) break;
-            double heightPx = h * (double)aspect;
-            int fit = Math.Min(maxW, AlignDown((int)(heightPx * 1.01)));
+            double aspectWidth = h * aspect;
+            int fit = Math.Min(maxW, AlignDown((int)(aspectWidth * 1.01)));
             // A width too small or more than one percent narrower than the aspect skips to the
             // next lower height.
-            if (fit < MinEncodeDimension || fit < heightPx * 0.99) continue;
+            if (fit < MinEncodeDimension || fit < aspectWidth * 0.99) continue;
             return (fit, h);
         }
         // The clipped, aligned request; its aspect may be off by more than one percent.

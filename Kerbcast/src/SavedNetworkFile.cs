@@ -35,13 +35,13 @@ namespace Kerbcast
             // the in-flight .tmp can be nearly complete).
             foreach (string sibling in new[] { path + ".tmp", path + ".bak" })
             {
-                string text2 = ReadOrNull(sibling);
+                string siblingText = ReadOrNull(sibling);
                 // .tmp is tried before .bak, and the first sibling that parses wins.
-                if (string.IsNullOrWhiteSpace(text2)) continue;
+                if (string.IsNullOrWhiteSpace(siblingText)) continue;
                 var dropped = new List<string>();
-                if (SavedNetworkSet.TryFromCfg(text2, dropped, out SavedNetworkSet s2))
+                if (SavedNetworkSet.TryFromCfg(siblingText, dropped, out SavedNetworkSet recovered))
                 {
-                    set = s2;
+                    set = recovered;
                     log?.Add(string.Format("{0} was {1}; recovered {2} network(s) from {3}", path, text == null ? "missing" : "empty", set.Networks.Count, Path.GetFileName(sibling)));
                     return LoadResult.Ok;
                 }

@@ -87,26 +87,26 @@ namespace Kerbcast
             if (bad != null) return SavedNetworkOutcome.Refused(token, r.NetworkId, bad[0], bad[1]);
             int slot = target != null ? target.Slot : FreeSlot();
             if (slot < 0) return SavedNetworkOutcome.Refused(token, null, "full", "every network slot is taken");
-            SavedNetwork n1 = target ?? new SavedNetwork
+            SavedNetwork network = target ?? new SavedNetwork
             {
                 NetworkId = newId(),
                 Slot = slot,
                 CreateToken = string.IsNullOrEmpty(token) ? null : token
             };
-            saved = n1;
+            saved = network;
             // Snapshot taken before any field changes, so Undo can restore it.
             if (target != null) before = Copy(target);
-            n1.Name = CleanName(r.Name);
+            network.Name = CleanName(r.Name);
             // Read before overwriting so pending aliases of the earlier watch and vantages can
             // carry over.
-            uint oldWatch = n1.WatchPersistentId, oldWatchMerge = n1.WatchUnsavedMergeOf;
-            var oldVantages = n1.Vantages;
-            n1.WatchPersistentId = ThroughMerges(r.Aim?.PersistentId ?? 0, out uint watchMerge);
+            uint oldWatch = network.WatchPersistentId, oldWatchMerge = network.WatchUnsavedMergeOf;
+            var oldVantages = network.Vantages;
+            network.WatchPersistentId = ThroughMerges(r.Aim?.PersistentId ?? 0, out uint watchMerge);
             // The absorbed id of a merge the save does not hold yet stays pending. With no new
             // merge, the old pending id is kept only while the watch still names the same craft;
             // otherwise it is cleared.
-            n1.WatchUnsavedMergeOf = watchMerge != 0 ? watchMerge : n1.WatchPersistentId == oldWatch ? oldWatchMerge : 0;
-            n1.Vantages = new List<SavedVantage>(r.Vantages.Count);
+            network.WatchUnsavedMergeOf = watchMerge != 0 ? watchMerge : network.WatchPersistentId == oldWatch ? oldWatchMerge : 0;
+            network.Vantages = new List<SavedVantage>(r.Vantages.Count);
             foreach (var v in r.Vantages)
             {
                 var pick = v.Vantage;
@@ -118,23 +118,23 @@ namespace Kerbcast
                     // Keep the pending alias an earlier vantage of this network carries for the same craft.
                     if (merge == 0) merge = PendingMergeOf(oldVantages, live);
                 }
-                n1.Vantages.Add(new SavedVantage { Vantage = pick, Label = CleanLabel(v.Label), Fallback = v.Fallback, UnsavedMergeOf = merge });
+                network.Vantages.Add(new SavedVantage { Vantage = pick, Label = CleanLabel(v.Label), Fallback = v.Fallback, UnsavedMergeOf = merge });
             }
-            n1.MinHoldUt = r.MinHoldUt;
-            n1.MinHoldRealSeconds = r.MinHoldRealSeconds;
-            n1.MarginStops = r.MarginStops;
+            network.MinHoldUt = r.MinHoldUt;
+            network.MinHoldRealSeconds = r.MinHoldRealSeconds;
+            network.MarginStops = r.MarginStops;
             // Revision climbs by one from the target's and ContentRevision is set equal to it, so
             // the next accepted base window is this revision alone.
-            n1.Revision = (uint)(target != null ? target.Revision + 1 : 1);
-            n1.ContentRevision = n1.Revision;
+            network.Revision = target != null ? target.Revision + 1 : 1;
+            network.ContentRevision = network.Revision;
             if (target == null)
             {
-                _networks.Add(n1);
+                _networks.Add(network);
                 // Only a new network moves the slot cursor. The next search starts one past it and
                 // wraps from 65534 to 0.
                 _nextSlot = (slot + 1) % 65535;
             }
-            return new SavedNetworkOutcome { Token = token, Ok = true, NetworkId = n1.NetworkId };
+            return new SavedNetworkOutcome { Token = token, Ok = true, NetworkId = network.NetworkId };
         }
 
         public void Undo(SavedNetwork before, SavedNetwork saved, SavedNetwork removed = null, int removedAt = -1)
@@ -525,8 +525,8 @@ namespace Kerbcast
             foreach (var child in node.Children("VANTAGE"))
             {
                 CommandVantage v = VantageFrom(child);
-                string w = v == null ? "unknown kind '" + child.Value("kind") + "'" : v.Invalid();
-                if (w != null) { bad = w; return null; }
+                string why = v == null ? "unknown kind '" + child.Value("kind") + "'" : v.Invalid();
+                if (why != null) { bad = why; return null; }
                 n.Vantages.Add(new SavedVantage { Vantage = v, Label = CleanLabel(child.Value("label")), Fallback = string.Equals(child.Value("fallback"), "True", StringComparison.OrdinalIgnoreCase) });
             }
             // Zero vantages, or more than 64, make the network unreadable.

@@ -104,7 +104,7 @@ namespace Kerbcast
         // Builds the node's box. The node becomes a leaf, or it is split in two at the
         // median. The split point is found by quickselect on the chosen axis rather than
         // by sorting.
-        private int Build(int[] order, int start, int count, double[] tb, double[] cx)
+        private int Build(int[] order, int start, int count, double[] bbox, double[] cent)
         {
             int id = _nodes.Count / 2;
             _nodes.Add(0);
@@ -118,11 +118,11 @@ namespace Kerbcast
             for (int s = start; s < start + count; s++)
             {
                 int t = order[s], b = 6 * t;
-                minx = Math.Min(minx, tb[b]); miny = Math.Min(miny, tb[b + 1]); minz = Math.Min(minz, tb[b + 2]);
-                maxx = Math.Max(maxx, tb[b + 3]); maxy = Math.Max(maxy, tb[b + 4]); maxz = Math.Max(maxz, tb[b + 5]);
-                lox = Math.Min(lox, cx[3 * t]); hix = Math.Max(hix, cx[3 * t]);
-                loy = Math.Min(loy, cx[3 * t + 1]); hiy = Math.Max(hiy, cx[3 * t + 1]);
-                loz = Math.Min(loz, cx[3 * t + 2]); hiz = Math.Max(hiz, cx[3 * t + 2]);
+                minx = Math.Min(minx, bbox[b]); miny = Math.Min(miny, bbox[b + 1]); minz = Math.Min(minz, bbox[b + 2]);
+                maxx = Math.Max(maxx, bbox[b + 3]); maxy = Math.Max(maxy, bbox[b + 4]); maxz = Math.Max(maxz, bbox[b + 5]);
+                lox = Math.Min(lox, cent[3 * t]); hix = Math.Max(hix, cent[3 * t]);
+                loy = Math.Min(loy, cent[3 * t + 1]); hiy = Math.Max(hiy, cent[3 * t + 1]);
+                loz = Math.Min(loz, cent[3 * t + 2]); hiz = Math.Max(hiz, cent[3 * t + 2]);
             }
             _boxes.Add(minx); _boxes.Add(miny); _boxes.Add(minz);
             _boxes.Add(maxx); _boxes.Add(maxy); _boxes.Add(maxz);
@@ -140,15 +140,15 @@ namespace Kerbcast
             // Split on the axis where the centroids spread widest.
             double wx = hix - lox, wy = hiy - loy, wz = hiz - loz;
             int ax = wx >= wy && wx >= wz ? 0 : wy >= wz ? 1 : 2;
-            for (int s = start; s < start + count; s++) _keys[s] = cx[3 * order[s] + ax];
+            for (int s = start; s < start + count; s++) _keys[s] = cent[3 * order[s] + ax];
             // With count above LeafSize both halves are non-empty; for 5 triangles they hold 2 and
             // 3.
             int pivot = count / 2;
             // After this, every key before start+pivot is no greater than every key from it on.
             Select(_keys, order, start, start + count - 1, start + pivot);
 
-            int left = Build(order, start, pivot, tb, cx);
-            int right = Build(order, start + pivot, count - pivot, tb, cx);
+            int left = Build(order, start, pivot, bbox, cent);
+            int right = Build(order, start + pivot, count - pivot, bbox, cent);
             _nodes[2 * id] = left;
             _nodes[2 * id + 1] = right;
             return id;

@@ -46,8 +46,8 @@ namespace Kerbcast
         private double _lastRestoreTime = double.NegativeInfinity;  // last STEP-UP (regret reference)
 
         // Defaults: fast shed, slow restore with regret backoff.
-        public ShedController(int maxLevel, double shedDwellSeconds = 3.0, double restoreDwellSeconds = 15.0,
-            double backoffFactor = 2.0, double maxRestoreDwellSeconds = 300.0,
+        public ShedController(int maxLevel, double shedDwellSeconds = DefaultShedDwellSeconds, double restoreDwellSeconds = DefaultRestoreDwellSeconds,
+            double backoffFactor = DefaultBackoffFactor, double maxRestoreDwellSeconds = DefaultMaxRestoreDwellSeconds,
             float[] shedBelow = null, float[] restoreAbove = null, double minEscalateShare = 0.0)
         {
             _shedBelow = shedBelow ?? DefaultShedBelow;

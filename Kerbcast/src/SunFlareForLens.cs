@@ -30,7 +30,7 @@ namespace Kerbcast
                 var sun = Planetarium.fetch != null ? Planetarium.fetch.Sun : null;
                 if (sun == null) return;
                 Vector3 sc = ScaledSpace.LocalToScaledSpace(sun.position);
-                Vector3 to = new Vector3((float)(sc.x - lens.x), (float)(sc.y - lens.y), (float)(sc.z - lens.z));
+                Vector3 to = new Vector3(sc.x - lens.x, sc.y - lens.y, sc.z - lens.z);
                 // A sun at the lens has no direction.
                 if (to.sqrMagnitude < 1e-6f) return;
                 Vector3 dir = to.normalized;

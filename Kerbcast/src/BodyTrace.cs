@@ -209,15 +209,15 @@ namespace Kerbcast
                 }
                 if (fill <= lo) { _n = _gap; _gap = -1; break; }
 
-                if (!Read(ref path, lens, t, c, fill, out double p, out DVec3 at))
+                if (!Read(ref path, lens, t, c, fill, out double g, out DVec3 at))
                     return PastStatus.Unsolved;
-                if (p <= 0.0)
+                if (g <= 0.0)
                 {
                     _n = _gap; _gap = -1;
-                    return Found(ref path, lens, t, c, fill, p,
+                    return Found(ref path, lens, t, c, fill, g,
                                  oldX, oldHandle, budget, out tr);
                 }
-                Insert(fill, at, p + _clock);
+                Insert(fill, at, g + _clock);
             }
 
             double upX = double.NaN, upHandle = 0.0;
@@ -462,14 +462,13 @@ namespace Kerbcast
                                           int i, double g)
         {
             if (i < 1 || double.IsPositiveInfinity(_a)) return 0.0;
-            double x  = _x[i - 1];
-            double x1 = x - _x[i];
+            double x1 = _x[i - 1] - _x[i];
             if (!(x1 > 0.0)) return 0.0;
             double most = 4.0 * g + 1.0;
             double bend = Bend((lens - _p[i - 1]).Magnitude - (_k - 1.0) * _c * (x1 + most));
             if (double.IsPositiveInfinity(bend)) return 0.0;
-            double out0 = (Exact(i - 1, lens, t, c) - g) / x1;
-            double half = out0 + 0.5 * bend * x1;
+            double slope = (Exact(i - 1, lens, t, c) - g) / x1;
+            double half = slope + 0.5 * bend * x1;
             double onset  = half + Math.Sqrt(half * half + 2.0 * bend * g);
             if (!(onset > 0.0)) return most;
             return Math.Min(most, 2.0 * g / onset);
@@ -536,12 +535,12 @@ namespace Kerbcast
             double min = Math.Min(_h[a], _h[b]);
             double chord = Math.Min(
                                       0.5 * (_h[a] + _h[b] - _k * gap), min);
-            double speed = Curve(_x[a], gap);
-            if (double.IsPositiveInfinity(speed) || !(gap > 0.0)) return chord;
+            double bend = Curve(_x[a], gap);
+            if (double.IsPositiveInfinity(bend) || !(gap > 0.0)) return chord;
             double gradient = (_h[a] - _h[b]) / gap;
-            double at = 0.5 * gap - gradient / speed;
+            double at = 0.5 * gap - gradient / bend;
             double top = at > 0.0 && at < gap
-                                       ? _h[b] + gradient * at - 0.5 * speed * at * (gap - at)
+                                       ? _h[b] + gradient * at - 0.5 * bend * at * (gap - at)
                                        : min;
             return Math.Max(chord, top);
         }
@@ -642,11 +641,11 @@ namespace Kerbcast
                 if (i < _n - 1 && removed < budget &&
                     (!apart || double.IsPositiveInfinity(heldOver)))
                 {
-                    double alwaysTrue =
+                    double lasting =
                         Math.Max(Meets(keep - 1, i + 1),
                                  Math.Min(heldTo, _span[i + 1]));
                     if (alternate ? (i - from) % 2 == 0
-                                                 : alwaysTrue >= bar && alwaysTrue > floor)
+                                                 : lasting >= bar && lasting > floor)
                     { heldOver = heldTo; removed++; continue; }
                 }
                 double span = Math.Max(heldTo, Meets(keep - 1, i));

@@ -431,8 +431,8 @@ namespace Kerbcast
                     if (go == null) { continue; }
                     // Instance ids hold only while the object exists, so ids of objects gone from
                     // the world are dropped below.
-                    int pid = go.GetInstanceID();
-                    _looseNow.Add(pid);
+                    int id = go.GetInstanceID();
+                    _looseNow.Add(id);
                     double reach;
                     try
                     {
@@ -442,23 +442,23 @@ namespace Kerbcast
                     {
                         reach = double.NaN;
                     }
-                    if (PictureBoundary.Hidden(_looseIds.Contains(pid), reach, c))
+                    if (PictureBoundary.Hidden(_looseIds.Contains(id), reach, c))
                     {
-                        _looseIds.Add(pid);
+                        _looseIds.Add(id);
                         _loose.Add(go);
                     }
                     else
                     {
-                        _looseIds.Remove(pid);
+                        _looseIds.Remove(id);
                     }
                 }
             }
             _looseScratch.Clear();
-            foreach (int pid in _looseIds)
+            foreach (int id in _looseIds)
             {
-                if (!_looseNow.Contains(pid))
+                if (!_looseNow.Contains(id))
                 {
-                    _looseScratch.Add(pid);
+                    _looseScratch.Add(id);
                 }
             }
             for (int i = 0; i < _looseScratch.Count; i++)

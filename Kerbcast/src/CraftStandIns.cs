@@ -97,8 +97,8 @@ namespace Kerbcast
             {
                 uint pid = _candidates[i];
                 PastPicture seen;
-                double sizeM;
-                if (!_pass.TryPast(pid, out seen, out sizeM))
+                double lightS;
+                if (!_pass.TryPast(pid, out seen, out lightS))
                 {
                     // nothing stored in light-time that a dish could have drawn
                     PictureLens unused;
@@ -118,13 +118,13 @@ namespace Kerbcast
                 DVec3 offset = seen.World - _view.Eye;
                 // A craft with no recorded size is treated as 2 m across, so it still gets a
                 // radius and a chance to appear as a point.
-                double surfaceM = seen.SizeM > 0 ? seen.SizeM : 2;
+                double sizeM = seen.SizeM > 0 ? seen.SizeM : 2;
                 // The radius is in pixels: size over distance, divided by the angle one pixel
                 // covers in that direction.
-                double radius = PictureCull.RadiusPx(surfaceM, offset.Magnitude, _view.RadPerPxToward(offset));
+                double radius = PictureCull.RadiusPx(sizeM, offset.Magnitude, _view.RadPerPxToward(offset));
 
                 // too small to see, out of view, or behind a body
-                if (radius < 0.02 || PictureCull.OutOfView(in _view, seen.World, surfaceM)) continue;
+                if (radius < PictureCull.CutoffPx || PictureCull.OutOfView(in _view, seen.World, sizeM)) continue;
                 if (!DrawnSpheres.Shown(_view.Eye, seen.World, _bodyCentres, _bodyRadii, bodies, sunIndex)) continue;
                 double phaseCos = 1;
                 // For example, with the sun straight behind the dish both directions point the
@@ -147,7 +147,7 @@ namespace Kerbcast
             int models = 0;
             bool mayBuild = true;
             // At most 8 models per dish a frame; everything else is left for a point of light.
-            for (int d = 0; d < _drawn.Count && models < 8; d++)
+            for (int d = 0; d < _drawn.Count && models < PictureCull.ModelCap; d++)
             {
                 Drawn entry = _drawn[d];
                 // A craft under 6 px across is not worth a model, and because the list is sorted
@@ -215,9 +215,9 @@ namespace Kerbcast
                 DVec3 toward = (entry.Seen.World - _view.Eye) * (1.0 / entry.Distance);
 
                 // a point of light is never smaller than the floor, however small the craft is
-                double brightMin = Math.Max(PointBatch.MinPx, 2 * entry.RadiusPx);
-                _points.Add(in _view, toward, entry.Distance, brightMin,
-                    (float)PictureCull.PointBrightness(entry.RadiusPx, entry.PhaseCos, brightMin));
+                double acrossPx = Math.Max(PointBatch.MinPx, 2 * entry.RadiusPx);
+                _points.Add(in _view, toward, entry.Distance, acrossPx,
+                    (float)PictureCull.PointBrightness(entry.RadiusPx, entry.PhaseCos, acrossPx));
                 points++;
             }
 

@@ -98,8 +98,8 @@ namespace Kerbcast
             PastPicture p;
             // _lineage is passed by reference so the picture pass can carry the identity it
             // settled on from call to call.
-            bool grippedSlipped = _picture.TrySeeSubject(_truth.PersistentId, ref _lineage, lens, out p);
-            if (!grippedSlipped)
+            bool seen = _picture.TrySeeSubject(_truth.PersistentId, ref _lineage, lens, out p);
+            if (!seen)
             {
                 // LightGone follows the status even when the orbit fallback below succeeds.
                 LightGone = p.Status == PastStatus.Gone;
@@ -204,9 +204,8 @@ namespace Kerbcast
                     // The parts centre is an offset from the centre of mass in the vessel's basis.
                     // Rotating it by the current attitude keeps it right as the vessel turns
                     // between walks.
-                    DVec3 c = _partsCentreLocal;
                     UnityEngine.Vector3 wc = v.transform.rotation * new UnityEngine.Vector3(
-                        (float)c.X, (float)c.Y, (float)c.Z);
+                        (float)_partsCentreLocal.X, (float)_partsCentreLocal.Y, (float)_partsCentreLocal.Z);
                     _framing.Add(new DVec3(wc.x, wc.y, wc.z), _partsHalf);
                 }
                 _framing.AddFrom(_canopyExtent);

@@ -86,12 +86,12 @@ namespace Kerbcast
             DVec3 eccentricity = position * (speedSquared / mu - 1.0 / r)
                                - velocity * (DVec3.Dot(position, velocity) / mu);
             double eccentricityMagnitude = eccentricity.Magnitude;
-            // This is p/(1+e), the periapsis radius, despite its name.
-            double semiMajor = semiLatus / (1.0 + eccentricityMagnitude);
+            // This is p/(1+e), the periapsis radius.
+            double periapsisRadius = semiLatus / (1.0 + eccentricityMagnitude);
             // The lowest radius reached, but never below the surface. For example, periapsis 550
             // km, body 600 km and r 700 km give rMin 600 km. With bodyRadius 0 this is plain
             // periapsis.
-            double rMin = Math.Max(semiMajor, Math.Min(bodyRadius, r));
+            double rMin = Math.Max(periapsisRadius, Math.Min(bodyRadius, r));
             double speed = rMin > 0.0
                 ? Math.Sqrt(Math.Max(speedSquared, speedSquared + 2.0 * mu * (1.0 / rMin - 1.0 / r)))
                 : Math.Sqrt(speedSquared);

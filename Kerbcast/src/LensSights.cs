@@ -115,8 +115,8 @@ namespace Kerbcast
 
             // The hold from the last found reading feeds the solve. It is reset whenever nothing
             // is found.
-            double left = seen.Hold.NotBefore(t, ring.Generation, c, lensBody);
-            PastSight sight = PastInstant.Craft<TB>(ring, pid, t, lensBody, lensOffset, c, ref tree, left, seen.Hold.Frame, SpreadM);
+            double notBefore = seen.Hold.NotBefore(t, ring.Generation, c, lensBody);
+            PastSight sight = PastInstant.Craft<TB>(ring, pid, t, lensBody, lensOffset, c, ref tree, notBefore, seen.Hold.Frame, SpreadM);
             seen.Sight = new LensSight
             {
                 Status = sight.Status,

@@ -100,7 +100,7 @@ namespace Kerbcast
         {
             // The horizon uses the current speed, or the slowest one seen, or else real light
             // speed.
-            get { double c = SystemDiameterM; double? s = _lightSpeed; return LightHistoryMath.HorizonS(c, s.HasValue ? s.Value : (SlowestLightSpeed ?? SpeedOfLight)); }
+            get { double? s = _lightSpeed; return LightHistoryMath.HorizonS(SystemDiameterM, s.HasValue ? s.Value : (SlowestLightSpeed ?? SpeedOfLight)); }
         }
 
         /// <summary>The newest ut the history holds, before any prediction past it.</summary>
@@ -248,8 +248,8 @@ namespace Kerbcast
             ghost.GhostedUt = ut;
             _tracks[ghostKey] = ghost;
             List<HistoryTrack> lifetimes;
-            if (!_ghosts.TryGetValue((uint)track.Pid, out lifetimes))
-            { _ghosts[(uint)track.Pid] = lifetimes = new List<HistoryTrack>(); }
+            if (!_ghosts.TryGetValue(track.Pid, out lifetimes))
+            { _ghosts[track.Pid] = lifetimes = new List<HistoryTrack>(); }
             lifetimes.Add(ghost);
             // The pid's key is free again now, so this makes a fresh track with its own Begin
             // event.
@@ -641,8 +641,8 @@ namespace Kerbcast
             // Chunk capacity grows with the track: it is the entry count so far, at least 4 and at
             // most 256. A new track gets 4, one holding 10 entries gets 10, and one holding 1000
             // gets 256. Capacity therefore roughly doubles until it reaches the largest size.
-            int size = Math.Min(TrackBytes, Math.Max(4, entriesSoFar));
-            if (size == TrackBytes && _pool.Count > 0)
+            int size = Math.Min(EntryChunk.MaxSize, Math.Max(4, entriesSoFar));
+            if (size == EntryChunk.MaxSize && _pool.Count > 0)
             {
                 EntryChunk chunk = _pool.Pop();
                 chunk.Count = 0;
@@ -658,7 +658,7 @@ namespace Kerbcast
             // Only largest-size chunks are pooled, because NewChunk takes from the pool only when
             // it wants that size. The pool holds at most ChunkPoolMax chunks; any others are left
             // to the garbage collector.
-            if (c.Items.Length == TrackBytes && _pool.Count < ChunkPoolMax) { _pool.Push(c); }
+            if (c.Items.Length == EntryChunk.MaxSize && _pool.Count < ChunkPoolMax) { _pool.Push(c); }
         }
 
         /// <summary>Removes the newest entry so a sample at the same ut can replace it;
@@ -860,7 +860,7 @@ namespace Kerbcast
 
         private void TrimToCap()
         {
-            const int PoolMax = ChunkPoolMax;
+            const int MaxFloorRaises = ChunkPoolMax;
             // Trimming aims 10% below the cap so the next few appends do not trip it again. With
             // the 64 MiB default the target is about 57.6 MiB.
             long target = MemoryCapBytes - MemoryCapBytes / 10;
@@ -875,7 +875,7 @@ namespace Kerbcast
             }
             else
             {
-                for (int i = 0; i < PoolMax && _bytes > target; ++i)
+                for (int i = 0; i < MaxFloorRaises && _bytes > target; ++i)
                 {
                     double here = double.IsNegativeInfinity(FloorUt) ? OldestUt() : FloorUt;
                     if (!(here < newest)) { break; }
@@ -986,10 +986,10 @@ namespace Kerbcast
             _tracks.Remove(key);
 
             List<HistoryTrack> lives;
-            if (t.IsGhost && _ghosts.TryGetValue((uint)t.Pid, out lives))
+            if (t.IsGhost && _ghosts.TryGetValue(t.Pid, out lives))
             {
                 lives.Remove(t);
-                if (lives.Count == 0) { _ghosts.Remove((uint)t.Pid); }
+                if (lives.Count == 0) { _ghosts.Remove(t.Pid); }
             }
             return t;
         }
@@ -1052,14 +1052,14 @@ namespace Kerbcast
             {
                 // Only a ghost retired after the rewind point, whose pid has no live track, is
                 // restored. At most one track per pid can ever be live.
-                if (t.IsGhost && t.GhostedUt > ut && !_tracks.ContainsKey(CraftKey((uint)t.Pid)))
+                if (t.IsGhost && t.GhostedUt > ut && !_tracks.ContainsKey(CraftKey(t.Pid)))
                 { _scratch.Add(t.Key); }
             }
             foreach (long key in _scratch)
             {
                 // Detach rather than Track: the track sits at its ghost key.
                 HistoryTrack t = Detach(key);
-                HistoryTrack live = Rekey(t, CraftKey((uint)t.Pid));
+                HistoryTrack live = Rekey(t, CraftKey(t.Pid));
                 live.IsGhost = false;
                 live.GhostedUt = 0;
                 _tracks[live.Key] = live;
@@ -1170,7 +1170,7 @@ namespace Kerbcast
         /// then whole tracks are dropped, lowest rank last. Null when nothing fits.</summary>
         public byte[] Save(double nowUt, int capBytes, out double floorUt, out int dropped)
         {
-            const int PoolMax = ChunkPoolMax;
+            const int MaxFloorRaises = ChunkPoolMax;
             dropped = 0;
             // The saved span reaches now even when nothing was recorded that late.
             double newest = Math.Max(_latestUt, nowUt);
@@ -1184,7 +1184,7 @@ namespace Kerbcast
             double oldest = double.IsNegativeInfinity(floorUt) ? OldestUt() : floorUt;
             // At most ChunkPoolMax floor raises, each a tenth of the remaining gap. Null means the
             // floor reached the newest ut and the record still does not fit.
-            for (int i = 0; i < PoolMax && size > capBytes; ++i)
+            for (int i = 0; i < MaxFloorRaises && size > capBytes; ++i)
             {
                 if (!(oldest < newest)) { return null; }
                 oldest = Math.Min(oldest + Math.Max((newest - oldest) * 0.1, FloorMarginS), newest);
@@ -1217,8 +1217,8 @@ namespace Kerbcast
                 int rank = SaveRank(a.Value).CompareTo(SaveRank(b.Value));
                 // Within a rank, smallest first.
                 if (rank != 0) { return rank; }
-                int age = a.Key.CompareTo(b.Key);
-                return age == 0 ? a.Value.Key.CompareTo(b.Value.Key) : age;
+                int bySize = a.Key.CompareTo(b.Key);
+                return bySize == 0 ? a.Value.Key.CompareTo(b.Value.Key) : bySize;
             });
 
             var kept = new List<HistoryTrack>();
@@ -1538,7 +1538,7 @@ namespace Kerbcast
             {
                 if (!t.IsGhost) { continue; }
                 List<HistoryTrack> lives;
-                if (!_ghosts.TryGetValue((uint)t.Pid, out lives)) { _ghosts[(uint)t.Pid] = lives = new List<HistoryTrack>(); }
+                if (!_ghosts.TryGetValue(t.Pid, out lives)) { _ghosts[t.Pid] = lives = new List<HistoryTrack>(); }
                 lives.Add(t);
             }
             foreach (List<HistoryTrack> lives in _ghosts.Values)

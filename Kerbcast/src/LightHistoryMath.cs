@@ -248,8 +248,8 @@ namespace Kerbcast
             DVec3 m0 = p0 + a.Velocity * (h / 3), m1 = p1 - b.Velocity * (h / 3);
             maxRadius = Math.Max(Math.Max(p0.Magnitude, m0.Magnitude), Math.Max(m1.Magnitude, p1.Magnitude));
             // Speed of the hull's middle leg, 3(m1 - m0)/h, one of the derivative's Bezier points.
-            double accel = h > 0 ? ((m1 - m0) * (3.0 / h)).Magnitude : 0;
-            maxSpeed = Math.Max(Math.Max(a.Velocity.Magnitude, b.Velocity.Magnitude), accel);
+            double midSpeed = h > 0 ? ((m1 - m0) * (3.0 / h)).Magnitude : 0;
+            maxSpeed = Math.Max(Math.Max(a.Velocity.Magnitude, b.Velocity.Magnitude), midSpeed);
         }
 
         public static void EntryBound(in HistoryEntry e, in HistoryBody body,

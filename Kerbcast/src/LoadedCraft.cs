@@ -28,16 +28,16 @@ namespace Kerbcast
             }
             // The far edge of the sphere as seen from the point: the distance to its centre plus
             // its radius.
-            double nearest = (p.Centre - from).Magnitude + p.Radius;
+            double farReach = (p.Centre - from).Magnitude + p.Radius;
 
             // Well inside or beyond the boundary, the sphere alone settles it.
-            if (nearest < QuickBelow(boundaryM) || nearest > boundaryM)
+            if (farReach < QuickBelow(boundaryM) || farReach > boundaryM)
             {
-                return nearest;
+                return farReach;
             }
 
             // Near the boundary the farthest part decides.
-            return Math.Max(nearest, LiveLightTime.FarthestPartM(new Vector3d(from.X, from.Y, from.Z), v));
+            return Math.Max(farReach, LiveLightTime.FarthestPartM(new Vector3d(from.X, from.Y, from.Z), v));
         }
 
         /// <summary>Below this far reach the sphere alone settles the answer.</summary>

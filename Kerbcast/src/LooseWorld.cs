@@ -49,10 +49,10 @@ namespace Kerbcast
 			s_frame = Time.frameCount;
 			s_objects.Clear();
 
-			var boFlight = FlightGlobals.physicalObjects;
-			if (boFlight != null)
-				for (int i = 0; i < boFlight.Count; i++)
-					if (boFlight[i] != null) s_objects.Add(boFlight[i].gameObject);
+			var physics = FlightGlobals.physicalObjects;
+			if (physics != null)
+				for (int i = 0; i < physics.Count; i++)
+					if (physics[i] != null) s_objects.Add(physics[i].gameObject);
 
 			try
 			{

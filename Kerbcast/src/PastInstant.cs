@@ -160,14 +160,14 @@ namespace Kerbcast
             // Going down, g can fall at most (1 + v/c) per second, so the line a - ga/bound is the
             // nearest point where the root could lie; no arrival is skipped above it.
             double bound = 1.0 + v / c;
-            double steps = 1.0;
+            double slope = 1.0;
             bool atFloor = false;
             for (int step = 0; step < MaxTraceSteps; step++)
             {
                 double line = a - ga / bound;
                 // The probe is a hopeful longer step using the smallest secant slope seen so far;
                 // it is only taken when it lands below the safe line.
-                double probe = Math.Max(lo, a - ga / steps - tol);
+                double probe = Math.Max(lo, a - ga / slope - tol);
                 // The floor is probed once; a positive g there would repeat the same evaluation
                 // every step.
                 if (probe < line && !(probe == lo && atFloor))
@@ -178,7 +178,7 @@ namespace Kerbcast
                     double tight = (ga - gp) / (a - probe);
                     // A secant slope that is not positive or infinite says nothing about how fast
                     // g falls and is ignored.
-                    if (tight > 0.0 && !double.IsInfinity(tight)) steps = Math.Min(steps, tight);
+                    if (tight > 0.0 && !double.IsInfinity(tight)) slope = Math.Min(slope, tight);
                 }
 
                 if (line < lo)
@@ -194,7 +194,7 @@ namespace Kerbcast
                 double tightLine = (ga - gl) / (a - line);
                 // The slope of the last safe step replaces the estimate, so it can grow again
                 // after a shallow stretch.
-                if (tightLine > 0.0 && !double.IsInfinity(tightLine)) steps = tightLine;
+                if (tightLine > 0.0 && !double.IsInfinity(tightLine)) slope = tightLine;
                 a = line;
                 ga = gl;
             }
@@ -299,14 +299,14 @@ namespace Kerbcast
 
                 var solved = PastStatus.Unseen;
                 double pick = double.NaN;
-                var att = new RingPath<TB>
+                var path = new RingPath<TB>
                 {
                     Ring = ring, Track = track, Tree = tree, Frame = -1, Spin = spin, T = t,
                 };
                 DVec3 lens = default;
                 if (end >= floor && ring.TryStateAt(track, end, out var at))
                     solved = SolveInFrames(
-                        ref att, ref tree, ring, track, lensBody,
+                        ref path, ref tree, ring, track, lensBody,
                         lensOffset, t, arrive, c, floor, at.Body, out pick, out lens);
 
                 // A held instant later than the solve stands while the light
@@ -314,14 +314,14 @@ namespace Kerbcast
                 if (solved == PastStatus.Found && notBefore > pick
                     && notBefore <= end && notBefore >= floor)
                 {
-                    var hold = att;
+                    var hold = path;
                     // The held instant may be checked in the frame it was first solved in, when
                     // one is given.
                     if (heldFrame >= 0) hold.Frame = heldFrame;
                     if (TryAbout(ref tree, lensBody, hold.Frame, t, out var held) && Arrived(
                         ref hold, held + lensOffset, arrive, c, notBefore))
                     {
-                        att = hold;
+                        path = hold;
                         pick = notBefore;
                     }
                 }
@@ -330,13 +330,13 @@ namespace Kerbcast
                 {
                     // The chosen state and frame are read at the final pick, so they always
                     // describe the returned instant.
-                    if (att.TryAt(pick, out var about))
+                    if (path.TryAt(pick, out var about))
                     {
                         chosen.Status = solved;
                         chosen.Ut = pick;
-                        chosen.State = att.Last;
+                        chosen.State = path.Last;
                         chosen.Track = track;
-                        chosen.Frame = att.Frame;
+                        chosen.Frame = path.Frame;
                         chosen.About = about;
                         return chosen;
                     }
@@ -385,9 +385,9 @@ namespace Kerbcast
                 lens = eval + lensOffset;
                 // Distance light covers from the lens offset over the spread delay; it feeds the
                 // speed bound.
-                double arrival = lensOffset.Magnitude + (t - arrive) * c;
+                double lensDistanceM = lensOffset.Magnitude + (t - arrive) * c;
                 status = Solve(ref path, lens, arrive, c,
-                    ring.MaxSpeedAbout(track, ancestor, in path.Spin, t - lo, arrival, c),
+                    ring.MaxSpeedAbout(track, ancestor, in path.Spin, t - lo, lensDistanceM, c),
                     lo, track.EndUt, out tr);
                 // The repeated solve is compared below when it is found; otherwise the first
                 // frame's answer stands.
@@ -402,14 +402,14 @@ namespace Kerbcast
                 if (status != PastStatus.Found
                     || !ring.TryStateAt(track, tr, out var past))
                     return status;
-                int lives = CommonAncestor(ref tree, lensBody, past.Body);
+                int pastFrame = CommonAncestor(ref tree, lensBody, past.Body);
                 // An arrival whose body shares the same frame with the lens needs no second solve.
-                if (lives == ancestor) return status;
+                if (pastFrame == ancestor) return status;
                 if (chain == 0)
                 {
                     retained = tr;
                     retLens = lens;
-                    ancestor = lives;
+                    ancestor = pastFrame;
                 }
             }
 
@@ -429,7 +429,7 @@ namespace Kerbcast
         public static PastSight Body<TB>(
             ref TB tree, LightHistory ring, int body, int lensBody,
             DVec3 lensOffset, double t, double c, double lo,
-            BodyTrace trace = null, int budget = 512) where TB : IBodyTree
+            BodyTrace trace = null, int budget = BodyTrace.DefaultBudget) where TB : IBodyTree
         {
             trace?.BeginFrame();
             var none = new PastSight { Status = PastStatus.Unsolved, Ut = double.NaN, Frame = -1 };
@@ -437,20 +437,20 @@ namespace Kerbcast
             if (ancestor < 0 || !TryAbout(ref tree, lensBody, ancestor, t, out var lensHere))
                 return none;
 
-            var out_ = new PastSight { Status = PastStatus.Unsolved, Ut = double.NaN, Frame = ancestor };
+            var sight = new PastSight { Status = PastStatus.Unsolved, Ut = double.NaN, Frame = ancestor };
             // The lens sits at or below the body in the tree, so the body is the frame origin and
             // is seen at t with no delay.
             if (ancestor == body)
             {
-                out_.Status = PastStatus.Found;
-                out_.Ut = t;
-                return out_;
+                sight.Status = PastStatus.Found;
+                sight.Ut = t;
+                return sight;
             }
 
             var path = new BodyPath<TB> { Tree = tree, Body = body, Frame = ancestor };
             double bound = ring != null ? ring.BodySpeedBound(body, ancestor) : double.NaN;
             // A body with no known speed bound, or no ring, stays unsolved.
-            if (double.IsNaN(bound)) return out_;
+            if (double.IsNaN(bound)) return sight;
 
             double accel = ring.BodyAccelBound(body, ancestor);
 
@@ -471,14 +471,14 @@ namespace Kerbcast
             else
             {
                 // With no trace supplied, a fresh one runs without a step budget.
-                solved = new BodyTrace(1024).Follow(ref path, ancestor, lensHere + lensOffset,
+                solved = new BodyTrace(BodyTrace.MaxPoints).Follow(ref path, ancestor, lensHere + lensOffset,
                     t, c, bound, lo, int.MaxValue, out u, accel);
             }
             if (solved == PastStatus.Found
-                && !path.TryAt(u, out out_.About)) solved = PastStatus.Unsolved;
-            out_.Status = solved;
-            if (solved == PastStatus.Found) out_.Ut = u;
-            return out_;
+                && !path.TryAt(u, out sight.About)) solved = PastStatus.Unsolved;
+            sight.Status = solved;
+            if (solved == PastStatus.Found) sight.Ut = u;
+            return sight;
         }
 
         // Whether a craft the history could not show is drawn on its orbit
@@ -553,15 +553,15 @@ namespace Kerbcast
         public static double TurnSpeedBound(in BodySpin spin, double speed, double span, double maxRadius)
         {
             if (!spin.Turns) return 0;
-            double top = spin.TopRadiusM, tr = double.IsNaN(maxRadius) ? top : Math.Min(maxRadius, top);
-            double r = spin.Rate.Magnitude, bound = r * tr;
+            double top = spin.TopRadiusM, radius = double.IsNaN(maxRadius) ? top : Math.Min(maxRadius, top);
+            double rate = spin.Rate.Magnitude, bound = rate * radius;
             // The slope term applies only when the point can reach above the band floor and both
             // speed and span are finite.
             if (!(maxRadius <= spin.Radius + spin.FromAltitudeM) && !double.IsInfinity(span) && !double.IsInfinity(speed))
             {
                 // A point moving through the band changes its weight, and so its sweep angle, at
                 // up to slope × speed per second, over the span.
-                bound += r * tr * TurningSlope(in spin) * Math.Max(0, speed) * Math.Max(0, span);
+                bound += rate * radius * TurningSlope(in spin) * Math.Max(0, speed) * Math.Max(0, span);
             }
             return bound;
         }
@@ -587,8 +587,8 @@ namespace Kerbcast
             if (!spin.Turns || !(closing > 0.0) || double.IsNaN(lensDistanceM) || double.IsInfinity(lensDistanceM))
                 return span;
             double reach = Math.Max(0, lensDistanceM);
-            double lens; var s = spin; lens = (reach + s.TopRadiusM) / closing;
-            return double.IsNaN(span) ? lens : Math.Min(span, lens);
+            double lightTime = (reach + spin.TopRadiusM) / closing;
+            return double.IsNaN(span) ? lightTime : Math.Min(span, lightTime);
         }
 
         // Where a history state's point is at `t`: a surface state turned by

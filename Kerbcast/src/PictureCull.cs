@@ -57,15 +57,15 @@ namespace Kerbcast
             double up = DVec3.Dot(rel, v.Up);
             // Dividing by sqrt(1 + tan²) turns the offset from a side plane into a true
             // perpendicular distance. At a 45° half angle, tan = 1, so the divisor is about 1.414.
-            double sineX = Math.Sqrt(1.0 + v.TanHalfH * v.TanHalfH);
-            double sineY = Math.Sqrt(1.0 + v.TanHalfV * v.TanHalfV);
+            double secantX = Math.Sqrt(1.0 + v.TanHalfH * v.TanHalfH);
+            double secantY = Math.Sqrt(1.0 + v.TanHalfV * v.TanHalfV);
             // The absolute value folds left and right, and top and bottom below, into one test
             // each.
-            if ((Math.Abs(across) - depth * v.TanHalfH) / sineX > radius)
+            if ((Math.Abs(across) - depth * v.TanHalfH) / secantX > radius)
             {
                 return true;
             }
-            if ((Math.Abs(up) - depth * v.TanHalfV) / sineY > radius)
+            if ((Math.Abs(up) - depth * v.TanHalfV) / secantY > radius)
             {
                 return true;
             }
@@ -216,7 +216,7 @@ namespace Kerbcast
         /// or whose body has no known position, lets the whole track be drawn.
         /// </summary>
         private static bool Tier1(LightHistory ring, HistoryTrack t, in CullView view, DVec3[] bodies,
-                                  double c, double lightSpeed, int frame, double horizon, double size)
+                                  double c, double pathSpeed, int frame, double horizon, double size)
         {
             // With no spheres there is nothing to judge, so the track is drawn.
             if (t.Spheres.Count == 0)
@@ -238,7 +238,7 @@ namespace Kerbcast
                 }
                 // Light time is taken to the sphere's far edge, dist + r. The radius is then grown
                 // by how far the frame can carry it over that time.
-                double span = LightTimeBound(dist + r, c, lightSpeed, horizon);
+                double span = LightTimeBound(dist + r, c, pathSpeed, horizon);
                 double drifts = r + ring.BodySpeedBound(s.Body, frame) * span;
                 // Faintness uses the nearest point the sphere can have drifted to. The cone test
                 // grows the sphere by the drift plus the body's size.
@@ -256,7 +256,7 @@ namespace Kerbcast
         /// light-time to it.
         /// </summary>
         private static bool Tier2(LightHistory ring, HistoryTrack t, double now, in CullView view, DQuat toWorld, DVec3[] bodies,
-                                  double c, double lightSpeed, double drift, double horizon, double size, in BodySpin spin)
+                                  double c, double pathSpeed, double drift, double horizon, double size, in BodySpin spin)
         {
             // A track that has already ended is judged at its last state.
             double instant = Math.Min(now, t.EndUt);
@@ -269,7 +269,7 @@ namespace Kerbcast
             double dist = (drawn - view.Eye).Magnitude;
             // The light time is taken to the farthest the point can drift before now. Reach covers
             // both the time elapsed and that light time.
-            double endSpan = LightTimeBound(dist + drift * span, c, lightSpeed, horizon);
+            double endSpan = LightTimeBound(dist + drift * span, c, pathSpeed, horizon);
             double reach = drift * (span + endSpan);
             // An infinite or NaN reach bounds nothing, so the track is drawn.
             if (double.IsInfinity(reach) || double.IsNaN(reach))

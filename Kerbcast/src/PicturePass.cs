@@ -1549,8 +1549,8 @@ namespace Kerbcast
             LightHistory ring = LightHistoryHost.History;
 
             // Invert is the conjugate.
-            QuaternionD eyeRotation = Planetarium.Rotation;
-            DQuat turn = new DQuat(eyeRotation.x, eyeRotation.y, eyeRotation.z, eyeRotation.w).Conjugate;
+            QuaternionD rotation = Planetarium.Rotation;
+            DQuat turn = new DQuat(rotation.x, rotation.y, rotation.z, rotation.w).Conjugate;
             // The lens's offset from its body, turned by the inverse planetarium rotation into the
             // frame the sights are solved in.
             DVec3 lensOffset = turn.Rotate(lens.Point - ToD(lens.Body.position));
@@ -1604,9 +1604,9 @@ namespace Kerbcast
                     // For a spun body, the time is shifted by its spin dt, so the craft's place
                     // about the body follows the body's drawn turn.
                     if (plan != null && !KeepsPresent(seen.Body, lens)
-                        && plan.TrySpin(center, out double backsigma))
+                        && plan.TrySpin(center, out double spinDt))
                     {
-                        ut += backsigma;
+                        ut += spinDt;
                     }
                     seen.World = ToD(seen.Body.position) + back.Rotate(PastInstant.AboutDrawnBody(in sight.State, ut, in spin));
                     seen.About = seen.Body;
@@ -1639,8 +1639,8 @@ namespace Kerbcast
             }
             LightHistory ring = LightHistoryHost.History;
 
-            QuaternionD eyeRotation = Planetarium.Rotation;
-            DQuat turn = new DQuat(eyeRotation.x, eyeRotation.y, eyeRotation.z, eyeRotation.w).Conjugate;
+            QuaternionD rotation = Planetarium.Rotation;
+            DQuat turn = new DQuat(rotation.x, rotation.y, rotation.z, rotation.w).Conjugate;
             DVec3 lensOffset = turn.Rotate(lens.Point - ToD(lens.Body.position));
 
             int center = body.flightGlobalsIndex;
@@ -1682,9 +1682,9 @@ namespace Kerbcast
             {
                 double ut = lens.Ut;
                 if (plan != null && !KeepsPresent(body, lens)
-                    && plan.TrySpin(center, out double backsigma))
+                    && plan.TrySpin(center, out double spinDt))
                 {
-                    ut += backsigma;
+                    ut += spinDt;
                 }
                 seen.World = ToD(body.position) + back.Rotate(PastInstant.AboutDrawnBody(in sight.State, ut, in spin));
                 seen.About = body;
@@ -1746,8 +1746,8 @@ namespace Kerbcast
             }
 
             long start = System.Diagnostics.Stopwatch.GetTimestamp();
-            QuaternionD eyeRotation = Planetarium.Rotation;
-            DQuat turn = new DQuat(eyeRotation.x, eyeRotation.y, eyeRotation.z, eyeRotation.w).Conjugate;
+            QuaternionD rotation = Planetarium.Rotation;
+            DQuat turn = new DQuat(rotation.x, rotation.y, rotation.z, rotation.w).Conjugate;
             DVec3 lensOffset = turn.Rotate(lens.Point - ToD(lens.Body.position));
             int lensBody = lens.Body.flightGlobalsIndex;
 
@@ -1770,8 +1770,8 @@ namespace Kerbcast
                 {
                     continue;
                 }
-                int pid = body.flightGlobalsIndex;
-                BodyTrace trace = plan.Trace(pid);
+                int bodyIndex = body.flightGlobalsIndex;
+                BodyTrace trace = plan.Trace(bodyIndex);
                 if (trace == null)
                 {
                     continue;
@@ -1779,18 +1779,18 @@ namespace Kerbcast
                 // Reads allowed for one body: what is left of the budget, but never fewer than 2
                 // or more than 512. For example, 100 left gives 100, 0 or less gives 2, and 3000
                 // gives 512.
-                int wall = Math.Min(512, Math.Max(2, budget));
+                int wall = Math.Min(512, Math.Max(MinBodyReads, budget));
                 PastSight sight;
                 if (ring.BodiesOffKepler > 0)
                 {
                     RingBodies<KeplerBodyTree> ringTree = new RingBodies<KeplerBodyTree>(ring, new KeplerBodyTree(bodies, turn));
-                    sight = PastInstant.Body(ref ringTree, ring, pid, lensBody, lensOffset, lens.Ut,
+                    sight = PastInstant.Body(ref ringTree, ring, bodyIndex, lensBody, lensOffset, lens.Ut,
                         c, double.NegativeInfinity, trace, wall);
                 }
                 else
                 {
                     KeplerBodyTree tree = new KeplerBodyTree(bodies, turn);
-                    sight = PastInstant.Body(ref tree, ring, pid, lensBody, lensOffset, lens.Ut,
+                    sight = PastInstant.Body(ref tree, ring, bodyIndex, lensBody, lensOffset, lens.Ut,
                         c, double.NegativeInfinity, trace, wall);
                 }
                 // The budget can go negative, and after that each later body still gets 2 reads.
@@ -1803,23 +1803,23 @@ namespace Kerbcast
                 int reference = sight.Frame;
                 // A body not found against another body's frame is hidden. One not found against
                 // its own frame, or with no frame, is left as it is.
-                if (!sight.Found && reference >= 0 && reference != pid)
+                if (!sight.Found && reference >= 0 && reference != bodyIndex)
                 {
-                    plan.Hide(pid);
+                    plan.Hide(bodyIndex);
                 }
                 // A body found in its own frame is only spun, by an amount worked from its
                 // distance to the lens, its radius and the light speed.
-                if (sight.Found && reference == pid && body.rotates)
+                if (sight.Found && reference == bodyIndex && body.rotates)
                 {
-                    plan.Spin(pid, PictureBoundary.SpinBackS((lens.Point - ToD(body.position)).Magnitude, body.Radius, c));
+                    plan.Spin(bodyIndex, PictureBoundary.SpinBackS((lens.Point - ToD(body.position)).Magnitude, body.Radius, c));
                 }
-                if (sight.Found && reference != pid && reference >= 0 && reference < bodies.Count
+                if (sight.Found && reference != bodyIndex && reference >= 0 && reference < bodies.Count
                     && bodies[reference] != null)
                 {
                     DVec3 centre = ToD(bodies[reference].position) + turn.Conjugate.Rotate(sight.About);
                     // dt is the instant seen minus the lens time, e.g. 998 seen from 1000 gives
                     // -2.
-                    plan.Place(pid, centre, sight.Ut - lens.Ut);
+                    plan.Place(bodyIndex, centre, sight.Ut - lens.Ut);
                 }
             }
             s_reads.Spend(frameBudget - budget);
@@ -2001,7 +2001,7 @@ namespace Kerbcast
                     return null;
                 }
                 // Made on first use and kept across rebuilds.
-                return _traces[index] ?? (_traces[index] = new BodyTrace(1024));
+                return _traces[index] ?? (_traces[index] = new BodyTrace(BodyTrace.MaxPoints));
             }
 
             // When the span a body's history covers changes, every trace of a body within its system is revised.

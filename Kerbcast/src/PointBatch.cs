@@ -80,11 +80,11 @@ namespace Kerbcast
             double far = view.Eye.Magnitude + PreferredDistance;
             // The quad is drawn nearer than the craft at a distance kept at least MinUlps float
             // steps apart; a fixed angular size keeps its pixel size the same at any distance.
-            double size = CommandCameraMath.ImpostorDistance(rangeM, PreferredDistance, pixelAt, far, MinUlps);
+            double distance = CommandCameraMath.ImpostorDistance(rangeM, PreferredDistance, pixelAt, far, MinUlps);
 
-            DVec3 c = view.Eye + toward * size;
+            DVec3 c = view.Eye + toward * distance;
             // Half the side length at that distance, so the square spans acrossPx pixels.
-            double half = 0.5 * pixelAt * size;
+            double half = 0.5 * pixelAt * distance;
             DVec3 across = view.Right * half;
             DVec3 up = view.Up * half;
 

@@ -332,7 +332,7 @@ internal sealed class ProviderFixSource : IFixSource {
                 return false;
             var bodyNow = world.Of(body);
             if (r.Kinematics == KinematicsKind.Surface) {
-                if (!view.Snapshot.TryStateAt(in r, in bodyNow, ut, out var localAt, out var localSpeed)) return false;
+                if (!view.Snapshot.TryStateAt(in r, in bodyNow, ut, out var localAt, out var localVelocity)) return false;
                 var position = world.ToWorld(body, localAt);
                 if (!Finite(position)) return false;
                 motion = BodyMotion.OnSurface(body, new Vector3d(position.X, position.Y, position.Z));
@@ -535,11 +535,11 @@ internal sealed class ProviderFixSource : IFixSource {
             return false;
 
         // Real time, not game time, so the check rate holds under time warp and pause.
-        float now2 = Time.realtimeSinceStartup;
-        if (now2 >= nextCheckAt) {
+        float realNow = Time.realtimeSinceStartup;
+        if (realNow >= nextCheckAt) {
             // The next slot is claimed before checking, so a throwing check still waits a full
             // interval.
-            nextCheckAt = now2 + CheckIntervalS;
+            nextCheckAt = realNow + CheckIntervalS;
             CheckAgainstKsp(in r, body, ut, world);
         }
         return true;

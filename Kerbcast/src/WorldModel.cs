@@ -178,8 +178,7 @@ namespace Kerbcast
             if (!body.Known) return false;
             if (r.Kinematics == KinematicsKind.Surface)
             {
-                KinematicsBody surface = body;
-                position = surface.SurfaceAt(r.Latitude, r.Longitude, r.Altitude, ut, out velocity);
+                position = body.SurfaceAt(r.Latitude, r.Longitude, r.Altitude, ut, out velocity);
                 return Kinematics.Finite(position.X) && Kinematics.Finite(position.Y)
                     && Kinematics.Finite(position.Z);
             }

@@ -119,7 +119,7 @@ namespace Kerbcast
                 _attachToken++;  // every publisher of this game is refused from now on
                 _tenure++;       // the governance round-trip the same-UT change gate reads
                 // Read before clearing so the log fires only when a tenure really ended.
-                var was = _governed;
+                var wasGoverned = _governed;
                 _governed = false;        // governance is the sim's lifetime; an outliving publisher must not force tomorrow's world
                 _hasEpoch = false;        // a new game's epochs count from zero
                 // Clearing these means a load during the ended game cannot mark the next game's
@@ -127,7 +127,7 @@ namespace Kerbcast
                 _invalid = false;
                 _pendingLoad = false;
                 DropCurrent();
-                if (was) _log?.Invoke("[Kerbcast][WORLD] world model tenure ended; feeds read truth");
+                if (wasGoverned) _log?.Invoke("[Kerbcast][WORLD] world model tenure ended; feeds read truth");
             }
             _capturedFrame = long.MinValue;
         }
@@ -302,9 +302,9 @@ namespace Kerbcast
                 // Idempotent. A publisher that no longer holds the lock is still marked disposed,
                 // but it leaves the current snapshot alone.
                 if (p.Disposed) return;
-                var was = !_closed && p.Live && p.Token == _attachToken;
+                var held = !_closed && p.Live && p.Token == _attachToken;
                 p.Disposed = true;
-                if (!was) return;
+                if (!held) return;
                 DropCurrent();
                 _log?.Invoke("[Kerbcast][WORLD] " + p.Owner + " disposed its world model; every craft unknown until the lock is released");
             }
@@ -350,7 +350,7 @@ namespace Kerbcast
             return new WorldModelSnapshot();
         }
 
-        private void Recycle(long f)
+        private void Recycle(long captureToken)
         {
             while (_retired.TryDequeue(out var s))
             {
@@ -362,7 +362,7 @@ namespace Kerbcast
                 var s = _toRecycle[i];
                 // Snapshots retired on or after this capture's token stay in _toRecycle for a
                 // later capture.
-                if (s.RetiredAt < f)
+                if (s.RetiredAt < captureToken)
                 {
                     _toRecycle.RemoveAt(i);
                     // Shells beyond PoolCap leave _toRecycle without being pooled.

@@ -25,11 +25,10 @@ namespace UnityEngine
                 Mesh m = LocalMesh();
                 if (m == null) return new Bounds(transform.position, Vector3.zero);
                 Bounds lb = m.bounds;
-                Transform w = transform;
-                var b = new Bounds(w.TransformPoint(lb.center), Vector3.zero);
+                var b = new Bounds(transform.TransformPoint(lb.center), Vector3.zero);
                 Vector3 e = lb.extents;
                 for (int i = 0; i < 8; i++)
-                    b.Encapsulate(w.TransformPoint(lb.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z)));
+                    b.Encapsulate(transform.TransformPoint(lb.center + new Vector3((i & 1) != 0 ? e.x : -e.x, (i & 2) != 0 ? e.y : -e.y, (i & 4) != 0 ? e.z : -e.z)));
                 return b;
             }
         }

@@ -283,7 +283,8 @@ namespace Kerbcast
             if (pv == null) return false;
             var vessels = FlightGlobals.fetch != null ? FlightGlobals.Vessels : null;
             bool liveSceneVessels = HighLogic.LoadedSceneIsFlight && vessels != null && vessels.Count > 0;
-            bool hasRef = pv.vesselRef != null;
+            // The reference itself, past Unity's ==, so a destroyed vessel reads as built and destroyed.
+            bool hasRef = (object)pv.vesselRef != null;
             return CommandCameraMath.SavedRecordCounts(liveSceneVessels, hasRef, hasRef && pv.vesselRef == null);
         }
 

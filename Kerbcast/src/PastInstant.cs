@@ -389,15 +389,12 @@ namespace Kerbcast
                 status = Solve(ref path, lens, arrive, c,
                     ring.MaxSpeedAbout(track, ancestor, in path.Spin, t - lo, lensDistanceM, c),
                     lo, track.EndUt, out tr);
-                // The repeated solve is compared below when it is found; otherwise the first
-                // frame's answer stands.
+                // The repeated solve is compared below; one not found loses to the first frame's
+                // answer.
                 if (chain == 1)
                 {
-                    if (status == PastStatus.Found) break;
-                    tr = retained;
-                    lens = retLens;
-                    path.Frame = retainedFrame;
-                    return PastStatus.Found;
+                    if (status != PastStatus.Found) { status = PastStatus.Found; tr = double.PositiveInfinity; }
+                    break;
                 }
                 if (status != PastStatus.Found
                     || !ring.TryStateAt(track, tr, out var past))
@@ -405,12 +402,9 @@ namespace Kerbcast
                 int pastFrame = CommonAncestor(ref tree, lensBody, past.Body);
                 // An arrival whose body shares the same frame with the lens needs no second solve.
                 if (pastFrame == ancestor) return status;
-                if (chain == 0)
-                {
-                    retained = tr;
-                    retLens = lens;
-                    ancestor = pastFrame;
-                }
+                retained = tr;
+                retLens = lens;
+                ancestor = pastFrame;
             }
 
             // A NaN retained value compares false, so a single-frame answer stays as it is.
